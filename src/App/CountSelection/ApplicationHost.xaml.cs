@@ -23,8 +23,8 @@ namespace App.CountSelection
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine(string.Format(TextLookup.bmt(-1893457457), ex));
-                MessageBox.Show(TextLookup.bmt(-1893457412) + ex.Message + TextLookup.bmt(-1893457515), TextLookup.bmt(-1893457825), MessageBoxButton.OK, MessageBoxImage.Error);
+                System.Diagnostics.Trace.WriteLine(string.Format(StringTable.bmt(-1893457457), ex));
+                MessageBox.Show(StringTable.bmt(-1893457412) + ex.Message + StringTable.bmt(-1893457515), StringTable.bmt(-1893457825), MessageBoxButton.OK, MessageBoxImage.Error);
                 throw;
             }
         }
@@ -47,8 +47,8 @@ namespace App.CountSelection
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Trace.WriteLine(string.Format(TextLookup.bmt(-1893457906), ex));
-                MessageBox.Show(TextLookup.bmt(-1893457888) + ex.Message, TextLookup.bmt(-1893457721), MessageBoxButton.OK, MessageBoxImage.Error);
+                System.Diagnostics.Trace.WriteLine(string.Format(StringTable.bmt(-1893457906), ex));
+                MessageBox.Show(StringTable.bmt(-1893457888) + ex.Message, StringTable.bmt(-1893457721), MessageBoxButton.OK, MessageBoxImage.Error);
                 Shutdown();
             }
         }

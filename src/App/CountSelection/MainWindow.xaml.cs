@@ -99,7 +99,7 @@ namespace App.CountSelection
             _slopeTool.bst(_undoManager);
             // The viewport calls OnViewportChanged, which pins the window again.
             _viewport = new ViewportController(DrawingCanvas, OnViewportChanged);
-            if (FeatureGate.td(Feature.InCylinder))
+            if (LicenseService2.td(FeatureFlag.InCylinder))
             {
                 _guideTool = new GuideTool(DrawingCanvas, Toolbar);
                 _guideTool.agf(RefreshToolbarCharts);
@@ -162,8 +162,8 @@ namespace App.CountSelection
         internal void ApplyMode(ModeEnum mode)
         {
             _mode = mode;
-            RaisePropertyChanged(TextLookup.bmt(-1893407577));
-            Log.Information(TextLookup.bmt(-1893401781), _mode);
+            RaisePropertyChanged(StringTable.bmt(-1893407577));
+            Log.Information(StringTable.bmt(-1893401781), _mode);
         }
 
         private List<Rectangle> GetMovableRectangles()
@@ -188,7 +188,7 @@ namespace App.CountSelection
 
         public string OtherModeName
         {
-            get { return TextLookup.bmt(-1893401757); }
+            get { return StringTable.bmt(-1893401757); }
         }
 
         /// <summary>
@@ -220,8 +220,8 @@ namespace App.CountSelection
             private set
             {
                 _isEditingImage = value;
-                RaisePropertyChanged(TextLookup.bmt(-1893401738));
-                Log.Information(TextLookup.bmt(-1893401851), _isEditingImage);
+                RaisePropertyChanged(StringTable.bmt(-1893401738));
+                Log.Information(StringTable.bmt(-1893401851), _isEditingImage);
             }
         }
 
@@ -251,7 +251,7 @@ namespace App.CountSelection
             set
             {
                 _showLicenseWindow = value;
-                RaisePropertyChanged(TextLookup.bmt(-1893401654));
+                RaisePropertyChanged(StringTable.bmt(-1893401654));
             }
         }
 
@@ -268,7 +268,7 @@ namespace App.CountSelection
                 if (Math.Abs(clamped - _lineWidthDip) < 0.01) return;
 
                 _lineWidthDip = clamped;
-                RaisePropertyChanged(TextLookup.bmt(-1893401644));
+                RaisePropertyChanged(StringTable.bmt(-1893401644));
             }
         }
 
@@ -396,8 +396,8 @@ namespace App.CountSelection
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893401628));
-                ShowError(TextLookup.bmt(-1893401689));
+                Log.Error(ex, StringTable.bmt(-1893401628));
+                ShowError(StringTable.bmt(-1893401689));
             }
         }
 
@@ -477,12 +477,12 @@ namespace App.CountSelection
                 // shown again here.
                 Toolbar.EraserButton.Visibility = Visibility.Visible;
                 Toolbar.TextButton.Visibility = Visibility.Visible;
-                Log.Information(TextLookup.bmt(-1893420189));
+                Log.Information(StringTable.bmt(-1893420189));
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893420261));
-                ShowError(TextLookup.bmt(-1893420089));
+                Log.Error(ex, StringTable.bmt(-1893420261));
+                ShowError(StringTable.bmt(-1893420089));
             }
         }
 
@@ -493,12 +493,12 @@ namespace App.CountSelection
                 _rectanglesState.anf(e.GetPosition(DrawingCanvas));
                 Toolbar.EraserButton.Visibility = Visibility.Hidden;
                 Toolbar.TextButton.Visibility = Visibility.Hidden;
-                Log.Information(TextLookup.bmt(-1893417954), _rectanglesState.ane());
+                Log.Information(StringTable.bmt(-1893417954), _rectanglesState.ane());
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893417766));
-                ShowError(TextLookup.bmt(-1893417852));
+                Log.Error(ex, StringTable.bmt(-1893417766));
+                ShowError(StringTable.bmt(-1893417852));
             }
         }
 
@@ -552,7 +552,7 @@ namespace App.CountSelection
                         rectangle.StrokeThickness = LineWidth;
                         restyled = true;
                     }
-                    Log.Information(TextLookup.bmt(-1893402098), position, restyled);
+                    Log.Information(StringTable.bmt(-1893402098), position, restyled);
                 }
                 else
                 {
@@ -563,13 +563,13 @@ namespace App.CountSelection
                     }
                     _rectanglesState.anl(null);
                     _rectanglesState.ann(RectangleEnum.None);
-                    Log.Information(TextLookup.bmt(-1893420595));
+                    Log.Information(StringTable.bmt(-1893420595));
                 }
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893420567));
-                ShowError(TextLookup.bmt(-1893420651));
+                Log.Error(ex, StringTable.bmt(-1893420567));
+                ShowError(StringTable.bmt(-1893420651));
             }
         }
 
@@ -587,12 +587,12 @@ namespace App.CountSelection
                 rectangle.MouseLeftButtonDown -= Rectangle_MouseLeftButtonDown;
                 DrawingCanvas.Children.Remove(rectangle);
                 GetMovableRectangles().Remove(rectangle);
-                Log.Information(TextLookup.bmt(-1893420935));
+                Log.Information(StringTable.bmt(-1893420935));
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893421037));
-                ShowError(TextLookup.bmt(-1893420844));
+                Log.Error(ex, StringTable.bmt(-1893421037));
+                ShowError(StringTable.bmt(-1893420844));
             }
         }
 
@@ -668,7 +668,7 @@ namespace App.CountSelection
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893402324));
+                Log.Error(ex, StringTable.bmt(-1893402324));
             }
         }
 
@@ -678,7 +678,7 @@ namespace App.CountSelection
         private void BuildContextMenu()
         {
             CanvasContextMenu.Items.Clear();
-            MenuItem clearItem = new MenuItem { Header = TextLookup.bmt(-1893402129) };
+            MenuItem clearItem = new MenuItem { Header = StringTable.bmt(-1893402129) };
             clearItem.Click += ClearAll_Click;
             CanvasContextMenu.Items.Add(clearItem);
         }
@@ -711,8 +711,8 @@ namespace App.CountSelection
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893402113));
-                ShowError(TextLookup.bmt(-1893402184));
+                Log.Error(ex, StringTable.bmt(-1893402113));
+                ShowError(StringTable.bmt(-1893402184));
             }
         }
 
@@ -753,8 +753,8 @@ namespace App.CountSelection
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893402622));
-                ShowError(TextLookup.bmt(-1893402184));
+                Log.Error(ex, StringTable.bmt(-1893402622));
+                ShowError(StringTable.bmt(-1893402184));
             }
         }
 
@@ -842,12 +842,12 @@ namespace App.CountSelection
                 Canvas.SetTop(rectangle, top);
                 Canvas.SetLeft(rectangle, left);
                 DrawingCanvas.Children.Add(rectangle);
-                Log.Information(TextLookup.bmt(-1893420483), width, height);
+                Log.Information(StringTable.bmt(-1893420483), width, height);
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893420409));
-                ShowError(TextLookup.bmt(-1893420727));
+                Log.Error(ex, StringTable.bmt(-1893420409));
+                ShowError(StringTable.bmt(-1893420727));
             }
         }
 
@@ -875,8 +875,8 @@ namespace App.CountSelection
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893420116));
-                ShowError(TextLookup.bmt(-1893420434));
+                Log.Error(ex, StringTable.bmt(-1893420116));
+                ShowError(StringTable.bmt(-1893420434));
             }
         }
 
@@ -959,12 +959,12 @@ namespace App.CountSelection
                 }
                 _undoManager?.aws();
                 UpdateLockStrips();
-                Log.Information(TextLookup.bmt(-1893402425));
+                Log.Information(StringTable.bmt(-1893402425));
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893402469));
-                ShowError(TextLookup.bmt(-1893400754));
+                Log.Error(ex, StringTable.bmt(-1893402469));
+                ShowError(StringTable.bmt(-1893400754));
             }
         }
 
@@ -1024,24 +1024,24 @@ namespace App.CountSelection
         {
             if (EditingImage)
             {
-                switch (MessageBox.Show(TextLookup.bmt(-1893400802), TextLookup.bmt(-1893400615), MessageBoxButton.YesNoCancel, MessageBoxImage.Question))
+                switch (MessageBox.Show(StringTable.bmt(-1893400802), StringTable.bmt(-1893400615), MessageBoxButton.YesNoCancel, MessageBoxImage.Question))
                 {
                     case MessageBoxResult.Yes:
                         if (string.IsNullOrEmpty(GetImagePath()))
                         {
                             SaveFileDialog dialog = new SaveFileDialog
                             {
-                                Filter = TextLookup.bmt(-1893400596),
-                                Title = TextLookup.bmt(-1893400586),
-                                FileName = TextLookup.bmt(-1893400697)
+                                Filter = StringTable.bmt(-1893400596),
+                                Title = StringTable.bmt(-1893400586),
+                                FileName = StringTable.bmt(-1893400697)
                             };
                             dialog.ShowDialog();
                             SetImagePath(dialog.FileName);
                         }
                         if (string.IsNullOrEmpty(GetImagePath()))
                         {
-                            ShowError(TextLookup.bmt(-1893400659));
-                            Log.Warning(TextLookup.bmt(-1893401008));
+                            ShowError(StringTable.bmt(-1893400659));
+                            Log.Warning(StringTable.bmt(-1893401008));
                             return;
                         }
                         SaveEditedImage();
@@ -1064,9 +1064,9 @@ namespace App.CountSelection
         /// </summary>
         private void SwitchMode(ModeEnum mode)
         {
-            if (!FeatureGate.td(Feature.SlopeAngle) || !FeatureGate.td(Feature.InCylinder))
+            if (!LicenseService2.td(FeatureFlag.SlopeAngle) || !LicenseService2.td(FeatureFlag.InCylinder))
             {
-                ShowError(TextLookup.bmt(-1893401277));
+                ShowError(StringTable.bmt(-1893401277));
                 return;
             }
             try
@@ -1082,13 +1082,13 @@ namespace App.CountSelection
                 {
                     _lastMode = mode;
                 }
-                RaisePropertyChanged(TextLookup.bmt(-1893407577));
-                Log.Information(TextLookup.bmt(-1893401326), GetCurrentMode());
+                RaisePropertyChanged(StringTable.bmt(-1893407577));
+                Log.Information(StringTable.bmt(-1893401326), GetCurrentMode());
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893401283), mode);
-                ShowError(string.Format(TextLookup.bmt(-1893401115), mode));
+                Log.Error(ex, StringTable.bmt(-1893401283), mode);
+                ShowError(string.Format(StringTable.bmt(-1893401115), mode));
             }
         }
 
@@ -1198,13 +1198,13 @@ namespace App.CountSelection
                         DrawingCanvas.Children.Remove(_currentLine);
                     }
                     _drawingSlopeLine = false;
-                    Log.Information(TextLookup.bmt(-1893401156));
+                    Log.Information(StringTable.bmt(-1893401156));
                 }
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893401493));
-                ShowError(TextLookup.bmt(-1893401566));
+                Log.Error(ex, StringTable.bmt(-1893401493));
+                ShowError(StringTable.bmt(-1893401566));
             }
         }
 
@@ -1215,7 +1215,7 @@ namespace App.CountSelection
         private void DrawingCanvasEditor_Loaded(object sender, RoutedEventArgs e)
         {
             Keyboard.Focus(sender as Canvas);
-            Log.Information(TextLookup.bmt(-1893401353));
+            Log.Information(StringTable.bmt(-1893401353));
             if (_leftLock == null)
             {
                 _leftLock = new Rectangle
@@ -1339,7 +1339,7 @@ namespace App.CountSelection
             {
                 if (GetResultsWindow() == null)
                 {
-                    throw new InvalidProgramException(TextLookup.bmt(-1893401453));
+                    throw new InvalidProgramException(StringTable.bmt(-1893401453));
                 }
                 if (EditingImage)
                 {
@@ -1348,17 +1348,17 @@ namespace App.CountSelection
                 WindowLauncher.nv(GetResultsWindow());
                 Hide();
                 GetResultsWindow().Show();
-                Log.Information(TextLookup.bmt(-1893403831));
+                Log.Information(StringTable.bmt(-1893403831));
             }
             catch (InvalidProgramException ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893403804));
-                ShowError(TextLookup.bmt(-1893403874));
+                Log.Error(ex, StringTable.bmt(-1893403804));
+                ShowError(StringTable.bmt(-1893403874));
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893403679));
-                ShowError(TextLookup.bmt(-1893403733));
+                Log.Error(ex, StringTable.bmt(-1893403679));
+                ShowError(StringTable.bmt(-1893403733));
             }
         }
 
@@ -1371,7 +1371,7 @@ namespace App.CountSelection
             }
             EditingImage = false;
             SetImagePath(null);
-            Log.Information(TextLookup.bmt(-1893404045));
+            Log.Information(StringTable.bmt(-1893404045));
         }
 
         /// <summary>
@@ -1392,8 +1392,8 @@ namespace App.CountSelection
                 double canvasHeight = DrawingCanvas.ActualHeight;
                 if (Math.Abs(canvasWidth) < 0.0001 || Math.Abs(canvasHeight) < 0.0001)
                 {
-                    ShowError(TextLookup.bmt(-1893404132));
-                    Log.Warning(TextLookup.bmt(-1893403940));
+                    ShowError(StringTable.bmt(-1893404132));
+                    Log.Warning(StringTable.bmt(-1893403940));
                     return;
                 }
 
@@ -1430,22 +1430,22 @@ namespace App.CountSelection
                 }
                 SetImagePath(path);
                 EditingImage = true;
-                Log.Information(TextLookup.bmt(-1893403998), path);
+                Log.Information(StringTable.bmt(-1893403998), path);
             }
             catch (FileNotFoundException ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893404321), path);
-                ShowError(TextLookup.bmt(-1893404291));
+                Log.Error(ex, StringTable.bmt(-1893404321), path);
+                ShowError(StringTable.bmt(-1893404291));
             }
             catch (NotSupportedException ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893404194), path);
-                ShowError(TextLookup.bmt(-1893404278));
+                Log.Error(ex, StringTable.bmt(-1893404194), path);
+                ShowError(StringTable.bmt(-1893404278));
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893404582));
-                ShowError(TextLookup.bmt(-1893404666));
+                Log.Error(ex, StringTable.bmt(-1893404582));
+                ShowError(StringTable.bmt(-1893404666));
             }
         }
 
@@ -1464,8 +1464,8 @@ namespace App.CountSelection
                 Image image = DrawingCanvas.Children.OfType<Image>().FirstOrDefault();
                 if (image == null)
                 {
-                    ShowError(TextLookup.bmt(-1893404464));
-                    Log.Warning(TextLookup.bmt(-1893404430));
+                    ShowError(StringTable.bmt(-1893404464));
+                    Log.Warning(StringTable.bmt(-1893404430));
                     return;
                 }
 
@@ -1473,25 +1473,25 @@ namespace App.CountSelection
                 renderTarget.Render(DrawingCanvas);
                 if (!RenderHelper.bei(image, out Int32Rect cropRect))
                 {
-                    ShowError(TextLookup.bmt(-1893404485));
-                    Log.Warning(TextLookup.bmt(-1893402793));
+                    ShowError(StringTable.bmt(-1893404485));
+                    Log.Warning(StringTable.bmt(-1893402793));
                     return;
                 }
 
                 CroppedBitmap cropped = new CroppedBitmap(renderTarget, cropRect);
                 SetExportPath(BitmapSaver.aka(cropped, GetImagePath()));
                 EditingImage = false;
-                Log.Information(TextLookup.bmt(-1893402625), GetImagePath());
+                Log.Information(StringTable.bmt(-1893402625), GetImagePath());
             }
             catch (NotSupportedException ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893402711));
-                ShowError(TextLookup.bmt(-1893403063));
+                Log.Error(ex, StringTable.bmt(-1893402711));
+                ShowError(StringTable.bmt(-1893403063));
             }
             catch (Exception ex)
             {
-                Log.Error(ex, TextLookup.bmt(-1893403009));
-                ShowError(TextLookup.bmt(-1893403090));
+                Log.Error(ex, StringTable.bmt(-1893403009));
+                ShowError(StringTable.bmt(-1893403090));
             }
         }
 
@@ -1532,7 +1532,7 @@ namespace App.CountSelection
             _undoManager?.awt();
             _undoManager?.aws();
             _editingImage = null;
-            Log.Information(TextLookup.bmt(-1893402885));
+            Log.Information(StringTable.bmt(-1893402885));
         }
 
         private void Toolbar_ChartRequested(object sender, EventArgs e)
@@ -1595,12 +1595,12 @@ namespace App.CountSelection
             DrawingCanvas.UpdateLayout();
             Canvas.SetLeft(_editingImage, (canvasWidth - _editingImage.Width) / 2);
             Canvas.SetTop(_editingImage, (canvasHeight - _editingImage.Height) / 2);
-            Log.Information(TextLookup.bmt(-1893403003), rotation.Angle);
+            Log.Information(StringTable.bmt(-1893403003), rotation.Angle);
         }
 
         private static void ShowError(string message)
         {
-            MessageBox.Show(message, TextLookup.bmt(-1893456725), MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(message, StringTable.bmt(-1893456725), MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         /// <summary>
@@ -1613,7 +1613,7 @@ namespace App.CountSelection
             LoadImage(path);
             SetImagePath(null);
             EditingImage = true;
-            Log.Information(TextLookup.bmt(-1893402947), path);
+            Log.Information(StringTable.bmt(-1893402947), path);
         }
 
         private void LicenseButton_Click(object sender, RoutedEventArgs e)
@@ -1796,30 +1796,30 @@ namespace App.CountSelection
         private void Toolbar_CountChanged(object sender, int count)
         {
             _textTool?.aae(count);
-            Log.Debug(TextLookup.bmt(-1893403266), count);
+            Log.Debug(StringTable.bmt(-1893403266), count);
         }
 
         private void Toolbar_FontChanged(object sender, FontFamily font)
         {
             _textTool?.aaf(font);
-            Log.Debug(TextLookup.bmt(-1893403375), font.Source);
+            Log.Debug(StringTable.bmt(-1893403375), font.Source);
         }
 
         private void Toolbar_ColorChanged(object sender, Color color)
         {
             _textTool?.aag(color);
-            Log.Debug(TextLookup.bmt(-1893403188), color);
+            Log.Debug(StringTable.bmt(-1893403188), color);
         }
 
         private void Toolbar_ThicknessChanged(object sender, double thickness)
         {
             LineWidth = thickness;
-            Log.Debug(TextLookup.bmt(-1893403156), thickness);
+            Log.Debug(StringTable.bmt(-1893403156), thickness);
         }
 
-        public bool IsOverlaysEnabled => FeatureGate.td(Feature.Overlays);
+        public bool IsOverlaysEnabled => LicenseService2.td(FeatureFlag.Overlays);
 
-        public string OverlaysToolTip => IsOverlaysEnabled ? null : TextLookup.bmt(-1893403239);
+        public string OverlaysToolTip => IsOverlaysEnabled ? null : StringTable.bmt(-1893403239);
 
         public bool CanUndo => _undoManager?.CanUndo ?? false;
 
@@ -1837,21 +1837,21 @@ namespace App.CountSelection
 
         private void UndoManager_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == TextLookup.bmt(-1893429833))
+            if (e.PropertyName == StringTable.bmt(-1893429833))
             {
-                RaisePropertyChanged(TextLookup.bmt(-1893429833));
+                RaisePropertyChanged(StringTable.bmt(-1893429833));
                 return;
             }
-            if (e.PropertyName == TextLookup.bmt(-1893430207))
+            if (e.PropertyName == StringTable.bmt(-1893430207))
             {
-                RaisePropertyChanged(TextLookup.bmt(-1893430207));
+                RaisePropertyChanged(StringTable.bmt(-1893430207));
             }
         }
 
         private void ShowToolbar()
         {
             Toolbar.Visibility = Visibility.Visible;
-            Log.Debug(TextLookup.bmt(-1893403527));
+            Log.Debug(StringTable.bmt(-1893403527));
         }
 
         private FiringOrderControl GetPistonChart()

@@ -473,18 +473,18 @@ namespace App.CountSelection {
         /// The licence gate is read on each access, so this value and its label follow the current
         /// gate state.
         /// </summary>
-        public bool IsFeatureThreeEnabled => FeatureGate.IsEnabled(Feature.UsingCustomizationIn);
+        public bool IsFeatureThreeEnabled => LicenseService2.IsEnabled(FeatureFlag.UsingCustomizationIn);
 
         /// <summary>
         /// The label tells the user when the feature is unavailable instead of hiding it.
         /// </summary>
         public string FeatureThreeLabel => !IsFeatureThreeEnabled ? "Turbo In-Cylinder not available" : "Turbo mode";
 
-        public bool IsFeatureFourEnabled => FeatureGate.IsEnabled(Feature.UsingCustomizationCC);
+        public bool IsFeatureFourEnabled => LicenseService2.IsEnabled(FeatureFlag.UsingCustomizationCC);
 
         public string FeatureFourLabel => !IsFeatureFourEnabled ? "Cam card sprint measurement not available" : "Cam Card Sprint processing";
 
-        public bool IsFeatureOneEnabled => FeatureGate.IsEnabled(Feature.EnableCamCardOptimizer);
+        public bool IsFeatureOneEnabled => LicenseService2.IsEnabled(FeatureFlag.EnableCamCardOptimizer);
 
         public string FeatureOneLabel => !IsFeatureOneEnabled ? "SRV7 Cam Card optimizer not available" : "SRV7 Cam Card optimizer";
 
