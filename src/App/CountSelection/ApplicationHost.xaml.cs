@@ -41,6 +41,7 @@ namespace App.CountSelection
             try
             {
                 System.Diagnostics.Trace.WriteLine("App::OnStartup");
+                base.OnStartup(e);
                 // Startup errors are reported and end the application through Shutdown instead of
                 // being rethrown.
                 _app.OnStartup(e);
