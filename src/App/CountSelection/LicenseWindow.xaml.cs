@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using ScopemateShared.Models;
 using Serilog;
 
 namespace App.CountSelection
@@ -215,10 +216,10 @@ namespace App.CountSelection
         {
             // Each license query runs once per refresh, and the results are read below. A later
             // change to the license store is only seen after this method runs again.
-            bool isFullLicenseExisted = b.ll();
-            bool isFullLicenseStillValid = b.lc();
-            TrialLicenseExists = b.lm();
-            bool isTrialStillValid = b.ld();
+            bool isFullLicenseExisted = LicenseState.ll();
+            bool isFullLicenseStillValid = LicenseState.lc();
+            TrialLicenseExists = LicenseState.lm();
+            bool isTrialStillValid = LicenseState.ld();
             bool trialPeriodExpired = false;
 
             IsFullLicenseActivated = isFullLicenseExisted && isFullLicenseStillValid;
@@ -230,7 +231,7 @@ namespace App.CountSelection
             {
                 try
                 {
-                    trialPeriodExpired = b.lv();
+                    trialPeriodExpired = LicenseState.lv();
                 }
                 catch (InvalidOperationException ex)
                 {
@@ -251,7 +252,7 @@ namespace App.CountSelection
             // The date is shown only while the trial is valid. A null end date shows the Unknown
             // text, and an invalid trial shows an empty string.
             TrialEndDate = isTrialStillValid ?
-                b.ln()?.ToString("yyyy-MM-dd") ?? "trialPeriod.Unknown"
+                LicenseState.ln()?.ToString("yyyy-MM-dd") ?? "trialPeriod.Unknown"
                 : string.Empty;
 
             // A trial can be requested when none exists or the existing one is no longer valid.
@@ -300,7 +301,7 @@ namespace App.CountSelection
 
         private void LicenseStatusText_Click(object sender, RoutedEventArgs e)
         {
-            fl.bnk();
+            LicenseService.bnk();
         }
         /// <summary>
         /// Unlike the full-license handler, this handler has no _isProcessing check, so repeated
@@ -319,7 +320,7 @@ namespace App.CountSelection
                 // The request runs on a thread-pool thread. ConfigureAwait(true) brings the
                 // continuation back to the UI thread, which the property setters and ShowPopup
                 // need.
-                bool result = await Task.Run(async () => await fl.bnj()).ConfigureAwait(true);
+                bool result = await Task.Run(async () => await LicenseService.bnj()).ConfigureAwait(true);
                 if (result)
                 {
                     UpdateLicenseInfo();
@@ -354,12 +355,12 @@ namespace App.CountSelection
             {
                 // This await has no ConfigureAwait, so it keeps the WPF synchronization context
                 // and resumes on the UI thread.
-                bool result = await Task.Run(async () => await cz.arx());
+                bool result = await Task.Run(async () => await ServerService.arx());
                 // The license state is read right after the server call. The success popup needs
                 // both a successful response and a full license that now exists and is still
                 // valid.
-                bool fullLicenseFileExists = b.ll();
-                bool fullLicenseStillValid = b.lc();
+                bool fullLicenseFileExists = LicenseState.ll();
+                bool fullLicenseStillValid = LicenseState.lc();
                 if (result)
                 {
                     if (fullLicenseFileExists && fullLicenseStillValid)
@@ -380,7 +381,7 @@ namespace App.CountSelection
             }
             catch (Exception ex)
             {
-                Log.Error(ex, "An error occurred while obtaining or renewing the trial license.");
+                Log.Error(ex, "An error occurred while obtaining or renewing the full license.");
                 ShowPopup("popup.ExceptionDuringProcess", StatusKind.Error);
             }
             finally { _isProcessing = false; }
@@ -409,7 +410,7 @@ namespace App.CountSelection
             OpenFileDialog ofd = new OpenFileDialog
             {
                 Title = "dialog.openFullLicense.Title",
-                Filter = "dialog.openFullLicense.Filter",
+                Filter = "dialog.openFullLicense.Filter|*.*",
                 InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData)
             };
 
@@ -423,7 +424,7 @@ namespace App.CountSelection
                 {
                     try
                     {
-                        bool importSucceeded = fl.bni(filePath);
+                        bool importSucceeded = LicenseService.bni(filePath);
                         if (importSucceeded)
                         {
                             UpdateLicenseInfo();
