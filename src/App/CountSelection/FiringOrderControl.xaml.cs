@@ -79,6 +79,8 @@ namespace App.CountSelection
         public FiringOrderControl()
         {
             InitializeComponent();
+            // Dragging the range slider's thumbs moves the chart's window.
+            overlayPanel.PropertyChanged += (s, e) => WindowRange = overlayPanel.Range;
             this.MouseLeftButtonDown += OnMouseLeftButtonDown;
             this.MouseLeftButtonUp += OnMouseLeftButtonUp;
             this.MouseMove += OnMouseMove;
@@ -469,10 +471,10 @@ namespace App.CountSelection
                 return;
             }
 
-            double overlayHeight = _showTable ? SELECTION_OVERLAY_HEIGHT : 0;
-            // The rows share the canvas height minus a 6 px margin and, when the selector table is
-            // shown, its 32 px row. Example: height 206 with the table and 4 cylinders gives (206
-            // - 6 - 32) / 4 = 42 px per row.
+            // The bottom 32 px row always holds the selector table or the range slider.
+            double overlayHeight = SELECTION_OVERLAY_HEIGHT;
+            // The rows share the canvas height minus a 6 px margin and the 32 px bottom row.
+            // Example: height 206 and 4 cylinders gives (206 - 6 - 32) / 4 = 42 px per row.
             double rowHeight = (actualHeight - 6 - overlayHeight) / _cylinderCount;
             
             // Calculate firing intervals
@@ -563,9 +565,8 @@ namespace App.CountSelection
                 }
 
                 // A second offset label is right-aligned in the last visible event. It appears
-                // only when the window span, in degrees, exceeds the canvas width divided by the
-                // cylinder count.
-                if (i == visibleEvents.Count - 1 && windowSize > (actualWidth / _cylinderCount))
+                // only when the window spans more than one firing interval (720 / count degrees).
+                if (i == visibleEvents.Count - 1 && windowSize > (720.0 / _cylinderCount))
                 {
                     var lasrAngleLabel = new Label
                     {
@@ -622,7 +623,7 @@ namespace App.CountSelection
             // overwritten per row before any line is drawn.
             ChartBand band = default;
 
-            double overlayHeight = _showTable ? SELECTION_OVERLAY_HEIGHT : 0;
+            double overlayHeight = SELECTION_OVERLAY_HEIGHT;
             // The row height must be computed as in DrawChartData, or the markers would not line
             // up with the event rows.
             double rowHeight = (chartCanvas.ActualHeight - 6 - overlayHeight) / _cylinderCount;

@@ -8,10 +8,11 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Serilog;
+using ScopemateShared.Models;
 
 namespace App.CountSelection
 {
-    internal sealed partial class CylinderDiagramControl : UserControl
+    internal sealed partial class PhaseRuler : UserControl
     {
         #region Fields
 
@@ -192,7 +193,7 @@ namespace App.CountSelection
 
         #region Constructor
 
-        public CylinderDiagramControl()
+        public PhaseRuler()
         {
             InitializeComponent();
             // Degrees are converted to pixels by dividing by 720 and multiplying by the scaler width.
@@ -1093,10 +1094,9 @@ namespace App.CountSelection
             {
                 if (child is Rectangle rect)
                 {
-                    // Only the "backgroundCellAlt" cells keep their opacity. Segment bars and even
-                    // "backgroundCell" cells both take the new value, so the 0.3 and 0.1 striping
-                    // is lost for even columns until the next redraw.
-                    var isBackgroundCell = rect.Tag?.ToString() == "backgroundCellAlt";
+                    // Background cells ("backgroundCell" and "backgroundCellAlt") keep their 0.3
+                    // and 0.1 striping; only the segment bars take the new value.
+                    var isBackgroundCell = rect.Tag?.ToString().StartsWith("backgroundCell") == true;
                     if (!isBackgroundCell)
                     {
                         rect.Opacity = newValue;

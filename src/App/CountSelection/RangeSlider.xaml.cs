@@ -76,14 +76,14 @@ namespace App.CountSelection
             double trimmedWidth = totalWidth - thumbWidth;
 
             double xTemp = pos.X;
-            double xClamped = Math.Max(thumbRadius, Math.Min(xTemp, trimmedWidth));
+            double xClamped = Math.Max(thumbRadius, Math.Min(xTemp, totalWidth - thumbRadius));
 
             if (_isDraggingStart)
             {
-                // Maps the clamped pointer onto 0–720 degrees. With a 214-wide canvas and 14-wide
-                // thumb, trimmedWidth is 200 and the radius 7, so x = 103.5 gives (96.5 / 193) ×
-                // 720 = 360.
-                double degreeStart = ((xClamped - thumbRadius) / (trimmedWidth - thumbRadius)) * 720;
+                // Maps the clamped pointer onto 0–720 degrees, the inverse of UpdateVisuals. With a
+                // 214-wide canvas and 14-wide thumb, trimmedWidth is 200 and the radius 7, so x =
+                // 107 gives (100 / 200) × 720 = 360.
+                double degreeStart = ((xClamped - thumbRadius) / trimmedWidth) * 720;
                 // Keeps start at least one degree below end, so the two handles never cross or
                 // meet. The int cast then truncates toward zero.
                 degreeStart = Math.Max(0, Math.Min(degreeStart, Range.EndDegree - 1));
@@ -91,7 +91,7 @@ namespace App.CountSelection
             }
             else if (_isDraggingEnd)
             {
-                double degreeEnd = ((xClamped - thumbRadius) / (trimmedWidth - thumbRadius)) * 720;
+                double degreeEnd = ((xClamped - thumbRadius) / trimmedWidth) * 720;
                 // Keeps end at least one degree above start and at most 720, mirroring the start
                 // handle's rule.
                 degreeEnd = Math.Min(720, Math.Max(degreeEnd, Range.StartDegree + 1));
@@ -122,31 +122,6 @@ namespace App.CountSelection
         }
 
 
-        private void UpdateVisuals()
-        {
-            double totalWidth = rangeCanvas?.ActualWidth > 0 ? rangeCanvas.ActualWidth : trackRectangle.Width;
-            double thumb = startThumb.Width;
-
-            // Places the thumb's centre at its fraction of the full width. For example, 180° on a
-            // 200-wide canvas gives 0.25 × 200 − 7 = 43.
-            double xStart = 0 + (Range.StartDegree / 720.0) * totalWidth - thumb / 2.0;
-            double xEnd = 0 + (Range.EndDegree / 720.0) * totalWidth - thumb / 2.0;
-
-            Canvas.SetLeft(startThumb, xStart);
-            Canvas.SetLeft(endThumb, xEnd);
-
-            startLabel.Text = $"{Range.StartDegree}°";
-            endLabel.Text = $"{Range.EndDegree}°";
-            Canvas.SetLeft(startLabel, xStart + thumb / 2.0 - startLabel.ActualWidth / 2.0);
-            Canvas.SetLeft(endLabel, xEnd + thumb / 2.0 - endLabel.ActualWidth / 2.0);
-
-            // Mise à jour de la barre bleue de sélection
-            double selectionLeft = xStart + thumb / 2.0;
-            double selectionWidth = xEnd - xStart;
-            Canvas.SetLeft(selectedRangeBar, selectionLeft);
-            selectedRangeBar.Width = Math.Max(0, selectionWidth);
-        }
-
         private static void OnRangeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             ((RangeSlider)d).OnRangeChanged();
@@ -163,9 +138,7 @@ namespace App.CountSelection
         protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
         {
             base.OnRenderSizeChanged(sizeInfo);
-            // Passing null selects the overload with the optional width, so it lays out against
-            // this control's ActualWidth; calls with no argument resolve to the parameterless
-            // UpdateVisuals instead.
+            // Passing null lays out against this control's ActualWidth.
             UpdateVisuals(null);
         }
 
