@@ -241,9 +241,9 @@ namespace App.CountSelection {
         }
 
         private void EraserButton_Click(object sender, RoutedEventArgs e) {
-            // Clicking the active tool's button again returns to Crosshair. Any other click
+            // Clicking the active tool's button again returns to no tool (None). Any other click
             // switches to that tool.
-            SetTool(GetTool() == Scopemate.Models.ToolEnum.Eraser ? Scopemate.Models.ToolEnum.Crosshair : Scopemate.Models.ToolEnum.Eraser);
+            SetTool(GetTool() == Scopemate.Models.ToolEnum.Eraser ? Scopemate.Models.ToolEnum.None : Scopemate.Models.ToolEnum.Eraser);
             // Called with no null check, so SetOnToolChosen must be called before any tool button
             // is clicked.
             GetOnToolChosen()(true);
@@ -263,35 +263,35 @@ namespace App.CountSelection {
         }
 
         private void TextButton_Click(object sender, RoutedEventArgs e) {
-            SetTool(GetTool() == Scopemate.Models.ToolEnum.Text ? Scopemate.Models.ToolEnum.Crosshair : Scopemate.Models.ToolEnum.Text);
+            SetTool(GetTool() == Scopemate.Models.ToolEnum.Text ? Scopemate.Models.ToolEnum.None : Scopemate.Models.ToolEnum.Text);
             GetOnToolChosen()(true);
             UpdateToolButtons();
             Log.Information("Tool selected {ToolEnum}", GetTool());
         }
 
         private void LineButton_Click(object sender, RoutedEventArgs e) {
-            SetTool(GetTool() == Scopemate.Models.ToolEnum.Line ? Scopemate.Models.ToolEnum.Crosshair : Scopemate.Models.ToolEnum.Line);
+            SetTool(GetTool() == Scopemate.Models.ToolEnum.Line ? Scopemate.Models.ToolEnum.None : Scopemate.Models.ToolEnum.Line);
             GetOnToolChosen()(true);
             UpdateToolButtons();
             Log.Information("Tool selected {ToolEnum}", GetTool());
         }
 
         private void PenButton_Click(object sender, RoutedEventArgs e) {
-            SetTool(GetTool() == Scopemate.Models.ToolEnum.Pen ? Scopemate.Models.ToolEnum.Crosshair : Scopemate.Models.ToolEnum.Pen);
+            SetTool(GetTool() == Scopemate.Models.ToolEnum.Pen ? Scopemate.Models.ToolEnum.None : Scopemate.Models.ToolEnum.Pen);
             GetOnToolChosen()(true);
             UpdateToolButtons();
             Log.Information("Tool selected {ToolEnum}", GetTool());
         }
 
         private void RectangleButton_Click(object sender, RoutedEventArgs e) {
-            SetTool(GetTool() == Scopemate.Models.ToolEnum.Rectangle ? Scopemate.Models.ToolEnum.Crosshair : Scopemate.Models.ToolEnum.Rectangle);
+            SetTool(GetTool() == Scopemate.Models.ToolEnum.Rectangle ? Scopemate.Models.ToolEnum.None : Scopemate.Models.ToolEnum.Rectangle);
             GetOnToolChosen()(true);
             UpdateToolButtons();
             Log.Information("Tool selected {ToolEnum}", GetTool());
         }
 
         private void ArrowButton_Click(object sender, RoutedEventArgs e) {
-            SetTool(GetTool() == Scopemate.Models.ToolEnum.Arrow ? Scopemate.Models.ToolEnum.Crosshair : Scopemate.Models.ToolEnum.Arrow);
+            SetTool(GetTool() == Scopemate.Models.ToolEnum.Arrow ? Scopemate.Models.ToolEnum.None : Scopemate.Models.ToolEnum.Arrow);
             GetOnToolChosen()(true);
             UpdateToolButtons();
             Log.Information("Tool selected {ToolEnum}", GetTool());
@@ -357,8 +357,8 @@ namespace App.CountSelection {
                     " doesn't have access to save a new one");
                 return null;
             } catch (FormatException ex) {
-                Log.Error(ex, "Backgrounds.txt in {FilePath} is not in the correct format", filePath);
-                ShowError("Backgrounds.txt does not seem to be in the correct format, " +
+                Log.Error(ex, "RulerColor.txt in {FilePath} is not in the correct format", filePath);
+                ShowError("RulerColor.txt does not seem to be in the correct format, " +
                      "messages should show in the events log. Send debug log to Support");
                 return null;
             } catch (Exception ex) {
@@ -405,7 +405,7 @@ namespace App.CountSelection {
             // last, so this toggle's chart is the one that remains.
             if (PhaseRulerToggle.IsChecked.GetValueOrDefault())
                 PhaseRulerToggle.IsChecked = false;
-            SelectChart(ChartKind.PhaseRuler);
+            SelectChart(ChartKind.PistonChart);
         }
 
         private void PistonChartToggle_Unchecked(object sender, RoutedEventArgs e) {
@@ -417,7 +417,7 @@ namespace App.CountSelection {
             // that None does not win.
             if (PistonChartToggle.IsChecked.GetValueOrDefault())
                 PistonChartToggle.IsChecked = false;
-            SelectChart(ChartKind.PistonChart);
+            SelectChart(ChartKind.PhaseRuler);
         }
 
         private void PhaseRulerToggle_Unchecked(object sender, RoutedEventArgs e) {
@@ -498,13 +498,13 @@ namespace App.CountSelection {
                 // Unchecking raises the Unchecked handler, which sets Mode to None. Mode is
                 // assigned on the next line, so that value replaces None.
                 SlopeAngleToggle.IsChecked = false;
-                Mode = ModeEnum.SlopeAngle;
+                Mode = ModeEnum.InCylinder;
                 return;
             }
             // Unchecking the other toggle also sets Mode to None through its handler. The
             // assignment below must stay after it so the final mode is not None.
             InCylinderToggle.IsChecked = false;
-            Mode = ModeEnum.InCylinder;
+            Mode = ModeEnum.SlopeAngle;
         }
 
         private void SlopeAngleToggle_Unchecked(object sender, RoutedEventArgs e) {
@@ -521,13 +521,13 @@ namespace App.CountSelection {
                 // Mode is set after unchecking so that the None from the Unchecked handler does
                 // not remain.
                 InCylinderToggle.IsChecked = false;
-                Mode = ModeEnum.InCylinder;
+                Mode = ModeEnum.SlopeAngle;
                 return;
             }
             // Must come before the Mode assignment, for the same reason as in the slope/angle
             // handler.
             SlopeAngleToggle.IsChecked = false;
-            Mode = ModeEnum.SlopeAngle;
+            Mode = ModeEnum.InCylinder;
         }
 
         private void InCylinderToggle_Unchecked(object sender, RoutedEventArgs e) {
