@@ -1837,15 +1837,8 @@ namespace App.CountSelection
 
         private void UndoManager_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == StringTable.bmt(-1893429833))
-            {
-                RaisePropertyChanged(StringTable.bmt(-1893429833));
-                return;
-            }
-            if (e.PropertyName == StringTable.bmt(-1893430207))
-            {
-                RaisePropertyChanged(StringTable.bmt(-1893430207));
-            }
+            // UndoManager's CanUndo/CanRedo have the names of this window's bound properties.
+            RaisePropertyChanged(e.PropertyName);
         }
 
         private void ShowToolbar()
