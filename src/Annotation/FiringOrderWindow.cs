@@ -12,19 +12,19 @@ namespace Annotation
 {
     public sealed partial class FiringOrderWindow : Window
     {
-        private readonly FiringOrderViewModel viewModel;
+        private readonly BannerController viewModel;
         private readonly ICommand _deleteRowCommand;
 
         public FiringOrderWindow()
         {
             InitializeComponent();
 
-            viewModel = new FiringOrderViewModel();
-            viewModel.LoadEntries();
-            Entries.ItemsSource = viewModel.GetEntries();
+            viewModel = new BannerController();
+            viewModel.InitializeController();
+            Entries.ItemsSource = viewModel.GetItems();
 
             // Initialize the command with a callback that calls DeleteRow
-            _deleteRowCommand = new DelegateCommand<FiringOrderEntry>(DeleteRow, null);
+            _deleteRowCommand = new RelayCommand<FiringOrderEntry>(DeleteRow, null);
             // The Delete button in each row binds to DataContext.DeleteRowCommand on its ancestor
             // Window, so the window must be its own DataContext for that binding to resolve.
             this.DataContext = this;
@@ -36,23 +36,23 @@ namespace Annotation
         {
             if (row != null)
             {
-                // The row is removed from the list GetEntries returns, and that same list is then
-                // handed back to the view model.
-                viewModel.GetEntries().Remove(row);
-                viewModel.UpdateEntries(viewModel.GetEntries());
+                // The row is removed from the list GetItems returns, and that same list is then
+                // saved by the controller.
+                viewModel.GetItems().Remove(row);
+                viewModel.SaveItems(viewModel.GetItems());
             }
         }
 
         private void AddRow_Click(object sender, RoutedEventArgs e)
         {
-            viewModel.AddEntry();
+            viewModel.AddRow();
         }
 
         private void SaveAndClose_Click(object sender, RoutedEventArgs e)
         {
             if (MessageBox.Show("Save changes?", "Confirm Save", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
-                viewModel.SaveEntries();
+                viewModel.SaveItems(viewModel.GetItems());
             }
         }
 
@@ -71,7 +71,7 @@ namespace Annotation
 
         private void CommitEntries()
         {
-            viewModel.UpdateEntries(viewModel.GetEntries());
+            viewModel.SaveItems(viewModel.GetItems());
         }
     }
 }

@@ -201,9 +201,11 @@ namespace App.CountSelection
 				_onItemSelected?.Invoke(selectedString);
 			}
 		}
-		private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+		private void ResultsList_KeyUp(object sender, KeyEventArgs e)
 		{
-			SelectByKeyboard();
+			// Moving through the results only selects; Enter picks (a click picks on mouse up).
+			if (e.Key == Key.Enter)
+				SelectByKeyboard();
 		}
 		protected override void OnLostFocus(RoutedEventArgs e)
 		{
@@ -293,6 +295,7 @@ namespace App.CountSelection
 					resultsPopup.IsOpen = false;
 				if (searchCombo != null)
 					searchCombo.IsDropDownOpen = false;
+				IsPopupOpen = false;
 			}
 		}
 
@@ -304,8 +307,7 @@ namespace App.CountSelection
 
 		private void SelectByKeyboard()
 		{
-			// This runs for list selection changes, Enter and mouse up, so one pick may report the
-			// same order more than once.
+			// This runs for Enter and mouse up, so one pick reports the order once.
 			if (resultsList?.SelectedItem is FiringOrderEntry selected)
 			{
 				// Update UI immediately
@@ -321,9 +323,8 @@ namespace App.CountSelection
 		}
 		private void ComboBoxSource_PreviewTextInput(object sender, TextCompositionEventArgs e)
 		{
-			// The view re-filters before the typed character reaches the combo text, so the filter
-			// sees the text as it was before this keystroke.
-			CollectionViewSource.GetDefaultView(searchCombo.ItemsSource)?.Refresh();
+			// The view re-filters once the typed character has reached the combo text.
+			Dispatcher.BeginInvoke(new Action(() => CollectionViewSource.GetDefaultView(searchCombo.ItemsSource)?.Refresh()));
             
 			// Automatically open the dropdown as the user types
 			if (!searchCombo.IsDropDownOpen) 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using ScopemateShared.Models;
 
 namespace App.CountSelection
 {
@@ -69,6 +70,8 @@ namespace App.CountSelection
             InitializeComponent();
             // Set the DataContext to this instance to enable data binding.
             DataContext = this;
+            // A firing order chosen in the picker is applied like a typed one.
+            PreviewPanel.VehicleChosen += ApplyFiringOrderText;
         }
 
         /// <summary>
@@ -312,6 +315,7 @@ namespace App.CountSelection
                         // count, so Configure always gets an order whose length matches the count.
                         UpdateOrientationInput(count);
                         SequenceEditor.SetCylinderCount(count);
+                        SequenceEditor.UpdateInput(_orientationString);
                         // The rebuild sets the starting cylinder back to 1, whatever the clamp
                         // above chose.
                         UpdateOrientationSelector(count);
@@ -691,7 +695,7 @@ namespace App.CountSelection
                     // again from the boxes and Configure runs with the current order.
                     PushParametersToModel();
                 }
-                Serilog.Log.Information("ODUpDown value changed to {Value}");
+                Serilog.Log.Information("ODUpDown value changed to {Value}", intValue);
                 return;
             }
 
@@ -703,7 +707,7 @@ namespace App.CountSelection
                     pistonRuler.SetShowExhaustMarkers(intValue);
                     PushParametersToModel();
                 }
-                Serilog.Log.Information("ODUpDown value changed to {Value}");
+                Serilog.Log.Information("ODUpDown value changed to {Value}", intValue);
             }
         }
 
@@ -723,7 +727,7 @@ namespace App.CountSelection
                     pistonChart.SetIntakeAngle(intValue);
                     PushParametersToModel();
                 }
-                Serilog.Log.Information("IDUpDown value changed to {Value}");
+                Serilog.Log.Information("IDUpDown value changed to {Value}", intValue);
                 return;
             }
 
@@ -735,7 +739,7 @@ namespace App.CountSelection
                     pistonRuler.SetShowStartMarkers(intValue);
                     PushParametersToModel();
                 }
-                Serilog.Log.Information("IDUpDown value changed to {Value}");
+                Serilog.Log.Information("IDUpDown value changed to {Value}", intValue);
             }
         }
 
@@ -755,7 +759,7 @@ namespace App.CountSelection
                     pistonChart.SetCompressionAngle(intValue);
                     PushParametersToModel();
                 }
-                Serilog.Log.Information("ZoneIDMinUpDown value changed to {Value}");
+                Serilog.Log.Information("ZoneIDMinUpDown value changed to {Value}", intValue);
                 return;
             }
 
@@ -767,7 +771,7 @@ namespace App.CountSelection
                     pistonRuler.SetShowIntakeMarkers(intValue);
                     PushParametersToModel();
                 }
-                Serilog.Log.Information("ZoneIDMinUpDown value changed to {Value}");
+                Serilog.Log.Information("ZoneIDMinUpDown value changed to {Value}", intValue);
             }
         }
 
@@ -787,7 +791,7 @@ namespace App.CountSelection
                     pistonChart.SetExhaustAngle(intValue);
                     PushParametersToModel();
                 }
-                Serilog.Log.Information("ZoneIDMaxUpDown value changed to {Value}");
+                Serilog.Log.Information("ZoneIDMaxUpDown value changed to {Value}", intValue);
                 return;
             }
 
@@ -799,7 +803,7 @@ namespace App.CountSelection
                     pistonRuler.SetShowCompressionMarkers(intValue);
                     PushParametersToModel();
                 }
-                Serilog.Log.Information("ZoneIDMaxUpDown value changed to {Value}");
+                Serilog.Log.Information("ZoneIDMaxUpDown value changed to {Value}", intValue);
             }
         }
 
