@@ -818,7 +818,7 @@ namespace App.CountSelection
             if (GetPhaseRulerProvider() != null)
             {
                 PhaseRuler pistonRuler = GetPhaseRulerProvider().Invoke();
-                // This passes the item text, such as "AR_PR", as the stroke name. It is null when
+                // This passes the item text, such as "SparkAdvance", as the stroke name. It is null when
                 // nothing is selected.
                 string selected = ((sender as ComboBox)?.SelectedItem as ComboBoxItem)?.Content?.ToString();
                 pistonRuler.SelectStrokeByName(selected);
