@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using Scopemate.Models;
 using ScopemateShared.Models;
+using App.CountSelection;
 
 namespace Annotation;
 
@@ -167,7 +168,7 @@ public sealed partial class ToolOptionsPanel : UserControl
                     // ends up as a null colour.
                     int selectedColor = int.Parse(r.ReadLine() ?? string.Empty, CultureInfo.InvariantCulture);
                     Log.Information("Color retrieved successfully from {Path}", path);
-                    return Compatibility.FromColorCode(selectedColor);
+                    return ColorParser.ToRgb(selectedColor);
                 }
             }
 
@@ -303,7 +304,7 @@ public sealed partial class ToolOptionsPanel : UserControl
     {
         get
         {
-            return LicenseService2.IsFeatureEnabled(FeatureFlag.SlopeAngle);
+            return LicenseService2.IsEnabled(FeatureFlag.SlopeAngle);
         }
     }
 
@@ -322,7 +323,7 @@ public sealed partial class ToolOptionsPanel : UserControl
     {
         get
         {
-            return LicenseService2.IsFeatureEnabled(FeatureFlag.PistonChart);
+            return LicenseService2.IsEnabled(FeatureFlag.PistonChart);
         }
     }
 
@@ -521,7 +522,7 @@ public sealed partial class ToolOptionsPanel : UserControl
     {
         get
         {
-            return LicenseService2.IsFeatureEnabled(FeatureFlag.InCylinder);
+            return LicenseService2.IsEnabled(FeatureFlag.InCylinder);
         }
     }
 

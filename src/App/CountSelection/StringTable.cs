@@ -10,5 +10,11 @@ namespace App.CountSelection
         {
             return string.Empty;
         }
+
+        /// <summary>Returns the text for a key of the hidden string table (the other versions' name); always empty here.</summary>
+        internal static string ti(int key)
+        {
+            return bmt(key);
+        }
     }
 }

@@ -8,6 +8,7 @@ namespace ScopemateShared.Models
         Overlays,
         UsingCustomizationIn,
         UsingCustomizationCC,
-        EnableCamCardOptimizer
+        EnableCamCardOptimizer,
+        PistonChart
     }
 }
