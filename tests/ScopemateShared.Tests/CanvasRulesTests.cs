@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ScopemateShared.Tests;
 
-public sealed class ColorParserTests
+public sealed class CanvasRulesTests
 {
     [Theory]
     [InlineData(1193046, 0x12, 0x34, 0x56)]   // what the toolbar writes for (18, 52, 86)
