@@ -16,8 +16,8 @@ namespace ScopemateShared.Models
             _canExecute = canExecute;
         }
 
-        /// <summary>Raised when whether the command can run may have changed.</summary>
-        public event EventHandler CanExecuteChanged;
+        /// <summary>Never raised: whether the command can run depends only on the parameter it is asked with.</summary>
+        public event EventHandler CanExecuteChanged { add { } remove { } }
 
         /// <summary>Tells whether the command can run with this parameter.</summary>
         public bool CanExecute(object parameter) => _canExecute == null || _canExecute(parameter is T value ? value : default);
