@@ -161,6 +161,9 @@ namespace App.CountSelection
 		#region UI EventHandling
 		private async void StandybyButton_Click(object sender, RoutedEventArgs e)
 		{
+			// The last pick is cleared, so it can be picked again and does not filter the new list.
+			searchCombo.SelectedIndex = -1;
+			searchCombo.Text = string.Empty;
 			// The popup opens before the await, so it shows at once while the history loads.
 			IsPopupOpen = true;
 			try

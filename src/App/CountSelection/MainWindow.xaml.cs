@@ -789,12 +789,16 @@ namespace App.CountSelection
                 {
                     return;
                 }
+                // A rectangle taken off the canvas (by undo or clear) is no longer being resized.
+                if (!DrawingCanvas.Children.Contains(rectangle))
+                {
+                    _rectanglesState.anl(null);
+                    _rectanglesState.ann(RectangleEnum.None);
+                    return;
+                }
                 // Removed and added again once its new size is set; this moves it to the top of
                 // the z-order.
-                if (DrawingCanvas.Children.Contains(rectangle))
-                {
-                    DrawingCanvas.Children.Remove(rectangle);
-                }
+                DrawingCanvas.Children.Remove(rectangle);
 
                 double top = Canvas.GetTop(rectangle);
                 double left = Canvas.GetLeft(rectangle);
@@ -1761,6 +1765,8 @@ namespace App.CountSelection
                         DrawingCanvas.Children.Remove(_rectanglesState.ani());
                     }
                     _rectanglesState.anf(null);
+                    Toolbar.EraserButton.Visibility = Visibility.Visible;
+                    Toolbar.TextButton.Visibility = Visibility.Visible;
                 }
                 else
                 {

@@ -55,6 +55,12 @@ namespace App.CountSelection
             {
                 return;
             }
+            // The button may have been released off the canvas, where no mouse-up ends the stroke.
+            if (Mouse.LeftButton != MouseButtonState.Pressed)
+            {
+                bnz();
+                return;
+            }
             if (_currentStroke.Data is PathGeometry geometry)
             {
                 // The first move creates the figure at the pressed point; later moves add segments.

@@ -293,6 +293,11 @@ namespace App.CountSelection
             text.MouseLeftButtonDown -= Text_MouseLeftButtonDown;
             _canvas.Children.Remove(text);
             _texts.Remove(text);
+            // A text taken off the canvas no longer follows the pointer.
+            if (_dragged == text)
+            {
+                _dragged = null;
+            }
         }
     }
 }
