@@ -37,7 +37,7 @@ namespace App.CountSelection
             _mainWindow.AddCloseRequestedHandler(MainWindow_CloseRequested);
             if (e.Args.Length > 0)
             {
-                string path = e.Args[0];
+                string path = Path.GetFullPath(e.Args[0]);
                 // LoadImage refuses a canvas with no size, so the picture waits for the first render.
                 _mainWindow.ContentRendered += (sender, args) => _mainWindow.OpenImageForEditing(path);
             }
