@@ -1843,8 +1843,15 @@ namespace App.CountSelection
 
         private void UndoManager_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // UndoManager's CanUndo/CanRedo have the names of this window's bound properties.
-            RaisePropertyChanged(e.PropertyName);
+            if (e.PropertyName == StringTable.bmt(-1893429833))
+            {
+                RaisePropertyChanged(StringTable.bmt(-1893429833));
+                return;
+            }
+            if (e.PropertyName == StringTable.bmt(-1893430207))
+            {
+                RaisePropertyChanged(StringTable.bmt(-1893430207));
+            }
         }
 
         private void ShowToolbar()

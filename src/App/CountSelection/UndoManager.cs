@@ -26,7 +26,7 @@ namespace App.CountSelection
             _canvas = canvas;
         }
 
-        /// <summary>Raised when CanUndo or CanRedo changes.</summary>
+        /// <summary>Raised, as the all-properties change, when the history changes.</summary>
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>True when there is a step to undo.</summary>
@@ -126,8 +126,7 @@ namespace App.CountSelection
 
         private void RaiseChanged()
         {
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CanUndo)));
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CanRedo)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(string.Empty));
         }
     }
 }
