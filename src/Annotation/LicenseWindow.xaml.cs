@@ -6,6 +6,8 @@ using System.Windows.Media;
 using Microsoft.Win32;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using App.CountSelection;
+using ScopemateShared.Models;
 
 namespace Annotation
 {
@@ -142,10 +144,10 @@ namespace Annotation
 
             // All license flags are read once up front, so every derived property below sees the
             // same snapshot.
-            bool hasLicense = LicenseState.bii();
-            bool isLicenseValid = LicenseState.bhz();
-            TrialLicenseExists = LicenseState.bij();
-            bool exists = LicenseState.bia();
+            bool hasLicense = LicenseState.ll();
+            bool isLicenseValid = LicenseState.lc();
+            TrialLicenseExists = LicenseState.lm();
+            bool exists = LicenseState.ld();
             bool wasTrialJustExpired = false;
             IsFullLicenseActivated = hasLicense && isLicenseValid;
             CanBuyFullLicense = !IsFullLicenseActivated;
@@ -158,7 +160,7 @@ namespace Annotation
             {
                 try
                 {
-                    wasTrialJustExpired = LicenseState.bis();
+                    wasTrialJustExpired = LicenseState.lv();
                 }
                 catch (InvalidOperationException ex)
                 {
@@ -174,7 +176,7 @@ namespace Annotation
 
             // With no end date, a fixed placeholder is shown instead of a formatted date. When the
             // flag is false, the text is empty.
-            TrialEndDate = exists ? LicenseState.bik()?.ToString(StringTable.ti(1956508832)) ?? StringTable.ti(1956508892) : string.Empty;
+            TrialEndDate = exists ? LicenseState.ln()?.ToString(StringTable.ti(1956508832)) ?? StringTable.ti(1956508892) : string.Empty;
 
             // A trial can be requested only when no full license is present and no valid trial
             // already exists.
@@ -220,7 +222,7 @@ namespace Annotation
                 StatusLabel.Foreground = Brushes.OrangeRed;
             }
         }
-        private void OnBuyFullLicenseClick(object sender, RoutedEventArgs e) { LicenseService.blr(); }
+        private void OnBuyFullLicenseClick(object sender, RoutedEventArgs e) { LicenseService.bnk(); }
 
         private async void OnActivateLicenseClick(object sender, RoutedEventArgs e)
         {
@@ -237,7 +239,7 @@ namespace Annotation
 
             // ConfigureAwait(true) resumes on the UI thread; the code after it touches controls
             // and bound properties.
-            bool activated = await Task.Run(() => LicenseService.blq()).ConfigureAwait(true);
+            bool activated = await Task.Run(() => LicenseService.bnj()).ConfigureAwait(true);
 
 
             if (activated)
@@ -270,11 +272,11 @@ namespace Annotation
 
             try
             {
-                bool received = await Task.Run(() => ServerService.sp()).ConfigureAwait(true);
+                bool received = await Task.Run(() => ServerService.arx()).ConfigureAwait(true);
                 // Trial flags are read after the server call, so success needs both a reply and a
                 // trial that now exists and is valid.
-                bool trialExists = LicenseState.bij();
-                bool trialValid = LicenseState.bia();
+                bool trialExists = LicenseState.lm();
+                bool trialValid = LicenseState.ld();
 
 
 
@@ -327,7 +329,7 @@ namespace Annotation
                 {
                     try
                     {
-                        bool imported = LicenseService.blp(filePath);
+                        bool imported = LicenseService.bni(filePath);
 
                         if (imported)
                         {
