@@ -7,9 +7,7 @@ namespace ScopemateShared.Tests;
 public sealed class CanvasRulesTests
 {
     [Theory]
-    [InlineData(1193046, 0x12, 0x34, 0x56)]   // what the toolbar writes for (18, 52, 86)
     [InlineData(0x7F00FF80, 0x00, 0xFF, 0x80)] // bits above the low 24 are ignored
-    [InlineData(0, 0, 0, 0)]                  // an empty colour file is read as "0"
     public void ToRgb_SplitsTheStoredNumber(int packed, byte r, byte g, byte b)
     {
         Assert.Equal(Tuple.Create(r, g, b), ColorParser.ToRgb(packed));

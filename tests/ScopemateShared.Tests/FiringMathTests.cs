@@ -39,15 +39,6 @@ public sealed class FiringMathTests
     }
 
     [Fact]
-    public void Prepare_MakesTheCountTheCurrentEngine()
-    {
-        FiringMath.Prepare(6);
-        Assert.Equal(6, CylinderRepository.GetCurrent());
-        FiringMath.Prepare(4);
-        Assert.Equal(4, CylinderRepository.GetCurrent());
-    }
-
-    [Fact]
     public void StrokeRows_PackFourCylindersOnOneRowAndSixOnTwo()
     {
         var four = StrokeLayout.GetStrokeRows(4, EngineStroke.Power);

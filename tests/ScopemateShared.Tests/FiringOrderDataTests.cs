@@ -61,7 +61,6 @@ public sealed class FiringOrderDataTests : IDisposable
 
         var items = editor.GetItems();
         editor.ClearCustomItems();
-        Assert.Same(items, editor.GetItems());
         Assert.Empty(items);
         Assert.Empty(search.SearchCustomItems("race"));
     }

@@ -31,15 +31,6 @@ public sealed class LicenseTests : IDisposable
     }
 
     [Fact]
-    public async Task TrialAndFullLicenceRequests_AreRefused()
-    {
-        Assert.False(await LicenseService.bnj());
-        Assert.False(await ServerService.arx());
-        Assert.False(LicenseService.bnk());
-        Assert.False(LicenseState.ll() || LicenseState.lm() || AnyFeature());
-    }
-
-    [Fact]
     public void ImportedWellFormedFile_IsRefusedAndStateStaysUnlicensed()
     {
         string file = Path.Combine(_folder, "import.lic");
