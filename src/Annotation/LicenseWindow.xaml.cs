@@ -239,7 +239,7 @@ namespace Annotation
 
             // ConfigureAwait(true) resumes on the UI thread; the code after it touches controls
             // and bound properties.
-            bool activated = await Task.Run(() => LicenseService.bnj()).ConfigureAwait(true);
+            bool activated = await Task.Run(() => ServerService.arx()).ConfigureAwait(true);
 
 
             if (activated)
@@ -272,7 +272,7 @@ namespace Annotation
 
             try
             {
-                bool received = await Task.Run(() => ServerService.arx()).ConfigureAwait(true);
+                bool received = await Task.Run(() => LicenseService.bnj()).ConfigureAwait(true);
                 // Trial flags are read after the server call, so success needs both a reply and a
                 // trial that now exists and is valid.
                 bool trialExists = LicenseState.lm();
