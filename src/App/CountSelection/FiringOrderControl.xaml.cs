@@ -102,18 +102,14 @@ namespace App.CountSelection
 
         private void OnUnloaded(object sender, RoutedEventArgs e) => Cleanup();
         
+        /// <summary>
+        /// Releases the toggles and drawn lines; the Loaded, mouse and size handlers stay attached,
+        /// so a control loaded again is rebuilt by OnLoaded and can still be dragged and resized.
+        /// </summary>
         private void Cleanup()
         {
             try
             {
-                this.Loaded -= OnLoaded;
-                this.Unloaded -= OnUnloaded;
-                this.MouseLeftButtonDown -= OnMouseLeftButtonDown;
-                this.MouseLeftButtonUp -= OnMouseLeftButtonUp;
-                this.MouseMove -= OnMouseMove;
-                this.MouseLeave -= OnMouseLeave;
-                this.SizeChanged -= OnSizeChanged;
-
                 foreach (var child in cylinderSelectorGrid.Children)
                 {
                     if (child is ToggleButton button)
@@ -370,14 +366,14 @@ namespace App.CountSelection
                 case ResizeEdge.Bottom:
                     Height = Math.Max(100, Height + deltaY);
                     break;
-                // Dragging the left edge moves the control by deltaX and shrinks it by the same
-                // amount, so the right edge stays put. Nothing moves once the width is already
+                // Dragging the left edge moves the control by as much as the clamped width shrinks,
+                // so the right edge stays put. Nothing moves once the width is already
                 // pinned at 200 and stays there.
                 case ResizeEdge.Left:
                     double newWidth = Math.Max(200, Width - deltaX);
                     if (newWidth != Width)
                     {
-                        Canvas.SetLeft(this, Canvas.GetLeft(this) + deltaX);
+                        Canvas.SetLeft(this, Canvas.GetLeft(this) + Width - newWidth);
                         Width = newWidth;
                     }
                     break;
@@ -385,7 +381,7 @@ namespace App.CountSelection
                     double newHeight = Math.Max(100, Height - deltaY);
                     if (newHeight != Height)
                     {
-                        Canvas.SetTop(this, Canvas.GetTop(this) + deltaY);
+                        Canvas.SetTop(this, Canvas.GetTop(this) + Height - newHeight);
                         Height = newHeight;
                     }
                     break;
@@ -401,11 +397,11 @@ namespace App.CountSelection
                     // comparisons use the old size.
                     if (newWidthTL != Width)
                     {
-                        Canvas.SetLeft(this, Canvas.GetLeft(this) + deltaX);
+                        Canvas.SetLeft(this, Canvas.GetLeft(this) + Width - newWidthTL);
                     }
                     if (newHeightTL != Height)
                     {
-                        Canvas.SetTop(this, Canvas.GetTop(this) + deltaY);
+                        Canvas.SetTop(this, Canvas.GetTop(this) + Height - newHeightTL);
                     }
                     Width = newWidthTL;
                     Height = newHeightTL;
@@ -418,7 +414,7 @@ namespace App.CountSelection
                     Width = newWidthTR;
                     if (newHeightTR != Height)
                     {
-                        Canvas.SetTop(this, Canvas.GetTop(this) + deltaY);
+                        Canvas.SetTop(this, Canvas.GetTop(this) + Height - newHeightTR);
                     }
                     Height = newHeightTR;
                     break;
@@ -427,7 +423,7 @@ namespace App.CountSelection
                     Height = Math.Max(100, Height + deltaY);
                     if (newWidthBL != Width)
                     {
-                        Canvas.SetLeft(this, Canvas.GetLeft(this) + deltaX);
+                        Canvas.SetLeft(this, Canvas.GetLeft(this) + Width - newWidthBL);
                     }
                     Width = newWidthBL;
                     break;
@@ -992,7 +988,7 @@ namespace App.CountSelection
                 double newHeight = Math.Max(100, Height - deltaY);
                 if (newHeight != Height)
                 {
-                    Canvas.SetTop(this, Canvas.GetTop(this) + deltaY);
+                    Canvas.SetTop(this, Canvas.GetTop(this) + Height - newHeight);
                     Height = newHeight;
                 }
                 _lastMousePosition = parentPosition;

@@ -481,9 +481,9 @@ namespace App.CountSelection
         /// </summary>
         internal void StartFiringOrderUpload()
         {
-            // The upload runs on the thread pool and the returned task is discarded. The caller
-            // continues at once, and nothing here sees the outcome of the upload.
-            _ = Task.Run(() => UploadFiringOrderAsync());
+            // The upload runs on the thread pool and the caller continues at once; a failed
+            // upload is logged.
+            _ = Task.Run(() => UploadFiringOrderAsync()).ContinueWith(t => Serilog.Log.Error(t.Exception, "Error uploading the firing order"), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private void AnimateCheckBox_Checked(object sender, RoutedEventArgs e)
@@ -559,19 +559,29 @@ namespace App.CountSelection
         }
 
         /// <summary>
-        /// Applies a typed firing order and passes it on to the firing order service.
+        /// Applies a typed firing order and, when it is valid, passes it on to the firing order service.
         /// </summary>
         internal async void ApplyFiringOrderText(string text)
         {
-            ParseAndApplyFiringOrder(text);
-            await FiringOrderService.ApplyFiringOrderAsync(text).ConfigureAwait(false);
+            if (!ParseAndApplyFiringOrder(text))
+            {
+                return;
+            }
+            try
+            {
+                await FiringOrderService.ApplyFiringOrderAsync(text).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                Serilog.Log.Error(ex, "Error recording the applied firing order");
+            }
         }
 
         /// <summary>
         /// This parses typed text into an order, checks it, and only then applies it. An invalid
-        /// order changes nothing in the panel and shows a warning instead.
+        /// order changes nothing in the panel and shows a warning instead. Returns whether it applied.
         /// </summary>
-        private void ParseAndApplyFiringOrder(string text)
+        private bool ParseAndApplyFiringOrder(string text)
         {
             int[] order;
             // Null or empty text falls back to the 4-cylinder order 1,3,4,2, the same as the field
@@ -606,10 +616,11 @@ namespace App.CountSelection
                 // no SelectionChanged, so no reset happens.
                 SelectCylinderCount(order.Length);
                 PushFiringOrderToEditor(order);
-                return;
+                return true;
             }
 
             MessageBox.Show("Please enter a valid firing order.", "Invalid Firing Order", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return false;
         }
 
         /// <summary>
@@ -681,9 +692,11 @@ namespace App.CountSelection
         {
             // Check if the new value is null
             object value = e.NewValue;
-            // A cleared box gives a null NewValue, which is passed on as 0, below the XAML Minimum
-            // of 10.
-            int intValue = value is int i ? i : 0;
+            // A cleared box gives a null NewValue, which changes nothing.
+            if (!(value is int intValue))
+            {
+                return;
+            }
 
             if (_currentPlotType == ChartKind.PistonChart)
             {
@@ -715,9 +728,11 @@ namespace App.CountSelection
         {
             // Check if the new value is null
             object value = e.NewValue;
-            // A cleared box gives a null NewValue, which is passed on as 0, below the XAML Minimum
-            // of 10.
-            int intValue = value is int i ? i : 0;
+            // A cleared box gives a null NewValue, which changes nothing.
+            if (!(value is int intValue))
+            {
+                return;
+            }
 
             if (_currentPlotType == ChartKind.PistonChart)
             {
@@ -747,9 +762,11 @@ namespace App.CountSelection
         {
             // Check if the new value is null
             object value = e.NewValue;
-            // A cleared box gives a null NewValue, which is passed on as 0, below the XAML Minimum
-            // of 10.
-            int intValue = value is int i ? i : 0;
+            // A cleared box gives a null NewValue, which changes nothing.
+            if (!(value is int intValue))
+            {
+                return;
+            }
 
             if (_currentPlotType == ChartKind.PistonChart)
             {
@@ -779,9 +796,11 @@ namespace App.CountSelection
         {
             // Check if the new value is null
             object value = e.NewValue;
-            // A cleared box gives a null NewValue, which is passed on as 0, below the XAML Minimum
-            // of 10.
-            int intValue = value is int i ? i : 0;
+            // A cleared box gives a null NewValue, which changes nothing.
+            if (!(value is int intValue))
+            {
+                return;
+            }
 
             if (_currentPlotType == ChartKind.PistonChart)
             {
@@ -821,7 +840,7 @@ namespace App.CountSelection
                 // This passes the item text, such as "SparkAdvance", as the stroke name. It is null when
                 // nothing is selected.
                 string selected = ((sender as ComboBox)?.SelectedItem as ComboBoxItem)?.Content?.ToString();
-                pistonRuler.SelectStrokeByName(selected);
+                pistonRuler?.SelectStrokeByName(selected);
             }
         }
 

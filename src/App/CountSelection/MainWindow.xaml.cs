@@ -1021,8 +1021,8 @@ namespace App.CountSelection
 
         /// <summary>
         /// While an image is being edited, Yes saves it (asking for a path if it has none), No
-        /// discards it, and Cancel keeps the window open. A save with no path chosen stops the
-        /// close.
+        /// discards it, and Cancel keeps the window open. A save with no path chosen, or one that
+        /// fails, stops the close.
         /// </summary>
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
@@ -1039,8 +1039,10 @@ namespace App.CountSelection
                                 Title = StringTable.bmt(-1893400586),
                                 FileName = StringTable.bmt(-1893400697)
                             };
-                            dialog.ShowDialog();
-                            SetImagePath(dialog.FileName);
+                            if (dialog.ShowDialog() == true)
+                            {
+                                SetImagePath(dialog.FileName);
+                            }
                         }
                         if (string.IsNullOrEmpty(GetImagePath()))
                         {
@@ -1049,7 +1051,10 @@ namespace App.CountSelection
                             return;
                         }
                         SaveEditedImage();
-                        EditingImage = false;
+                        if (EditingImage)
+                        {
+                            return;
+                        }
                         break;
                     case MessageBoxResult.No:
                         EditingImage = false;
@@ -1616,7 +1621,6 @@ namespace App.CountSelection
             SwitchMode(ModeEnum.InCylinder);
             LoadImage(path);
             SetImagePath(null);
-            EditingImage = true;
             Log.Information(StringTable.bmt(-1893402947), path);
         }
 

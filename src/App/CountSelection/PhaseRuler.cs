@@ -219,8 +219,8 @@ namespace App.CountSelection
 
         private void OnControlUnloaded(object sender, RoutedEventArgs e)
         {
-            // Cleanup also removes the Loaded handler, so a control that is unloaded and then
-            // loaded again is not rebuilt.
+            // The Loaded, mouse and size handlers stay attached, so a control that is unloaded and
+            // then loaded again is rebuilt and can still be dragged and resized.
             Cleanup();
         }
 
@@ -228,15 +228,6 @@ namespace App.CountSelection
         {
             try
             {
-                // Unsubscribe from events
-                this.Loaded -= OnControlLoaded;
-                this.Unloaded -= OnControlUnloaded;
-                this.MouseLeftButtonDown -= OnMouseLeftButtonDown;
-                this.MouseLeftButtonUp -= OnMouseLeftButtonUp;
-                this.MouseMove -= OnMouseMove;
-                this.MouseLeave -= OnMouseLeave;
-                this.SizeChanged -= OnSizeChanged;
-
                 // Clean up toggle button handlers
                 foreach (var child in CylinderSelectorGrid.Children)
                 {
@@ -509,17 +500,14 @@ namespace App.CountSelection
                 }
 
                 // For left and top edges the opposite edge stays put: the position moves by the
-                // delta only when the clamped size actually changes. At the 200 px floor the
-                // control neither shrinks nor slides.
+                // change of the clamped size. At the 200 px floor the control neither shrinks nor
+                // slides.
                 case ResizeEdge.Left:
                 {
                     double newWidth = Math.Max(200, Width - deltaX);
                     if (newWidth != Width)
                     {
-                        // The position moves by the raw delta even when the clamp used up only
-                        // part of it, so the right edge can shift slightly when the size first
-                        // reaches the floor.
-                        Canvas.SetLeft(this, Canvas.GetLeft(this) + deltaX);
+                        Canvas.SetLeft(this, Canvas.GetLeft(this) + Width - newWidth);
                         Width = newWidth;
                     }
 
@@ -531,7 +519,7 @@ namespace App.CountSelection
                     double newHeight = Math.Max(30, Height - deltaY);
                     if (newHeight != Height)
                     {
-                        Canvas.SetTop(this, Canvas.GetTop(this) + deltaY);
+                        Canvas.SetTop(this, Canvas.GetTop(this) + Height - newHeight);
                         Height = newHeight;
                     }
 
@@ -550,11 +538,11 @@ namespace App.CountSelection
 
                     if (newWidth != Width)
                     {
-                        Canvas.SetLeft(this, Canvas.GetLeft(this) + deltaX);
+                        Canvas.SetLeft(this, Canvas.GetLeft(this) + Width - newWidth);
                     }
                     if (newHeight != Height)
                     {
-                        Canvas.SetTop(this, Canvas.GetTop(this) + deltaY);
+                        Canvas.SetTop(this, Canvas.GetTop(this) + Height - newHeight);
                     }
 
                     Width = newWidth;
@@ -569,7 +557,7 @@ namespace App.CountSelection
 
                     if (newHeight != Height)
                     {
-                        Canvas.SetTop(this, Canvas.GetTop(this) + deltaY);
+                        Canvas.SetTop(this, Canvas.GetTop(this) + Height - newHeight);
                     }
                     Height = newHeight;
                     break;
@@ -582,7 +570,7 @@ namespace App.CountSelection
 
                     if (newWidth != Width)
                     {
-                        Canvas.SetLeft(this, Canvas.GetLeft(this) + deltaX);
+                        Canvas.SetLeft(this, Canvas.GetLeft(this) + Width - newWidth);
                     }
 
                     Width = newWidth;
@@ -1122,11 +1110,11 @@ namespace App.CountSelection
                 Point currentPoint = e.GetPosition((UIElement)Parent);
                 double deltaY = currentPoint.Y - _customDragStartPoint.Y;
                 // This top grip has its own 100 px floor, unlike the 30 px floor for edge
-                // resizing, and it keeps the bottom edge fixed by moving Top by the same delta.
+                // resizing, and it keeps the bottom edge fixed by moving Top by the height change.
                 double newHeight = Math.Max(100, Height - deltaY);
                 if (newHeight != Height)
                 {
-                    Canvas.SetTop(this, Canvas.GetTop(this) + deltaY);
+                    Canvas.SetTop(this, Canvas.GetTop(this) + Height - newHeight);
                     Height = newHeight;
                 }
                 _customDragStartPoint = currentPoint;

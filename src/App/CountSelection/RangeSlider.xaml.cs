@@ -42,6 +42,10 @@ namespace App.CountSelection
 
             startThumb.PreviewMouseLeftButtonUp += Thumb_PreviewMouseLeftButtonUp;
             endThumb.PreviewMouseLeftButtonUp += Thumb_PreviewMouseLeftButtonUp;
+
+            // A drag whose capture is lost (another window took the mouse) ends as a button-up would.
+            startThumb.LostMouseCapture += (s, e) => { _isDraggingStart = false; Mouse.OverrideCursor = null; };
+            endThumb.LostMouseCapture += (s, e) => { _isDraggingEnd = false; Mouse.OverrideCursor = null; };
         }
 
         private void Thumb_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
