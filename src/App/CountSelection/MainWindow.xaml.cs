@@ -1633,7 +1633,8 @@ namespace App.CountSelection
 
         /// <summary>
         /// Ctrl+Z and Ctrl+Y first cancel an edit in progress and only undo or redo when there is
-        /// none; Escape does the same but leaves slope edits alone.
+        /// none (Ctrl+Y keeps a picked-up slope measurement); Escape does the same but leaves slope
+        /// edits alone.
         /// </summary>
         private void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
         {
@@ -1651,7 +1652,7 @@ namespace App.CountSelection
 
             if (e.Key == Key.Y && controlPressed)
             {
-                if (!TryCancelPendingEdit(true))
+                if ((_slopeTool?.btc() ?? false) || !TryCancelPendingEdit(true))
                 {
                     _undoManager?.awr();
                 }
