@@ -1188,10 +1188,13 @@ namespace Annotation {
                 };
                 System.Windows.Controls.Canvas.SetLeft(this.calibrationImage, (actualWidth - this.calibrationImage.Width) / 2);
                 System.Windows.Controls.Canvas.SetTop(this.calibrationImage, (actualHeight - this.calibrationImage.Height) / 2);
-                // The reset clears the canvas and undo history. It runs before the new image is
-                // added so that the clear does not take the image with it.
+                // The reset clears the canvas and undo history. While an image is already being
+                // edited it keeps calibrationImage, which is by now the new image, so the image is
+                // added here only when the reset has not put it back.
                 this.ResetCanvas();
-                this.drawingCanvas.Children.Add(this.calibrationImage);
+                if (!this.drawingCanvas.Children.Contains(this.calibrationImage)) {
+                    this.drawingCanvas.Children.Add(this.calibrationImage);
+                }
                 this.SetImagePath(path);
                 this.EditingImage = true;
                 Serilog.Log.Information("Loaded calibration image from file: {Path}", path);
@@ -1367,7 +1370,6 @@ namespace Annotation {
             this.ChangeMode(ScopemateShared.Models.ModeEnum.InCylinder);
             this.LoadImage(path);
             this.SetImagePath(null);
-            this.EditingImage = true;
             Serilog.Log.Information("Calibration image set and editing mode enabled", path);
         }
 
@@ -1423,7 +1425,8 @@ namespace Annotation {
                     e.Handled = true;
                 }
                 else if (this.GetMode() == ScopemateShared.Models.ModeEnum.SlopeAngle && (this.slopeTool?.IsLineSelected() ?? false)) {
-                    this.slopeTool.DeleteSelectedLine();
+                    // A picked-up slope line is kept. Only undo removes it.
+                    this.undoHistory?.Redo();
                     e.Handled = true;
                 }
                 else if (this.GetMode() == ScopemateShared.Models.ModeEnum.SlopeAngle && (this.slopeTool?.IsDrawing() ?? false)) {
@@ -1643,20 +1646,21 @@ namespace Annotation {
 
         private void CloseButton_Click(object sender, System.Windows.RoutedEventArgs e) {
             if (this.EditingImage) {
-                // Cancel aborts the close. Yes and No both leave editing mode before
-                // closeRequested fires.
+                // Cancel aborts the close, and so does a Yes whose save fails. Otherwise Yes and No
+                // both leave editing mode before closeRequested fires.
                 switch (System.Windows.MessageBox.Show("You are still editing an image. Would you like to save this image?", "Unfinished Editing", System.Windows.MessageBoxButton.YesNoCancel, System.Windows.MessageBoxImage.Question)) {
                     case System.Windows.MessageBoxResult.Yes:
                         // If the image has no path, the user is asked for one. A cancelled dialog
-                        // leaves FileName empty and falls into the failure branch below.
+                        // sets no path and falls into the failure branch below.
                         if (string.IsNullOrEmpty(this.GetImagePath())) {
                             Microsoft.Win32.SaveFileDialog saveFileDialog = new Microsoft.Win32.SaveFileDialog {
                                 Filter = "PNG Files (*.png)|*.png",
                                 Title = "Save Edited Image",
                                 FileName = "edited_image"
                             };
-                            saveFileDialog.ShowDialog();
-                            this.SetImagePath(saveFileDialog.FileName);
+                            if (saveFileDialog.ShowDialog() == true) {
+                                this.SetImagePath(saveFileDialog.FileName);
+                            }
                         }
                         if (string.IsNullOrEmpty(this.GetImagePath())) {
                             this.ShowErrorMessage("Saving image has failed.");
@@ -1664,7 +1668,11 @@ namespace Annotation {
                             return;
                         }
                         this.SaveEditedImage();
-                        this.EditingImage = false;
+                        // A failed save shows its error and keeps editing mode on, so the close
+                        // stops and the image is kept.
+                        if (this.EditingImage) {
+                            return;
+                        }
                         break;
                     case System.Windows.MessageBoxResult.No:
                         this.EditingImage = false;

@@ -138,7 +138,7 @@ public sealed partial class ToolOptionsPanel : UserControl
         {
             // Log access permission issues
             Log.Error(ex, "Access to the file was denied.");
-            ShowErrorMessage("Unable to save the color due to insufficient permissions: {path}. Please check your access rights." + path);
+            ShowErrorMessage($"Unable to save the color due to insufficient permissions: {path}. Please check your access rights.");
         }
         catch (IOException ex)
         {

@@ -194,6 +194,7 @@ namespace Annotation
                 }
                 imageCanvas.Children.Remove(pair.Item1);
                 canvasImages.Remove(pair);
+                imageNameCombo.Items.Remove(info.Name);
 
                 _imageInfos.Remove(info);
 
@@ -413,6 +414,7 @@ namespace Annotation
             // Drops any entry left behind when RemoveImage failed before reaching its own Remove
             // call.
             _imageInfos.Clear();
+            imageNameCombo.Items.Clear();
         }
 
         public void Dispose()
