@@ -138,6 +138,7 @@ namespace Scopemate
                 ResetDrawingState();
                 ClearShapeCollections();
                 DetachAttachedTextBlockHandler();
+                _attachedTextBlock = null;
 
                 // Only the image being edited, the guide zones and the dashed gray frame survive a
                 // clear; everything else, including guides, is removed.
@@ -339,10 +340,11 @@ namespace Scopemate
                 Canvas.SetLeft(uiImg, (canvasWidth - displayWidth) / 2);
                 Canvas.SetTop(uiImg, (canvasHeight - displayHeight) / 2);
 
-                // The new image is added after the clear, because at this point uiImg is not yet
-                // on the canvas and the clear would not preserve it.
+                // The clear keeps uiImg only while EditingImage is already true, so the check below
+                // adds the new image when that flag is false.
                 ClearCanvas();
-                CanvasArea.Children.Add(uiImg);
+                if (!CanvasArea.Children.Contains(uiImg))
+                    CanvasArea.Children.Add(uiImg);
                 LoadedPhotoPath = path;
                 EditingImage = true;
                 Log.Information("Loaded image: {Path}", path);

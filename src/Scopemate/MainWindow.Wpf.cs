@@ -495,7 +495,7 @@ namespace Scopemate
                 {
                     case MessageBoxResult.Yes:
                         // A new image has no path, so the user is asked for one; if the dialog is
-                        // cancelled, FileName stays empty and the save is skipped below.
+                        // cancelled, the path stays empty and the save is skipped below.
                         if (string.IsNullOrEmpty(LoadedPhotoPath))
                         {
                             var dialog = new SaveFileDialog
@@ -504,8 +504,10 @@ namespace Scopemate
                                 Title = "Save Image",
                                 FileName = "image"
                             };
-                            dialog.ShowDialog();
-                            LoadedPhotoPath = dialog.FileName;
+                            if (dialog.ShowDialog() == true)
+                            {
+                                LoadedPhotoPath = dialog.FileName;
+                            }
                         }
 
                         // When no path was chosen, the method returns before raising
@@ -518,7 +520,10 @@ namespace Scopemate
                         }
 
                         SaveEditedImage();
-                        EditingImage = false;
+                        if (EditingImage)
+                        {
+                            return;
+                        }
                         break;
 
                     case MessageBoxResult.No:
@@ -656,10 +661,12 @@ namespace Scopemate
             if (toolbar.SelectedTool == ToolEnum.Text)
             {
                 // ToList copies the collection because removing children while enumerating
-                // Children would throw.
+                // Children would throw. A box that edits an existing text puts that text back.
                 foreach (var textBox in CanvasArea.Children.OfType<TextBox>().ToList())
                 {
                     CanvasArea.Children.Remove(textBox);
+                    if (textBox.Tag is TextBlock original)
+                        CanvasArea.Children.Add(original);
                 }
             }
 

@@ -396,7 +396,8 @@ namespace Scopemate
                 {
                     CanvasArea.Children.Remove(line);
                 }
-                if (_slopeStartMarker != null && CanvasArea.Children.Contains(_slopeStartMarker))
+                // Once an angle is finished, its start marker belongs to it and stays.
+                if (_isSlopeDrawing && _slopeStartMarker != null && CanvasArea.Children.Contains(_slopeStartMarker))
                 {
                     CanvasArea.Children.Remove(_slopeStartMarker);
                 }
@@ -605,6 +606,8 @@ namespace Scopemate
             slopeAngle.Item1.MouseLeftButtonDown -= SlopeLine_HandleLeftMouseDown;
             slopeAngle.Item2.MouseDown -= SlopeTextBlock_HandleMouseDown;
             _slopeAngleLines.Remove(slopeAngle);
+            if (_attachedTextBlock == slopeAngle.Item2)
+                _attachedTextBlock = null;
             CanvasArea.Children.Remove(slopeAngle.Item2);
             CanvasArea.Children.Remove(slopeAngle.Item3);
             CanvasArea.Children.Remove(slopeAngle.Item4);
@@ -799,10 +802,15 @@ namespace Scopemate
                 {
                     CanvasArea.Children.Remove((UIElement)sender);
                 }
+                // A text taken off the canvas no longer follows the pointer.
+                if (_attachedTextBlock == (TextBlock)sender)
+                    _attachedTextBlock = null;
             }
             else if (toolbar.SelectedTool == ToolEnum.Text)
             {
                 var textBlock = (TextBlock)sender;
+                if (_attachedTextBlock == textBlock)
+                    _attachedTextBlock = null;
                 var left = Canvas.GetLeft(textBlock);
                 var top = Canvas.GetTop(textBlock);
                 TextBlock_HandleLeftMouseDown(textBlock, left, top);
@@ -823,6 +831,7 @@ namespace Scopemate
             var textBox = new TextBox
             {
                 Text = textBlock.Text,
+                Tag = textBlock,
                 Foreground = CreateCurrentCanvasLineBrush(),
                 Background = CreateCanvasContrastBackgroundBrush(),
                 FontFamily = toolbar?.SelectedFontFamily ?? new System.Windows.Media.FontFamily("Global User Interface"),

@@ -240,6 +240,7 @@ namespace Scopemate
 
                 // Remove from list
                 imageControls.Remove(kvp);
+                comboBoxImages.Items.Remove(transparencyImageInfo.Name);
 
                 transparencyImages.Remove(transparencyImageInfo);
 
@@ -300,6 +301,7 @@ namespace Scopemate
             if (imageControl != null)
             {
                 imageControl.Source = newBitmap;
+                transparencyImageInfo.TransparentBitmap = newBitmap;
             }
             else
             {
@@ -321,6 +323,7 @@ namespace Scopemate
                 RemoveTransparencyImage(transparencyImageInfo);
             }
             transparencyImages.Clear();
+            comboBoxImages.Items.Clear();
         }
 
         #endregion
