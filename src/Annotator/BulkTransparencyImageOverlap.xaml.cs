@@ -23,6 +23,9 @@ namespace Annotator
         private bool _isDragging;
         private Point _clickPosition;
         private Image _draggedImage;
+        // Set while the position boxes are written from the image, so their handlers leave the
+        // image where it is.
+        private bool _updatingPositionBoxes;
         /// <summary>
         /// Tuple is Image and Image name; if user renames the image in source, we still
         /// should see the image in this view.
@@ -68,7 +71,7 @@ namespace Annotator
             if (selectedName == null) return;
 
             var infoToEdit = GetLoadedInfos()
-                .FirstOrDefault(x => x.Name == selectedName);
+                .FirstOrDefault(x => x.ImageControl == GetSelectedImage());
 
             if (infoToEdit == null) return;
 
@@ -80,8 +83,10 @@ namespace Annotator
             if (imageFound.Image is not null && infoToEdit.TransparentBitmap is not null)
             {
                 // Positions are shown as whole numbers. The canvas keeps the exact double.
+                _updatingPositionBoxes = true;
                 leftUpDown.Text = Canvas.GetLeft(imageFound.Image).ToString("0");
                 topUpDown.Text = Canvas.GetTop(imageFound.Image).ToString("0");
+                _updatingPositionBoxes = false;
             }
         }
         private void UpdateScaleBoxValue()
@@ -89,7 +94,7 @@ namespace Annotator
             var selectedName = nameSelector.SelectedItem as string;
             if (selectedName == null) return;
             var infoToEdit = GetLoadedInfos()
-                .FirstOrDefault(x => x.Name == selectedName);
+                .FirstOrDefault(x => x.ImageControl == GetSelectedImage());
 
             if (infoToEdit == null) return;
 
@@ -99,8 +104,8 @@ namespace Annotator
             if (imageFound.Image is not null && infoToEdit.TransparentBitmap is not null)
             {
                 // This is the shown width over the bitmap width. For example, an image 400 wide
-                // over a 200-wide bitmap shows "2". The result is formatted with no decimals.
-                scaleUpDown.Text = (imageFound.Image.Width / infoToEdit.TransparentBitmap.Width).ToString("0");
+                // over a 200-wide bitmap shows "2", and 300 over 200 shows "1.5".
+                scaleUpDown.Text = (imageFound.Image.Width / infoToEdit.TransparentBitmap.Width).ToString();
             }
         }
         private void InitializeTransparencyImages()
@@ -155,9 +160,10 @@ namespace Annotator
             newImage.MouseMove += MasterImage_MouseMove;
             newImage.MouseUp += MasterImage_MouseUp;
 
-            // The image is keyed by the name it had at draw time. Every later lookup goes through
-            // this name.
+            // The image is keyed by the name it had at draw time, which the combo box lists. The
+            // info keeps its own image, so removing or updating it finds that image by reference.
             _transparencyImages.Add(new(newImage, transparencyImageInfo.Name));
+            transparencyImageInfo.ImageControl = newImage;
         }
 
         private static void SetImageSizeFromBitmap(Image image, BitmapImage bitmap)
@@ -192,7 +198,7 @@ namespace Annotator
             try
             {
                 // Find the image and its name tuple
-                var imageTuple = _transparencyImages.FirstOrDefault(tuple => tuple.ImageName == transparencyImageInfo.Name);
+                var imageTuple = _transparencyImages.FirstOrDefault(tuple => tuple.Image == transparencyImageInfo.ImageControl);
                 
                 // Clean up the image control
                 if (imageTuple.Image != null)
@@ -208,6 +214,11 @@ namespace Annotator
                 
                 // Remove from our collections
                 _transparencyImages.Remove(imageTuple);
+                // The name leaves the combo box once no other image is listed under it.
+                if (imageTuple.Image != null && !_transparencyImages.Any(tuple => tuple.ImageName == imageTuple.ImageName))
+                {
+                    nameSelector.Items.Remove(imageTuple.ImageName);
+                }
                 // The info is removed from the loaded list before its references are cleared
                 // below.
                 _transparencyImageInfos.Remove(transparencyImageInfo);
@@ -336,7 +347,7 @@ namespace Annotator
             if (selectedName != null)
             {
                 var infoToEdit = GetLoadedInfos()
-                    .FirstOrDefault(x => x.Name == selectedName);
+                    .FirstOrDefault(x => x.ImageControl == GetSelectedImage());
                 if (infoToEdit?.TransparentBitmap is not null)
                 {
                     var imageFound = _transparencyImages
@@ -347,7 +358,7 @@ namespace Annotator
                         // 200x100 at scale 3 gives 600x300.
                         imageFound.Width = infoToEdit.TransparentBitmap.Width * newScale;
                         imageFound.Height = infoToEdit.TransparentBitmap.Height * newScale;
-                        scaleUpDown.Text = newScale.ToString("0");
+                        scaleUpDown.Text = newScale.ToString();
                     }
                 }
             }
@@ -372,7 +383,7 @@ namespace Annotator
             Log.Information(@"[TransparencyImageView][OnTransparencyBitmapUpdate] Updating bitmap for image {name}",
                 transparencyImageInfoProperty?.Name);
             var imageFound = _transparencyImages
-                .FirstOrDefault(x => x.ImageName == transparencyImageInfoProperty.Name).Image;
+                .FirstOrDefault(x => x.Image == transparencyImageInfoProperty.ImageControl).Image;
             // The size comes from the current TransparentBitmap before Source is replaced, and
             // only while unset, so the new bitmap takes over the existing box.
             if(imageFound is not null && transparencyImageInfoProperty?.TransparentBitmap is not null)
@@ -392,9 +403,9 @@ namespace Annotator
             }
             else
             {
-                // no found image, lets make one
+                // no found image, lets make one and list it like an added image
                 transparencyImageInfoProperty.TransparentBitmap = bitmapImage;
-                DrawTransparentImage(transparencyImageInfoProperty);
+                AddImage(transparencyImageInfoProperty);
             }
             UpdateTransparencyImagesVisibility();
         }
@@ -409,6 +420,7 @@ namespace Annotator
                 RemoveImage(transparencyInfo);
             }
             _transparencyImageInfos.Clear();
+            nameSelector.Items.Clear();
         }
         public void Dispose()
         {
@@ -460,7 +472,7 @@ namespace Annotator
             // check covers only non-numeric doubles.
             var value = Convert.ToDouble(e.NewValue);
             var imageFound = GetSelectedImage();
-            if (imageFound != null && !double.IsNaN(value))
+            if (imageFound != null && !double.IsNaN(value) && !_updatingPositionBoxes)
             {
                 MoveImage(imageFound, imageFound != null ? Canvas.GetLeft(imageFound) : 0, value);
                 Log.Debug(@"[TransparencyImageView][PositionYChanged] Position = {value}",
@@ -473,7 +485,7 @@ namespace Annotator
             // Same as the Y box: a cleared value becomes 0 and moves the image to the left edge.
             var value = Convert.ToDouble(e.NewValue);
             var imageFound = GetSelectedImage();
-            if (imageFound != null && !double.IsNaN(value))
+            if (imageFound != null && !double.IsNaN(value) && !_updatingPositionBoxes)
             {
                 MoveImage(imageFound, value, imageFound != null ? Canvas.GetTop(imageFound) : 0);
                 Log.Debug(@"[TransparencyImageView][PositionXChanged] Position = {value}",

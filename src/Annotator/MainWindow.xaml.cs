@@ -265,10 +265,9 @@ namespace Annotator
         {
             if (this.WindowState == WindowState.Maximized)
             {
-                // The screen is chosen from the window's current rectangle, so on several monitors
-                // the window fills the working area of the monitor it is on.
-                var workingArea = System.Windows.Forms.Screen.FromRectangle(new System.Drawing.Rectangle(
-                    (int)this.Left, (int)this.Top, (int)this.Width, (int)this.Height)).WorkingArea;
+                // The work area is in device-independent units like the window's own size, so the
+                // window fits the screen at any display scaling.
+                var workingArea = SystemParameters.WorkArea;
 
                 // Ajuster pour éviter de dépasser l'écran
                 this.WindowState = WindowState.Normal;
@@ -293,7 +292,7 @@ namespace Annotator
         {
             // This handler is wired on the window, so the sender is the window itself. Dragging
             // only happens while drawing is disabled.
-            if (sender is Window window && !DrawingEnabled)
+            if (sender is Window window && !DrawingEnabled && e.LeftButton == MouseButtonState.Pressed)
             {
                 var parentWindow = Window.GetWindow(window);
                 parentWindow?.DragMove();
@@ -950,8 +949,9 @@ namespace Annotator
         private void StartLine_MouseDown(object sender, MouseButtonEventArgs e)
         {
             // Clicking an axis line toggles dragging for that line only. It also drops any
-            // measure-line selection so two things never follow the pointer at once.
-            _movingStartLine = !_movingStartLine;
+            // measure-line selection so two things never follow the pointer at once. The start
+            // line drags only once the end line is placed, because its quarter lines move with it.
+            _movingStartLine = !_movingStartLine && _endLinePlaced;
             _selectedMeasureLine = null;
             _movingEndLine = false;
             e.Handled = true;
@@ -1303,12 +1303,13 @@ namespace Annotator
                 else if (keyArgs.Key == Key.Escape)
                 {
                     drawingCanvas.Children.Remove(inputBox);
+                    drawingCanvas.Children.Add(currentTemp);
                     Keyboard.Focus(drawingCanvas);
                 }
             };
 
-            // The old text block is swapped out for an editor at the same spot. Escape drops both,
-            // so the original text is lost.
+            // The old text block is swapped out for an editor at the same spot. Escape drops the
+            // editor and puts the original text back.
             if (drawingCanvas.Children.Contains(currentTemp))
             {
                 drawingCanvas.Children.Remove(currentTemp);
@@ -1439,6 +1440,8 @@ namespace Annotator
                 if (drawingCanvas.Children.Contains(_tempLine))
                     drawingCanvas.Children.Remove(_tempLine);
                 LineStartPoint = null;
+                eraserButton.Visibility = Visibility.Visible;
+                textButton.Visibility = Visibility.Visible;
             }
         }
 
@@ -1817,6 +1820,8 @@ namespace Annotator
             // relative position depends on both the start X and the end X.
             if (_movingStartLine || _movingEndLine)
             {
+                // The old texts are kept so each rebuilt label keeps the name chosen before ':'.
+                List<string> oldTexts = _additionalTextBoxes.Select(textBox => textBox.Text).ToList();
                 foreach (TextBlockWithYPos textBox in _additionalTextBoxes)
                 {
                     drawingCanvas.Children.Remove(textBox);
@@ -1833,6 +1838,13 @@ namespace Annotator
                         Foreground = FontColorBrush(),
                         FontSize = 20
                     };
+                    // Labels pair with measure lines by index, so the old text of this label is at
+                    // the count already rebuilt. Only the value after ':' is recomputed.
+                    string oldText = _additionalTextBoxes.Count < oldTexts.Count ? oldTexts[_additionalTextBoxes.Count] : null;
+                    if (oldText != null && oldText.Contains(':') && newText.Text.Contains(':'))
+                    {
+                        newText.Text = oldText.Substring(0, oldText.IndexOf(':')) + newText.Text.Substring(newText.Text.IndexOf(':'));
+                    }
                     // All rebuilt labels take the pointer's Y, so they move vertically together
                     // during the drag.
                     Canvas.SetTop(newText, currentMousePoint.Y);
@@ -1847,6 +1859,7 @@ namespace Annotator
                         Canvas.SetLeft(newText, coordinate + 5);
                     }
 
+                    AttachLabelHover(newText);
                     _additionalTextBoxes.Add(newText);
                     drawingCanvas.Children.Remove(newText); //Pour enlever son précédent enregistremenet.
                     drawingCanvas.Children.Add(newText);
@@ -2247,10 +2260,12 @@ namespace Annotator
                                 Title = "Enregistrer l'image",
                                 FileName = "image.png"
                             };
-                            // If the dialog is cancelled, FileName stays empty and the check below
+                            // If the dialog is cancelled, the path stays empty and the check below
                             // stops without closing.
-                            dialog.ShowDialog();
-                            SetImagePath(dialog.FileName);
+                            if (dialog.ShowDialog() == true)
+                            {
+                                SetImagePath(dialog.FileName);
+                            }
                         }
                         if (string.IsNullOrEmpty(GetImagePath()))
                         {
@@ -2259,7 +2274,12 @@ namespace Annotator
                             return;
                         }
                         SaveImage();
-                        EditingImage = false;
+                        // SaveImage clears EditingImage only once the file is written, so a failed
+                        // save keeps the window open.
+                        if (EditingImage)
+                        {
+                            return;
+                        }
                         break;
                     case MessageBoxResult.No:
                         EditingImage = false;
@@ -2478,7 +2498,11 @@ namespace Annotator
 
                 ClearCanvas();
 
-                drawingCanvas.Children.Add(_displayedImage);
+                // ClearCanvas already puts the new image back while EditingImage is set.
+                if (!drawingCanvas.Children.Contains(_displayedImage))
+                {
+                    drawingCanvas.Children.Add(_displayedImage);
+                }
                 SetImagePath(filePath);
                 EditingImage = true;
                 Log.Information("Image loaded from {FilePath}", filePath);
@@ -2770,7 +2794,6 @@ namespace Annotator
             // The path is cleared after loading, so finishing prompts for a new file instead of
             // writing over the opened one.
             SetImagePath(null);
-            EditingImage = true; // Set the editing state
 
             Log.Information("Image accessed from {imageRelPath}", path);
         }
