@@ -393,6 +393,7 @@ namespace Annotation
             {
                 // Set the new source
                 canvasImage.Source = newBitmap;
+                info.TransparentBitmap = newBitmap;
             }
             else
             {
