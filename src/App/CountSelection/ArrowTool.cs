@@ -33,7 +33,7 @@ namespace App.CountSelection
         }
 
         /// <summary>The first click sets the tail, the second sets the head, draws the arrow and records it for undo.</summary>
-        internal void cga(MouseButtonEventArgs e)
+        internal void StartArrow(MouseButtonEventArgs e)
         {
             Point position = e.GetPosition(_canvas);
             if (!_tail.HasValue)
@@ -50,13 +50,13 @@ namespace App.CountSelection
             (Path Arrow, Point Tail, Point Head) arrow = (path, _tail.Value, position);
             _canvas.Children.Remove(_preview);
             Attach(arrow);
-            _undoManager?.awo(() => Detach(arrow), () => Attach(arrow), ToolEnum.Arrow);
+            _undoManager?.RecordAction(() => Detach(arrow), () => Attach(arrow), ToolEnum.Arrow);
             Log.Information("Arrow drawn from {Tail} to {Head}", _tail, position);
             EndDraft();
         }
 
         /// <summary>Moves the preview's head to the point while an arrow is in progress.</summary>
-        internal void cgb(Point point)
+        internal void UpdatePreview(Point point)
         {
             if (!_tail.HasValue)
             {
@@ -69,7 +69,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Removes, as one undo step, every arrow whose tail or head is within 10 DIP of the point.</summary>
-        internal void cgc(Point point)
+        internal void EraseAt(Point point)
         {
             List<(Path Arrow, Point Tail, Point Head)> erased = _arrows
                 .Where(arrow => IsNear(arrow.Tail, point) || IsNear(arrow.Head, point))
@@ -79,23 +79,23 @@ namespace App.CountSelection
                 return;
             }
             erased.ForEach(Detach);
-            _undoManager?.awo(() => erased.ForEach(Attach), () => erased.ForEach(Detach), ToolEnum.Arrow);
+            _undoManager?.RecordAction(() => erased.ForEach(Attach), () => erased.ForEach(Detach), ToolEnum.Arrow);
             Log.Information("Erased {Count} arrows", erased.Count);
         }
 
         /// <summary>Takes every arrow off the canvas, forgets them and ends any arrow in progress.</summary>
-        internal void chp()
+        internal void Clear()
         {
             foreach ((Path Arrow, Point Tail, Point Head) arrow in _arrows)
             {
                 _canvas.Children.Remove(arrow.Arrow);
             }
             _arrows.Clear();
-            chr();
+            CancelPreview();
         }
 
         /// <summary>Drops the arrow in progress and its preview.</summary>
-        internal void chr()
+        internal void CancelPreview()
         {
             if (!_tail.HasValue)
             {
@@ -134,7 +134,7 @@ namespace App.CountSelection
                 geometry.Figures.Add(new PathFigure(wingOne, new[] { new LineSegment(head, true), new LineSegment(wingTwo, true) }, false));
             }
             path.Data = geometry;
-            path.Stroke = RenderHelper.bel(_toolbar.GetColor());
+            path.Stroke = RenderHelper.CreateBrush(_toolbar.GetColor());
             path.StrokeThickness = thickness;
             path.StrokeLineJoin = PenLineJoin.Round;
         }

@@ -12,7 +12,7 @@ namespace App.CountSelection
         /// Writes the bitmap as a PNG file at the path, with its extension made ".png" so the file
         /// name matches its content, and returns the path written.
         /// </summary>
-        internal static string aka(CroppedBitmap bitmap, string path)
+        internal static string SaveCropped(CroppedBitmap bitmap, string path)
         {
             string target = string.Equals(Path.GetExtension(path), ".png", StringComparison.OrdinalIgnoreCase)
                 ? path

@@ -46,25 +46,25 @@ namespace App.CountSelection
         }
 
         /// <summary>Sets the action run whenever the marks change (MainWindow refreshes the toolbar's chart button).</summary>
-        internal void agf(Action onChanged)
+        internal void SetChangedCallback(Action onChanged)
         {
             _onChanged = onChanged;
         }
 
         /// <summary>Sets the undo history that guide changes are recorded in.</summary>
-        internal void agg(UndoManager undoManager)
+        internal void SetUndoManager(UndoManager undoManager)
         {
             _undoManager = undoManager;
         }
 
         /// <summary>Counts the marks placed: start line, end line and measure lines (2 or more once the span is set).</summary>
-        internal int agd()
+        internal int GetPointCount()
         {
             return (_startLine != null ? 1 : 0) + (_endLine != null ? 1 : 0) + _measureLines.Count;
         }
 
         /// <summary>Left click on the canvas: places the start line, then the end line, then a measure line.</summary>
-        internal void agh(MouseButtonEventArgs e, Canvas canvas, ScopeToolbar toolbar)
+        internal void HandleMouseDown(MouseButtonEventArgs e, Canvas canvas, ScopeToolbar toolbar)
         {
             Point position = e.GetPosition(canvas);
             if (_startLine == null)
@@ -100,7 +100,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Mouse move: the line being dragged follows the mouse, kept on the canvas, and the quarters and labels follow it.</summary>
-        internal void ahf(MouseEventArgs e, Point position, Canvas canvas, ScopeToolbar toolbar)
+        internal void HandleMouseMove(MouseEventArgs e, Point position, Canvas canvas, ScopeToolbar toolbar)
         {
             if (_dragLine == null)
             {
@@ -111,7 +111,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Removes every mark (the toolbar's reset button), as one undo step.</summary>
-        internal void ahp()
+        internal void Reset()
         {
             GuideState before = Capture();
             RemoveAll();
@@ -120,7 +120,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Unhooks the mouse handlers from the marks and lets go of a drag.</summary>
-        internal void ahr()
+        internal void Detach()
         {
             foreach (Line line in Marks())
             {
@@ -131,7 +131,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Takes every mark, quarter line and label off the canvas.</summary>
-        internal void ahs(Canvas canvas)
+        internal void ClearCanvas(Canvas canvas)
         {
             foreach (UIElement element in Marks().Concat<UIElement>(_quarterLines.Where(l => l != null)).Concat(_measureLabels))
             {
@@ -142,7 +142,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Forgets the start and end lines, the quarters and any drag, so the next click places a new start.</summary>
-        internal void aht()
+        internal void ResetState()
         {
             _startLine = null;
             _endLine = null;
@@ -153,7 +153,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Forgets the measure lines and their labels, then reports the changed count.</summary>
-        internal void ahu()
+        internal void ClearPoints()
         {
             _measureLines.Clear();
             _measureLabels.Clear();
@@ -161,7 +161,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Left button up with no drag going on: reports a mark placed by this click.</summary>
-        internal void ahv()
+        internal void HandleMouseUp()
         {
             if (!_changed)
             {
@@ -172,13 +172,13 @@ namespace App.CountSelection
         }
 
         /// <summary>Tells whether a line is being dragged.</summary>
-        internal bool ahw()
+        internal bool IsDragging()
         {
             return _dragLine != null;
         }
 
         /// <summary>Ends the drag with the line put back where it was grabbed.</summary>
-        internal void ahx()
+        internal void CancelDrag()
         {
             if (_dragLine == null)
             {
@@ -194,15 +194,15 @@ namespace App.CountSelection
         }
 
         /// <summary>Tells whether a start line waits for its end line.</summary>
-        internal bool ahy()
+        internal bool HasPendingPoint()
         {
             return _startLine != null && _endLine == null;
         }
 
         /// <summary>Takes back the start line that waits for its end line.</summary>
-        internal void ahz()
+        internal void RemovePendingPoint()
         {
-            if (!ahy())
+            if (!HasPendingPoint())
             {
                 return;
             }
@@ -243,7 +243,7 @@ namespace App.CountSelection
             e.Handled = true;
         }
 
-        /// <summary>Drops the dragged mark and records the move; the canvas then reports it through ahv.</summary>
+        /// <summary>Drops the dragged mark and records the move; the canvas then reports it through HandleMouseUp.</summary>
         private void Mark_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             if (_dragLine != sender)
@@ -267,7 +267,7 @@ namespace App.CountSelection
         private void AddStart(double x)
         {
             _startLine = AddMark(x, true);
-            _startLabel.Foreground = RenderHelper.bel(_toolbar.GetColor());
+            _startLabel.Foreground = RenderHelper.CreateBrush(_toolbar.GetColor());
             _canvas.Children.Add(_startLabel);
         }
 
@@ -275,7 +275,7 @@ namespace App.CountSelection
         private void AddEnd(double x)
         {
             _endLine = AddMark(x, true);
-            _endLabel.Foreground = RenderHelper.bel(_toolbar.GetColor());
+            _endLabel.Foreground = RenderHelper.CreateBrush(_toolbar.GetColor());
             _canvas.Children.Add(_endLabel);
             for (int i = 0; i < _quarterLines.Length; i++)
             {
@@ -288,7 +288,7 @@ namespace App.CountSelection
         private void AddMeasure(double x, double labelTop)
         {
             _measureLines.Add(AddMark(x, false));
-            TextBlock label = new TextBlock { FontSize = 20, IsHitTestVisible = false, Foreground = RenderHelper.bel(_toolbar.GetColor()) };
+            TextBlock label = new TextBlock { FontSize = 20, IsHitTestVisible = false, Foreground = RenderHelper.CreateBrush(_toolbar.GetColor()) };
             Canvas.SetTop(label, labelTop);
             _measureLabels.Add(label);
             _canvas.Children.Add(label);
@@ -324,7 +324,7 @@ namespace App.CountSelection
                 X2 = x,
                 Y1 = 0,
                 Y2 = _canvas.ActualHeight,
-                Stroke = RenderHelper.bel(_toolbar.GetColor()),
+                Stroke = RenderHelper.CreateBrush(_toolbar.GetColor()),
                 StrokeThickness = 4
             };
             if (dashed)
@@ -387,10 +387,10 @@ namespace App.CountSelection
         /// <summary>Takes every mark off the canvas and forgets it.</summary>
         private void RemoveAll()
         {
-            ahr();
-            ahs(_canvas);
-            aht();
-            ahu();
+            Detach();
+            ClearCanvas(_canvas);
+            ResetState();
+            ClearPoints();
         }
 
         /// <summary>Notes the marks as they are now.</summary>
@@ -408,7 +408,7 @@ namespace App.CountSelection
         private void Record(GuideState before)
         {
             GuideState after = Capture();
-            _undoManager?.awo(() => Restore(before), () => Restore(after), ToolEnum.None);
+            _undoManager?.RecordAction(() => Restore(before), () => Restore(after), ToolEnum.None);
         }
 
         /// <summary>Rebuilds the marks of a noted state (for undo and redo).</summary>

@@ -20,7 +20,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Takes every highlight off the canvas and forgets them.</summary>
-        internal void ayi()
+        internal void Clear()
         {
             foreach (UIElement highlight in _highlights)
             {

@@ -30,7 +30,7 @@ namespace App.CountSelection
         }
 
         /// <summary>The first click sets the start of a line, the second finishes it and records it for undo.</summary>
-        internal void bcx(MouseButtonEventArgs e)
+        internal void StartLine(MouseButtonEventArgs e)
         {
             Point position = e.GetPosition(_canvas);
             if (!_startPoint.HasValue)
@@ -48,18 +48,18 @@ namespace App.CountSelection
                 Y1 = _startPoint.Value.Y,
                 X2 = position.X,
                 Y2 = position.Y,
-                Stroke = RenderHelper.bel(_toolbar.GetColor()),
+                Stroke = RenderHelper.CreateBrush(_toolbar.GetColor()),
                 StrokeThickness = _toolbar.GetCylinderCount()
             };
             _canvas.Children.Remove(_previewLine);
             Attach(line);
-            _undoManager?.awo(() => Detach(line), () => Attach(line), ToolEnum.Line);
+            _undoManager?.RecordAction(() => Detach(line), () => Attach(line), ToolEnum.Line);
             Log.Information("Line drawn from {Start} to {End}", _startPoint, position);
             EndDraft();
         }
 
         /// <summary>Moves the preview's free end to the point while a line is in progress.</summary>
-        internal void bdd(Point point)
+        internal void UpdatePreview(Point point)
         {
             if (!_startPoint.HasValue)
             {
@@ -69,7 +69,7 @@ namespace App.CountSelection
             _previewLine.Y1 = _startPoint.Value.Y;
             _previewLine.X2 = point.X;
             _previewLine.Y2 = point.Y;
-            _previewLine.Stroke = RenderHelper.bel(_toolbar.GetColor());
+            _previewLine.Stroke = RenderHelper.CreateBrush(_toolbar.GetColor());
             _previewLine.StrokeThickness = _toolbar.GetCylinderCount();
             // Removed and added again so the preview stays on top.
             _canvas.Children.Remove(_previewLine);
@@ -77,18 +77,18 @@ namespace App.CountSelection
         }
 
         /// <summary>Detaches every line's click handler, forgets the lines and ends any line in progress.</summary>
-        internal void bdj()
+        internal void Clear()
         {
             foreach (Line line in _lines)
             {
                 line.MouseLeftButtonDown -= Line_MouseLeftButtonDown;
             }
             _lines.Clear();
-            bdk();
+            CancelPreview();
         }
 
         /// <summary>Drops the line in progress and its preview.</summary>
-        internal void bdk()
+        internal void CancelPreview()
         {
             if (!_startPoint.HasValue)
             {
@@ -116,7 +116,7 @@ namespace App.CountSelection
                 return;
             }
             Detach(line);
-            _undoManager?.awo(() => Attach(line), () => Detach(line), ToolEnum.Line);
+            _undoManager?.RecordAction(() => Attach(line), () => Detach(line), ToolEnum.Line);
             Log.Information("Line erased");
             e.Handled = true;
         }

@@ -77,7 +77,7 @@ namespace App.CountSelection
         /// Always within 1 to 14 DIP; the LineWidth setter clamps it.
         /// </summary>
         private double _lineWidthDip = 3.0;   // logical (DIP) line width
-        private readonly List<ComboItem> _lineWidthOptions = LineWidthPresets.bhk();
+        private readonly List<ComboItem> _lineWidthOptions = LineWidthPresets.GetOptions();
 
         /// <summary>
         /// Builds the tools in order: the undo manager is needed by most tools, and the guide tool
@@ -94,16 +94,16 @@ namespace App.CountSelection
             _highlightTool = new HighlightTool(DrawingCanvas, Toolbar);
             _arrowTool = new ArrowTool(DrawingCanvas, Toolbar, _undoManager);
             _textTool = new TextTool(DrawingCanvas, Toolbar);
-            _textTool.yz(_undoManager);
+            _textTool.SetUndoManager(_undoManager);
             _slopeTool = new SlopeTool(DrawingCanvas, Toolbar);
-            _slopeTool.bst(_undoManager);
+            _slopeTool.SetUndoManager(_undoManager);
             // The viewport calls OnViewportChanged, which pins the window again.
             _viewport = new ViewportController(DrawingCanvas, OnViewportChanged);
             if (LicenseService2.td(FeatureFlag.InCylinder))
             {
                 _guideTool = new GuideTool(DrawingCanvas, Toolbar);
-                _guideTool.agf(RefreshToolbarCharts);
-                _guideTool.agg(_undoManager);
+                _guideTool.SetChangedCallback(RefreshToolbarCharts);
+                _guideTool.SetUndoManager(_undoManager);
             }
 
             Loaded += MainWindow_Loaded;
@@ -183,7 +183,7 @@ namespace App.CountSelection
         /// </summary>
         private bool CanShowCharts()
         {
-            return GetCurrentMode() == ModeEnum.InCylinder && _guideTool != null && _guideTool.agd() >= 2;
+            return GetCurrentMode() == ModeEnum.InCylinder && _guideTool != null && _guideTool.GetPointCount() >= 2;
         }
 
         public string OtherModeName
@@ -302,8 +302,8 @@ namespace App.CountSelection
             Toolbar.SetOnToolChosen(ApplyPinned);
             Toolbar.SetOnChartChanged(OnChartChanged);
             Toolbar.SetChartAvailability(CanShowCharts);
-            WindowManager.cfj(ScaleComboBox);
-            WindowManager.cfh(this);
+            WindowManager.InitializeScaleComboBox(ScaleComboBox);
+            WindowManager.ApplyFakeMaximize(this);
             ApplyPinned(true);
             Toolbar.UpdateToolButtons();
             Overlay.SetPistonChartProvider(GetPistonChart);
@@ -329,7 +329,7 @@ namespace App.CountSelection
 
         private void MainWindow_StateChanged(object sender, EventArgs e)
         {
-            WindowManager.cfi(this);
+            WindowManager.HandleStateChanged(this);
         }
 
         /// <summary>
@@ -369,13 +369,13 @@ namespace App.CountSelection
                 }
                 else if (GetCurrentMode() == ModeEnum.InCylinder && Toolbar.GetTool() == ToolEnum.None)
                 {
-                    _guideTool?.agh(e, DrawingCanvas, Toolbar);
+                    _guideTool?.HandleMouseDown(e, DrawingCanvas, Toolbar);
                 }
 
                 switch (Toolbar.GetTool())
                 {
                     case ToolEnum.Pen:
-                        _penTool.bnw(e);
+                        _penTool.StartStroke(e);
                         break;
                     case ToolEnum.Text:
                         HandleTextClick(e);
@@ -384,10 +384,10 @@ namespace App.CountSelection
                         HandleRectangleClick(e);
                         break;
                     case ToolEnum.Line:
-                        _lineTool.bcx(e);
+                        _lineTool.StartLine(e);
                         break;
                     case ToolEnum.Arrow:
-                        _arrowTool.cga(e);
+                        _arrowTool.StartArrow(e);
                         break;
                     case ToolEnum.Eraser:
                         HandleEraserClick(e);
@@ -403,7 +403,7 @@ namespace App.CountSelection
 
         private void HandleTextClick(MouseButtonEventArgs e)
         {
-            _textTool.za(e);
+            _textTool.StartText(e);
         }
 
         /// <summary>
@@ -413,8 +413,8 @@ namespace App.CountSelection
         private void HandleEraserClick(MouseButtonEventArgs e)
         {
             Point position = e.GetPosition(DrawingCanvas);
-            _penTool.bny(position);
-            _arrowTool?.cgc(position);
+            _penTool.EraseAt(position);
+            _arrowTool?.EraseAt(position);
         }
 
         /// <summary>
@@ -423,12 +423,12 @@ namespace App.CountSelection
         /// </summary>
         private void HandleRectangleClick(MouseButtonEventArgs e)
         {
-            if (!_rectanglesState.ane().HasValue)
+            if (!_rectanglesState.GetStartPoint().HasValue)
             {
                 StartRectangle(e);
                 return;
             }
-            if (!_rectanglesState.ang().HasValue)
+            if (!_rectanglesState.GetEndPoint().HasValue)
             {
                 FinishRectangle(e);
             }
@@ -439,17 +439,17 @@ namespace App.CountSelection
             try
             {
                 // Set the end point first, so the check below sees both corners.
-                _rectanglesState.anh(e.GetPosition(DrawingCanvas));
-                if (!_rectanglesState.ane().HasValue || !_rectanglesState.ang().HasValue)
+                _rectanglesState.SetEndPoint(e.GetPosition(DrawingCanvas));
+                if (!_rectanglesState.GetStartPoint().HasValue || !_rectanglesState.GetEndPoint().HasValue)
                 {
                     return;
                 }
 
-                Point start = _rectanglesState.ane().Value;
-                Point end = _rectanglesState.ang().Value;
+                Point start = _rectanglesState.GetStartPoint().Value;
+                Point end = _rectanglesState.GetEndPoint().Value;
                 Rectangle rectangle = new Rectangle
                 {
-                    Stroke = RenderHelper.bel(Toolbar.GetColor()),
+                    Stroke = RenderHelper.CreateBrush(Toolbar.GetColor()),
                     StrokeThickness = LineWidth,
                     Width = Math.Abs(end.X - start.X),
                     Height = Math.Abs(end.Y - start.Y)
@@ -460,19 +460,19 @@ namespace App.CountSelection
 
                 // Take the rubber-band preview off the canvas before adding the real rectangle, so
                 // only one remains.
-                if (DrawingCanvas.Children.Contains(_rectanglesState.ani()))
+                if (DrawingCanvas.Children.Contains(_rectanglesState.GetPreviewRectangle()))
                 {
-                    DrawingCanvas.Children.Remove(_rectanglesState.ani());
+                    DrawingCanvas.Children.Remove(_rectanglesState.GetPreviewRectangle());
                 }
                 DrawingCanvas.Children.Add(rectangle);
                 GetMovableRectangles().Add(rectangle);
                 // Undo detaches the rectangle and redo attaches it again; the same instance is
                 // kept so both work as many times as needed.
-                _undoManager?.awo(() => DetachRectangle(rectangle), () => ReattachRectangle(rectangle), ToolEnum.Rectangle);
+                _undoManager?.RecordAction(() => DetachRectangle(rectangle), () => ReattachRectangle(rectangle), ToolEnum.Rectangle);
 
                 // Clearing both corners lets the next click start a new rectangle.
-                _rectanglesState.anf(null);
-                _rectanglesState.anh(null);
+                _rectanglesState.SetStartPoint(null);
+                _rectanglesState.SetEndPoint(null);
                 // These buttons are hidden by StartRectangle while a rectangle is in progress, and
                 // shown again here.
                 Toolbar.EraserButton.Visibility = Visibility.Visible;
@@ -490,10 +490,10 @@ namespace App.CountSelection
         {
             try
             {
-                _rectanglesState.anf(e.GetPosition(DrawingCanvas));
+                _rectanglesState.SetStartPoint(e.GetPosition(DrawingCanvas));
                 Toolbar.EraserButton.Visibility = Visibility.Hidden;
                 Toolbar.TextButton.Visibility = Visibility.Hidden;
-                Log.Information(StringTable.bmt(-1893417954), _rectanglesState.ane());
+                Log.Information(StringTable.bmt(-1893417954), _rectanglesState.GetStartPoint());
             }
             catch (Exception ex)
             {
@@ -504,7 +504,7 @@ namespace App.CountSelection
 
         private void SlopeTool_MouseDown(object sender, MouseButtonEventArgs e)
         {
-            _slopeTool?.bsu(sender, e);
+            _slopeTool?.HandleMouseDown(sender, e);
         }
 
         /// <summary>
@@ -533,11 +533,11 @@ namespace App.CountSelection
         {
             try
             {
-                if (_rectanglesState.ank() == null)
+                if (_rectanglesState.GetEditingRectangle() == null)
                 {
-                    _rectanglesState.anl(rectangle);
-                    _rectanglesState.ann(SnapHelper.cek(position, rectangle, 10));
-                    _rectangleSnapshot = RectangleSnapshot.cds(rectangle);
+                    _rectanglesState.SetEditingRectangle(rectangle);
+                    _rectanglesState.SetHandle(SnapHelper.GetHandleAt(position, rectangle, 10));
+                    _rectangleSnapshot = RectangleSnapshot.Capture(rectangle);
                     // Selecting a rectangle gives it the current toolbar colour and width, and the
                     // snapshot taken just before lets undo bring back the old style.
                     bool restyled = false;
@@ -556,13 +556,13 @@ namespace App.CountSelection
                 }
                 else
                 {
-                    if (_rectangleSnapshot != null && _rectanglesState.ank() != null)
+                    if (_rectangleSnapshot != null && _rectanglesState.GetEditingRectangle() != null)
                     {
-                        _undoManager?.awp(_rectanglesState.ank(), ToolEnum.Rectangle, _rectangleSnapshot);
+                        _undoManager?.RecordModification(_rectanglesState.GetEditingRectangle(), ToolEnum.Rectangle, _rectangleSnapshot);
                         _rectangleSnapshot = null;
                     }
-                    _rectanglesState.anl(null);
-                    _rectanglesState.ann(RectangleEnum.None);
+                    _rectanglesState.SetEditingRectangle(null);
+                    _rectanglesState.SetHandle(RectangleEnum.None);
                     Log.Information(StringTable.bmt(-1893420595));
                 }
             }
@@ -583,7 +583,7 @@ namespace App.CountSelection
                 }
                 // For erase, the undo pair is the reverse of the one used when drawing: undo puts
                 // the rectangle back.
-                _undoManager?.awo(() => ReattachRectangle(rectangle), () => DetachRectangle(rectangle), ToolEnum.Rectangle);
+                _undoManager?.RecordAction(() => ReattachRectangle(rectangle), () => DetachRectangle(rectangle), ToolEnum.Rectangle);
                 rectangle.MouseLeftButtonDown -= Rectangle_MouseLeftButtonDown;
                 DrawingCanvas.Children.Remove(rectangle);
                 GetMovableRectangles().Remove(rectangle);
@@ -694,18 +694,18 @@ namespace App.CountSelection
                     if (mode == ModeEnum.SlopeAngle)
                     {
                         UpdateSlopePreview(position);
-                        if (_slopeTool?.btc() ?? false)
+                        if (_slopeTool?.IsLineSelected() ?? false)
                         {
-                            if (_slopeTool?.bsr() != null)
+                            if (_slopeTool?.GetSelectedLine() != null)
                             {
-                                _slopeTool.bsy(position);
+                                _slopeTool.MoveSelectedLine(position);
                             }
                         }
                     }
                 }
                 else
                 {
-                    _guideTool?.ahf(e, position, DrawingCanvas, Toolbar);
+                    _guideTool?.HandleMouseMove(e, position, DrawingCanvas, Toolbar);
                 }
                 HandleToolMove(position);
             }
@@ -718,7 +718,7 @@ namespace App.CountSelection
 
         private void UpdateSlopePreview(Point position)
         {
-            _slopeTool?.bsx(position);
+            _slopeTool?.UpdatePreview(position);
         }
 
         /// <summary>
@@ -729,25 +729,25 @@ namespace App.CountSelection
         {
             try
             {
-                if (_textTool?.zx() ?? false)
+                if (_textTool?.IsDragging() ?? false)
                 {
-                    _textTool.zt(position);
+                    _textTool.MoveTo(position);
                     return;
                 }
 
                 switch (Toolbar.GetTool())
                 {
                     case ToolEnum.Pen:
-                        _penTool.bnx(position);
+                        _penTool.ContinueStroke(position);
                         break;
                     case ToolEnum.Rectangle:
                         HandleRectangleMove(position);
                         break;
                     case ToolEnum.Line:
-                        _lineTool.bdd(position);
+                        _lineTool.UpdatePreview(position);
                         break;
                     case ToolEnum.Arrow:
-                        _arrowTool.cgb(position);
+                        _arrowTool.UpdatePreview(position);
                         break;
                 }
             }
@@ -764,12 +764,12 @@ namespace App.CountSelection
         /// </summary>
         private void HandleRectangleMove(Point position)
         {
-            if (_rectanglesState.ane().HasValue && !_rectanglesState.ang().HasValue)
+            if (_rectanglesState.GetStartPoint().HasValue && !_rectanglesState.GetEndPoint().HasValue)
             {
                 UpdateRectanglePreview(position);
                 return;
             }
-            if (_rectanglesState.ank() != null)
+            if (_rectanglesState.GetEditingRectangle() != null)
             {
                 ResizeRectangle(position);
             }
@@ -784,7 +784,7 @@ namespace App.CountSelection
         {
             try
             {
-                Rectangle rectangle = _rectanglesState.ank();
+                Rectangle rectangle = _rectanglesState.GetEditingRectangle();
                 if (rectangle == null)
                 {
                     return;
@@ -792,8 +792,8 @@ namespace App.CountSelection
                 // A rectangle taken off the canvas (by undo or clear) is no longer being resized.
                 if (!DrawingCanvas.Children.Contains(rectangle))
                 {
-                    _rectanglesState.anl(null);
-                    _rectanglesState.ann(RectangleEnum.None);
+                    _rectanglesState.SetEditingRectangle(null);
+                    _rectanglesState.SetHandle(RectangleEnum.None);
                     return;
                 }
                 // Removed and added again once its new size is set; this moves it to the top of
@@ -808,7 +808,7 @@ namespace App.CountSelection
                 double width = rectangle.ActualWidth;
                 double bottom = top + height;
                 double right = left + width;
-                RectangleEnum handle = _rectanglesState.anm();
+                RectangleEnum handle = _rectanglesState.GetHandle();
 
                 if (handle == RectangleEnum.Top || handle == RectangleEnum.TopLeft || handle == RectangleEnum.TopRight)
                 {
@@ -859,17 +859,17 @@ namespace App.CountSelection
         {
             try
             {
-                if (!_rectanglesState.ane().HasValue)
+                if (!_rectanglesState.GetStartPoint().HasValue)
                 {
                     return;
                 }
-                Rectangle preview = _rectanglesState.ani();
-                Point start = _rectanglesState.ane().Value;
+                Rectangle preview = _rectanglesState.GetPreviewRectangle();
+                Point start = _rectanglesState.GetStartPoint().Value;
                 if (DrawingCanvas.Children.Contains(preview))
                 {
                     DrawingCanvas.Children.Remove(preview);
                 }
-                preview.Stroke = RenderHelper.bel(Toolbar.GetColor());
+                preview.Stroke = RenderHelper.CreateBrush(Toolbar.GetColor());
                 preview.StrokeThickness = LineWidth;
                 preview.Width = Math.Abs(position.X - start.X);
                 preview.Height = Math.Abs(position.Y - start.Y);
@@ -901,13 +901,13 @@ namespace App.CountSelection
                 ClearTextTool();
                 ClearGuides();
                 DetachRectangleHandlers();
-                _guideTool?.ahs(DrawingCanvas);
-                _penTool?.boa();
-                _lineTool?.bdj();
-                _highlightTool?.ayi();
-                _textTool?.aac();
-                _arrowTool?.chp();
-                _slopeTool?.btp();
+                _guideTool?.ClearCanvas(DrawingCanvas);
+                _penTool?.Clear();
+                _lineTool?.Clear();
+                _highlightTool?.Clear();
+                _textTool?.Clear();
+                _arrowTool?.Clear();
+                _slopeTool?.Clear();
                 ResetDrawingState();
                 ClearCollections();
 
@@ -961,7 +961,7 @@ namespace App.CountSelection
                 {
                     DrawingCanvas.Children.Add(_phaseRuler);
                 }
-                _undoManager?.aws();
+                _undoManager?.ClearHistory();
                 UpdateLockStrips();
                 Log.Information(StringTable.bmt(-1893402425));
             }
@@ -974,13 +974,13 @@ namespace App.CountSelection
 
         private void ClearTextTool()
         {
-            _textTool.aab();
+            _textTool.RemoveAll();
         }
 
         private void ClearGuides()
         {
-            _guideTool?.ahr();
-            _slopeTool?.bto();
+            _guideTool?.Detach();
+            _slopeTool?.Detach();
         }
 
         /// <summary>
@@ -993,9 +993,9 @@ namespace App.CountSelection
             {
                 rectangle.MouseLeftButtonDown -= Rectangle_MouseLeftButtonDown;
             }
-            if (_rectanglesState.ani() != null)
+            if (_rectanglesState.GetPreviewRectangle() != null)
             {
-                _rectanglesState.ani().MouseLeftButtonDown -= Rectangle_MouseLeftButtonDown;
+                _rectanglesState.GetPreviewRectangle().MouseLeftButtonDown -= Rectangle_MouseLeftButtonDown;
             }
             foreach (Rectangle rectangle in DrawingCanvas.Children.OfType<Rectangle>())
             {
@@ -1005,16 +1005,16 @@ namespace App.CountSelection
 
         private void ResetDrawingState()
         {
-            _guideTool?.aht();
+            _guideTool?.ResetState();
             _drawingSlopeLine = false;
-            _rectanglesState.anf(null);
-            _rectanglesState.anh(null);
+            _rectanglesState.SetStartPoint(null);
+            _rectanglesState.SetEndPoint(null);
         }
 
         private void ClearCollections()
         {
-            _guideTool?.ahu();
-            _viewport?.cbh();
+            _guideTool?.ClearPoints();
+            _viewport?.Clear();
             _movablePointers.Clear();
             GetMovableRectangles().Clear();
         }
@@ -1122,7 +1122,7 @@ namespace App.CountSelection
             {
                 if (_phaseRuler != null)
                 {
-                    var bounds = RenderHelper.beg(_phaseRuler);
+                    var bounds = RenderHelper.GetPhaseRulerPlacement(_phaseRuler);
                     double width = bounds.Item1;
                     double left = bounds.Item4;
                     _pistonChart = new FiringOrderControl { Width = width, Height = height };
@@ -1156,7 +1156,7 @@ namespace App.CountSelection
                 int height = 250;
                 if (_pistonChart != null)
                 {
-                    var bounds = RenderHelper.beh(_pistonChart);
+                    var bounds = RenderHelper.GetPistonChartPlacement(_pistonChart);
                     double width = bounds.Item1;
                     double left = bounds.Item4;
                     _phaseRuler = new PhaseRuler { Width = width, Height = height };
@@ -1188,11 +1188,11 @@ namespace App.CountSelection
 
         private void Canvas_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            if (_guideTool != null && !_guideTool.ahw())
+            if (_guideTool != null && !_guideTool.IsDragging())
             {
-                _guideTool.ahv();
+                _guideTool.HandleMouseUp();
             }
-            _penTool.bnz();
+            _penTool.EndStroke();
         }
 
         private void Canvas_KeyDown(object sender, KeyEventArgs e)
@@ -1233,7 +1233,7 @@ namespace App.CountSelection
                     IsHitTestVisible = false
                 };
                 DrawingCanvas.Children.Insert(0, _leftLock);
-                _undoManager?.awl(_leftLock);
+                _undoManager?.RegisterElement(_leftLock);
             }
             if (_bottomLock == null)
             {
@@ -1243,7 +1243,7 @@ namespace App.CountSelection
                     IsHitTestVisible = false
                 };
                 DrawingCanvas.Children.Insert(0, _bottomLock);
-                _undoManager?.awl(_bottomLock);
+                _undoManager?.RegisterElement(_bottomLock);
             }
             UpdateLockStrips();
         }
@@ -1334,7 +1334,7 @@ namespace App.CountSelection
         {
             if (sender is ComboBox comboBox)
             {
-                WindowManager.cfk(comboBox, DrawingCanvas);
+                WindowManager.ApplyScale(comboBox, DrawingCanvas);
             }
         }
 
@@ -1354,7 +1354,7 @@ namespace App.CountSelection
                 {
                     CloseEditedImage();
                 }
-                WindowLauncher.nv(GetResultsWindow());
+                WindowLauncher.PlaceWindow(GetResultsWindow());
                 Hide();
                 GetResultsWindow().Show();
                 Log.Information(StringTable.bmt(-1893403831));
@@ -1480,7 +1480,7 @@ namespace App.CountSelection
 
                 RenderTargetBitmap renderTarget = new RenderTargetBitmap((int)DrawingCanvas.ActualWidth, (int)DrawingCanvas.ActualHeight, 96, 96, PixelFormats.Pbgra32);
                 renderTarget.Render(DrawingCanvas);
-                if (!RenderHelper.bei(image, out Int32Rect cropRect))
+                if (!RenderHelper.TryGetImageRect(image, out Int32Rect cropRect))
                 {
                     ShowError(StringTable.bmt(-1893404485));
                     Log.Warning(StringTable.bmt(-1893402793));
@@ -1488,7 +1488,7 @@ namespace App.CountSelection
                 }
 
                 CroppedBitmap cropped = new CroppedBitmap(renderTarget, cropRect);
-                SetExportPath(BitmapSaver.aka(cropped, GetImagePath()));
+                SetExportPath(BitmapSaver.SaveCropped(cropped, GetImagePath()));
                 EditingImage = false;
                 Log.Information(StringTable.bmt(-1893402625), GetImagePath());
             }
@@ -1528,7 +1528,7 @@ namespace App.CountSelection
         protected override void OnClosed(EventArgs e)
         {
             base.OnClosed(e);
-            WindowManager.cfl(UploadFiringOrder, ClearCanvas);
+            WindowManager.Cleanup(UploadFiringOrder, ClearCanvas);
             PreviewKeyDown -= MainWindow_PreviewKeyDown;
             DrawingCanvas.PreviewMouseRightButtonDown -= DrawingCanvas_PreviewMouseRightButtonDown;
             DrawingCanvas.MouseMove -= DrawingCanvas_MouseMove;
@@ -1538,15 +1538,15 @@ namespace App.CountSelection
             Toolbar.RemoveColorChangedHandler(Toolbar_ColorChanged);
             Toolbar.RemoveThicknessChangedHandler(Toolbar_ThicknessChanged);
             Toolbar.RemoveChartRequestedHandler(Toolbar_ChartRequested);
-            _undoManager?.awt();
-            _undoManager?.aws();
+            _undoManager?.Unsubscribe();
+            _undoManager?.ClearHistory();
             _editingImage = null;
             Log.Information(StringTable.bmt(-1893402885));
         }
 
         private void Toolbar_ChartRequested(object sender, EventArgs e)
         {
-            _guideTool?.ahp();
+            _guideTool?.Reset();
         }
 
         private void RotateLeft_Click(object sender, RoutedEventArgs e)
@@ -1644,7 +1644,7 @@ namespace App.CountSelection
             {
                 if (!TryCancelPendingEdit(true))
                 {
-                    _undoManager?.awq();
+                    _undoManager?.Undo();
                 }
                 e.Handled = true;
                 return;
@@ -1652,9 +1652,9 @@ namespace App.CountSelection
 
             if (e.Key == Key.Y && controlPressed)
             {
-                if ((_slopeTool?.btc() ?? false) || !TryCancelPendingEdit(true))
+                if ((_slopeTool?.IsLineSelected() ?? false) || !TryCancelPendingEdit(true))
                 {
-                    _undoManager?.awr();
+                    _undoManager?.Redo();
                 }
                 e.Handled = true;
                 return;
@@ -1676,39 +1676,39 @@ namespace App.CountSelection
         /// </summary>
         private bool TryCancelPendingEdit(bool includeSlope)
         {
-            if (_textTool?.zw() ?? false)
+            if (_textTool?.IsEditing() ?? false)
             {
-                _textTool.aad();
+                _textTool.Cancel();
                 return true;
             }
-            if (_textTool?.zx() ?? false)
+            if (_textTool?.IsDragging() ?? false)
             {
-                _textTool.aad();
+                _textTool.Cancel();
                 return true;
             }
             if (includeSlope && GetCurrentMode() == ModeEnum.SlopeAngle)
             {
-                if (_slopeTool?.btc() ?? false)
+                if (_slopeTool?.IsLineSelected() ?? false)
                 {
-                    _slopeTool.bte();
+                    _slopeTool.DeleteSelectedLine();
                     return true;
                 }
-                if (_slopeTool?.btr() ?? false)
+                if (_slopeTool?.IsDrawing() ?? false)
                 {
-                    _slopeTool.btq();
+                    _slopeTool.CancelCurrentLine();
                     return true;
                 }
             }
             if (GetCurrentMode() == ModeEnum.InCylinder)
             {
-                if (_guideTool?.ahw() ?? false)
+                if (_guideTool?.IsDragging() ?? false)
                 {
-                    _guideTool.ahx();
+                    _guideTool.CancelDrag();
                     return true;
                 }
-                if (_guideTool?.ahy() ?? false)
+                if (_guideTool?.HasPendingPoint() ?? false)
                 {
-                    _guideTool.ahz();
+                    _guideTool.RemovePendingPoint();
                     return true;
                 }
             }
@@ -1730,15 +1730,15 @@ namespace App.CountSelection
                 return;
             }
 
-            if (GetCurrentMode() == ModeEnum.SlopeAngle && (_slopeTool?.btr() ?? false))
+            if (GetCurrentMode() == ModeEnum.SlopeAngle && (_slopeTool?.IsDrawing() ?? false))
             {
-                _slopeTool.btq();
+                _slopeTool.CancelCurrentLine();
                 e.Handled = true;
                 return;
             }
-            if (GetCurrentMode() == ModeEnum.InCylinder && (_guideTool?.ahy() ?? false))
+            if (GetCurrentMode() == ModeEnum.InCylinder && (_guideTool?.HasPendingPoint() ?? false))
             {
-                _guideTool.ahz();
+                _guideTool.RemovePendingPoint();
                 e.Handled = true;
                 return;
             }
@@ -1756,27 +1756,27 @@ namespace App.CountSelection
         /// </summary>
         private void CancelCurrentTool()
         {
-            _penTool?.bob();
-            _lineTool?.bdk();
-            _arrowTool?.chr();
-            _textTool?.aad();
-            _slopeTool?.btq();
+            _penTool?.CancelStroke();
+            _lineTool?.CancelPreview();
+            _arrowTool?.CancelPreview();
+            _textTool?.Cancel();
+            _slopeTool?.CancelCurrentLine();
             if (Toolbar.GetTool() == ToolEnum.Rectangle)
             {
-                if (_rectanglesState.ane().HasValue && !_rectanglesState.ang().HasValue)
+                if (_rectanglesState.GetStartPoint().HasValue && !_rectanglesState.GetEndPoint().HasValue)
                 {
-                    if (DrawingCanvas.Children.Contains(_rectanglesState.ani()))
+                    if (DrawingCanvas.Children.Contains(_rectanglesState.GetPreviewRectangle()))
                     {
-                        DrawingCanvas.Children.Remove(_rectanglesState.ani());
+                        DrawingCanvas.Children.Remove(_rectanglesState.GetPreviewRectangle());
                     }
-                    _rectanglesState.anf(null);
+                    _rectanglesState.SetStartPoint(null);
                     Toolbar.EraserButton.Visibility = Visibility.Visible;
                     Toolbar.TextButton.Visibility = Visibility.Visible;
                 }
                 else
                 {
-                    _rectanglesState.anl(null);
-                    _rectanglesState.ann(RectangleEnum.None);
+                    _rectanglesState.SetEditingRectangle(null);
+                    _rectanglesState.SetHandle(RectangleEnum.None);
                 }
             }
             Toolbar.SetTool(ToolEnum.None);
@@ -1785,7 +1785,7 @@ namespace App.CountSelection
 
         private void DrawingCanvas_MouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
-            _viewport?.cbb(sender, e);
+            _viewport?.HandleMouseRightButtonDown(sender, e);
         }
 
         private void OnViewportChanged()
@@ -1796,29 +1796,29 @@ namespace App.CountSelection
 
         private void DrawingCanvas_MouseMove(object sender, MouseEventArgs e)
         {
-            _viewport?.cbf(sender, e);
+            _viewport?.HandleMouseMove(sender, e);
         }
 
         private void DrawingCanvas_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            _viewport?.cbg(sender, e);
+            _viewport?.HandleMouseUp(sender, e);
         }
 
         private void Toolbar_CountChanged(object sender, int count)
         {
-            _textTool?.aae(count);
+            _textTool?.SetFontSize(count);
             Log.Debug(StringTable.bmt(-1893403266), count);
         }
 
         private void Toolbar_FontChanged(object sender, FontFamily font)
         {
-            _textTool?.aaf(font);
+            _textTool?.SetFontFamily(font);
             Log.Debug(StringTable.bmt(-1893403375), font.Source);
         }
 
         private void Toolbar_ColorChanged(object sender, Color color)
         {
-            _textTool?.aag(color);
+            _textTool?.SetColor(color);
             Log.Debug(StringTable.bmt(-1893403188), color);
         }
 
@@ -1838,12 +1838,12 @@ namespace App.CountSelection
 
         private void UndoButton_Click(object sender, RoutedEventArgs e)
         {
-            _undoManager?.awq();
+            _undoManager?.Undo();
         }
 
         private void RedoButton_Click(object sender, RoutedEventArgs e)
         {
-            _undoManager?.awr();
+            _undoManager?.Redo();
         }
 
         private void UndoManager_PropertyChanged(object sender, PropertyChangedEventArgs e)

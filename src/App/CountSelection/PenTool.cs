@@ -34,13 +34,13 @@ namespace App.CountSelection
         }
 
         /// <summary>Starts a new stroke at the pressed point.</summary>
-        internal void bnw(MouseButtonEventArgs e)
+        internal void StartStroke(MouseButtonEventArgs e)
         {
             _isDrawing = true;
             _lastPoint = e.GetPosition(_canvas);
             _currentStroke = new Path
             {
-                Stroke = RenderHelper.bel(_toolbar.GetColor()),
+                Stroke = RenderHelper.CreateBrush(_toolbar.GetColor()),
                 StrokeThickness = _toolbar.GetCylinderCount(),
                 Data = new PathGeometry()
             };
@@ -49,7 +49,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Extends the stroke being drawn to the point.</summary>
-        internal void bnx(Point point)
+        internal void ContinueStroke(Point point)
         {
             if (_toolbar.GetTool() != ToolEnum.Pen || !_isDrawing || _currentStroke == null)
             {
@@ -58,7 +58,7 @@ namespace App.CountSelection
             // The button may have been released off the canvas, where no mouse-up ends the stroke.
             if (Mouse.LeftButton != MouseButtonState.Pressed)
             {
-                bnz();
+                EndStroke();
                 return;
             }
             if (_currentStroke.Data is PathGeometry geometry)
@@ -77,7 +77,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Removes, as one undo step, every stroke with a segment end within 10 DIP of the point.</summary>
-        internal void bny(Point point)
+        internal void EraseAt(Point point)
         {
             // Only segment end points are tested, so the middle of a long straight segment is not hit.
             List<Path> erased = _strokes
@@ -92,12 +92,12 @@ namespace App.CountSelection
                 return;
             }
             erased.ForEach(Detach);
-            _undoManager?.awo(() => erased.ForEach(Attach), () => erased.ForEach(Detach), ToolEnum.Pen);
+            _undoManager?.RecordAction(() => erased.ForEach(Attach), () => erased.ForEach(Detach), ToolEnum.Pen);
             Log.Information("Erased {Count} pen strokes", erased.Count);
         }
 
         /// <summary>Ends the stroke being drawn and records it for undo; a click without movement leaves nothing.</summary>
-        internal void bnz()
+        internal void EndStroke()
         {
             Path stroke = _currentStroke;
             _isDrawing = false;
@@ -111,11 +111,11 @@ namespace App.CountSelection
                 Detach(stroke);
                 return;
             }
-            _undoManager?.awo(() => Detach(stroke), () => Attach(stroke), ToolEnum.Pen);
+            _undoManager?.RecordAction(() => Detach(stroke), () => Attach(stroke), ToolEnum.Pen);
         }
 
         /// <summary>Takes every stroke off the canvas and forgets them.</summary>
-        internal void boa()
+        internal void Clear()
         {
             foreach (Path stroke in _strokes)
             {
@@ -127,7 +127,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Drops the stroke being drawn.</summary>
-        internal void bob()
+        internal void CancelStroke()
         {
             if (_isDrawing && _currentStroke != null)
             {

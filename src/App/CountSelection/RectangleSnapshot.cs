@@ -18,7 +18,7 @@ namespace App.CountSelection
         private double _strokeThickness;
 
         /// <summary>Captures the rectangle's current place, size, stroke brush and thickness.</summary>
-        internal static RectangleSnapshot cds(Rectangle rectangle)
+        internal static RectangleSnapshot Capture(Rectangle rectangle)
         {
             return new RectangleSnapshot
             {

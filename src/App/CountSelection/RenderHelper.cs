@@ -10,19 +10,19 @@ namespace App.CountSelection
     internal static class RenderHelper
     {
         /// <summary>Makes a solid brush of the colour.</summary>
-        internal static Brush bel(Color color)
+        internal static Brush CreateBrush(Color color)
         {
             return new SolidColorBrush(color);
         }
 
         /// <summary>Gets the phase ruler's placement on the canvas as (width, height, top, left), so the piston chart can line up with it.</summary>
-        internal static (double Width, double Height, double Top, double Left) beg(PhaseRuler ruler)
+        internal static (double Width, double Height, double Top, double Left) GetPhaseRulerPlacement(PhaseRuler ruler)
         {
             return (ruler.GetLastWidth(), ruler.GetLastHeight(), Canvas.GetTop(ruler), Canvas.GetLeft(ruler));
         }
 
         /// <summary>Gets the piston chart's placement on the canvas as (width, height, top, left), so the phase ruler can line up with it.</summary>
-        internal static (double Width, double Height, double Top, double Left) beh(FiringOrderControl chart)
+        internal static (double Width, double Height, double Top, double Left) GetPistonChartPlacement(FiringOrderControl chart)
         {
             return (chart.GetChartWidth(), chart.GetChartHeight(), Canvas.GetTop(chart), Canvas.GetLeft(chart));
         }
@@ -31,7 +31,7 @@ namespace App.CountSelection
         /// Gets the pixel area the image covers on its canvas (its turned footprint when rotated),
         /// cut to the canvas; false when the image has no position or size.
         /// </summary>
-        internal static bool bei(Image image, out Int32Rect bounds)
+        internal static bool TryGetImageRect(Image image, out Int32Rect bounds)
         {
             bounds = default;
             if (image == null)

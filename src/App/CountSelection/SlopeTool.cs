@@ -38,7 +38,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Sets the undo manager that records new, moved and removed measurements.</summary>
-        internal void bst(UndoManager undoManager)
+        internal void SetUndoManager(UndoManager undoManager)
         {
             _undoManager = undoManager;
         }
@@ -47,11 +47,11 @@ namespace App.CountSelection
         /// Canvas click in slope mode: with the eraser, drops a pending start dot; with no tool,
         /// drops a picked-up measurement, or else starts or finishes one.
         /// </summary>
-        internal void bsu(object sender, MouseButtonEventArgs e)
+        internal void HandleMouseDown(object sender, MouseButtonEventArgs e)
         {
             if (_toolbar.GetTool() == ToolEnum.Eraser)
             {
-                btq();
+                CancelCurrentLine();
                 return;
             }
             if (_toolbar.GetTool() != ToolEnum.None)
@@ -76,7 +76,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Moves the preview line's free end to the point while a measurement is in progress.</summary>
-        internal void bsx(Point point)
+        internal void UpdatePreview(Point point)
         {
             if (!_isDrawing)
             {
@@ -86,25 +86,25 @@ namespace App.CountSelection
             _previewLine.Y1 = _startPoint.Y;
             _previewLine.X2 = point.X;
             _previewLine.Y2 = point.Y;
-            _previewLine.Stroke = RenderHelper.bel(_toolbar.GetColor());
+            _previewLine.Stroke = RenderHelper.CreateBrush(_toolbar.GetColor());
             _previewLine.StrokeThickness = _toolbar.GetCylinderCount();
             BringToFront(_previewLine);
         }
 
         /// <summary>True while a measurement is picked up and follows the mouse.</summary>
-        internal bool btc()
+        internal bool IsLineSelected()
         {
             return _isMoving;
         }
 
         /// <summary>The picked-up measurement (line, angle text, start dot, end dot), or null.</summary>
-        internal Tuple<Line, TextBlock, Ellipse, Ellipse> bsr()
+        internal Tuple<Line, TextBlock, Ellipse, Ellipse> GetSelectedLine()
         {
             return _selected;
         }
 
         /// <summary>Moves the picked-up measurement with the mouse, keeping its parts' spacing.</summary>
-        internal void bsy(Point point)
+        internal void MoveSelectedLine(Point point)
         {
             if (!_isMoving || _selected == null)
             {
@@ -128,7 +128,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Removes the picked-up measurement as one undo step.</summary>
-        internal void bte()
+        internal void DeleteSelectedLine()
         {
             Tuple<Line, TextBlock, Ellipse, Ellipse> measure = _selected;
             _selected = null;
@@ -141,13 +141,13 @@ namespace App.CountSelection
         }
 
         /// <summary>True while a measurement has its start dot but no end yet.</summary>
-        internal bool btr()
+        internal bool IsDrawing()
         {
             return _isDrawing;
         }
 
         /// <summary>Drops the measurement in progress: its preview line and start dot.</summary>
-        internal void btq()
+        internal void CancelCurrentLine()
         {
             if (!_isDrawing)
             {
@@ -163,7 +163,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Detaches the click handlers of every measurement and lets go of a picked-up one.</summary>
-        internal void bto()
+        internal void Detach()
         {
             foreach (Tuple<Line, TextBlock, Ellipse, Ellipse> measure in _measures)
             {
@@ -175,7 +175,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Forgets every measurement and any measurement in progress.</summary>
-        internal void btp()
+        internal void Clear()
         {
             _measures.Clear();
             _startMarker = null;
@@ -193,13 +193,13 @@ namespace App.CountSelection
                 Y1 = _startPoint.Y,
                 X2 = endPoint.X,
                 Y2 = endPoint.Y,
-                Stroke = RenderHelper.bel(_toolbar.GetColor()),
+                Stroke = RenderHelper.CreateBrush(_toolbar.GetColor()),
                 StrokeThickness = _toolbar.GetCylinderCount()
             };
             TextBlock label = new TextBlock
             {
                 Text = string.Format("{0:F1}°", Angle(_startPoint, endPoint)),
-                Foreground = RenderHelper.bel(_toolbar.GetColor())
+                Foreground = RenderHelper.CreateBrush(_toolbar.GetColor())
             };
             // When the line rises to the right, the label is shifted left by 48 so it sits beside
             // the line rather than on it.
@@ -211,7 +211,7 @@ namespace App.CountSelection
 
             Tuple<Line, TextBlock, Ellipse, Ellipse> measure = Tuple.Create(line, label, _startMarker, CreateMarker(endPoint));
             Attach(measure);
-            _undoManager?.awo(() => Detach(measure), () => Attach(measure), ToolEnum.None);
+            _undoManager?.RecordAction(() => Detach(measure), () => Attach(measure), ToolEnum.None);
             Log.Information("Slope angle {Angle} measured", label.Text);
         }
 
@@ -239,7 +239,7 @@ namespace App.CountSelection
             {
                 Width = 10,
                 Height = 10,
-                Fill = RenderHelper.bel(_toolbar.GetColor())
+                Fill = RenderHelper.CreateBrush(_toolbar.GetColor())
             };
             Canvas.SetLeft(marker, center.X - 5);
             Canvas.SetTop(marker, center.Y - 5);
@@ -302,7 +302,7 @@ namespace App.CountSelection
             double deltaY = measure.Item1.Y1 - _moveFrom.Y;
             if (deltaX != 0 || deltaY != 0)
             {
-                _undoManager?.awo(() => Shift(measure, -deltaX, -deltaY), () => Shift(measure, deltaX, deltaY), ToolEnum.None);
+                _undoManager?.RecordAction(() => Shift(measure, -deltaX, -deltaY), () => Shift(measure, deltaX, deltaY), ToolEnum.None);
             }
         }
 
@@ -322,7 +322,7 @@ namespace App.CountSelection
         private void Erase(Tuple<Line, TextBlock, Ellipse, Ellipse> measure)
         {
             Detach(measure);
-            _undoManager?.awo(() => Attach(measure), () => Detach(measure), ToolEnum.None);
+            _undoManager?.RecordAction(() => Attach(measure), () => Detach(measure), ToolEnum.None);
             Log.Information("Slope angle measurement removed");
         }
 

@@ -10,7 +10,7 @@ namespace App.CountSelection
     internal static class SnapHelper
     {
         /// <summary>Gets the edge or corner of the rectangle within tolerance DIP of the point (canvas coordinates), or None.</summary>
-        internal static RectangleEnum cek(Point position, Rectangle rectangle, int tolerance)
+        internal static RectangleEnum GetHandleAt(Point position, Rectangle rectangle, int tolerance)
         {
             return RectangleHandles.Find(position.X, position.Y, Canvas.GetLeft(rectangle), Canvas.GetTop(rectangle),
                 rectangle.ActualWidth, rectangle.ActualHeight, tolerance);

@@ -39,26 +39,26 @@ namespace App.CountSelection
         }
 
         /// <summary>Sets the undo manager that records new, edited, moved and erased texts.</summary>
-        internal void yz(UndoManager undoManager)
+        internal void SetUndoManager(UndoManager undoManager)
         {
             _undoManager = undoManager;
         }
 
         /// <summary>Opens an empty text box at the clicked point.</summary>
-        internal void za(MouseButtonEventArgs e)
+        internal void StartText(MouseButtonEventArgs e)
         {
             Point position = e.GetPosition(_canvas);
             OpenEditor(string.Empty, position.X, position.Y, null);
         }
 
         /// <summary>True while a text is picked up and follows the mouse.</summary>
-        internal bool zx()
+        internal bool IsDragging()
         {
             return _dragged != null;
         }
 
         /// <summary>Centres the picked-up text on the point and brings it to the front.</summary>
-        internal void zt(Point point)
+        internal void MoveTo(Point point)
         {
             if (_dragged == null)
             {
@@ -71,13 +71,13 @@ namespace App.CountSelection
         }
 
         /// <summary>True while a text box is open.</summary>
-        internal bool zw()
+        internal bool IsEditing()
         {
             return _editors.Count > 0;
         }
 
         /// <summary>Takes every text and open text box off the canvas and detaches their handlers.</summary>
-        internal void aab()
+        internal void RemoveAll()
         {
             foreach (TextBlock text in _texts)
             {
@@ -92,7 +92,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Forgets every text, open text box and picked-up text.</summary>
-        internal void aac()
+        internal void Clear()
         {
             _texts.Clear();
             _editors.Clear();
@@ -100,7 +100,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Closes open text boxes without saving (an edited text comes back as it was) and puts a picked-up text back where it was.</summary>
-        internal void aad()
+        internal void Cancel()
         {
             foreach (TextBox editor in _editors.ToList())
             {
@@ -119,26 +119,26 @@ namespace App.CountSelection
         }
 
         /// <summary>Sets the font size of new texts and of the open text boxes.</summary>
-        internal void aae(int size)
+        internal void SetFontSize(int size)
         {
             _fontSize = size;
             _editors.ForEach(editor => editor.FontSize = size);
         }
 
         /// <summary>Sets the font of new texts and of the open text boxes.</summary>
-        internal void aaf(FontFamily fontFamily)
+        internal void SetFontFamily(FontFamily fontFamily)
         {
             _fontFamily = fontFamily;
             _editors.ForEach(editor => editor.FontFamily = fontFamily);
         }
 
         /// <summary>Sets the colour of new texts and of the open text boxes, with a backing that keeps them readable.</summary>
-        internal void aag(Color color)
+        internal void SetColor(Color color)
         {
             _color = color;
             _editors.ForEach(editor =>
             {
-                editor.Foreground = RenderHelper.bel(color);
+                editor.Foreground = RenderHelper.CreateBrush(color);
                 editor.Background = ContrastBrush(color);
             });
         }
@@ -149,7 +149,7 @@ namespace App.CountSelection
             {
                 Text = text,
                 Tag = original,
-                Foreground = RenderHelper.bel(_color),
+                Foreground = RenderHelper.CreateBrush(_color),
                 Background = ContrastBrush(_color),
                 FontFamily = _fontFamily,
                 FontSize = _fontSize
@@ -181,7 +181,7 @@ namespace App.CountSelection
             {
                 return;
             }
-            // Escape never arrives here: the window's PreviewKeyDown takes it and calls aad.
+            // Escape never arrives here: the window's PreviewKeyDown takes it and calls Cancel.
             if (e.Key != Key.Return)
             {
                 return;
@@ -200,7 +200,7 @@ namespace App.CountSelection
             TextBlock text = new TextBlock
             {
                 Text = editor.Text,
-                Foreground = RenderHelper.bel(_color),
+                Foreground = RenderHelper.CreateBrush(_color),
                 FontFamily = _fontFamily,
                 FontSize = _fontSize
             };
@@ -209,11 +209,11 @@ namespace App.CountSelection
             Attach(text);
             if (original == null)
             {
-                _undoManager?.awo(() => Detach(text), () => Attach(text), ToolEnum.Text);
+                _undoManager?.RecordAction(() => Detach(text), () => Attach(text), ToolEnum.Text);
             }
             else
             {
-                _undoManager?.awo(() => { Detach(text); Attach(original); }, () => { Detach(original); Attach(text); }, ToolEnum.Text);
+                _undoManager?.RecordAction(() => { Detach(text); Attach(original); }, () => { Detach(original); Attach(text); }, ToolEnum.Text);
             }
             Log.Information("Text placed at ({Left}, {Top})", Canvas.GetLeft(text), Canvas.GetTop(text));
         }
@@ -229,7 +229,7 @@ namespace App.CountSelection
             if (_toolbar.GetTool() == ToolEnum.Eraser)
             {
                 Detach(text);
-                _undoManager?.awo(() => Attach(text), () => Detach(text), ToolEnum.Text);
+                _undoManager?.RecordAction(() => Attach(text), () => Detach(text), ToolEnum.Text);
                 Log.Information("Text erased");
                 return;
             }
@@ -250,7 +250,7 @@ namespace App.CountSelection
             _dragged = null;
             if (from != to)
             {
-                _undoManager?.awo(() => MoveTo(text, from), () => MoveTo(text, to), ToolEnum.Text);
+                _undoManager?.RecordAction(() => MoveTo(text, from), () => MoveTo(text, to), ToolEnum.Text);
             }
         }
 

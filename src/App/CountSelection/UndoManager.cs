@@ -36,7 +36,7 @@ namespace App.CountSelection
         public bool CanRedo => _redoSteps.Count > 0;
 
         /// <summary>Records a change that has just been made as an undo/redo pair and drops the redo steps.</summary>
-        internal void awo(Action undo, Action redo, ToolEnum tool)
+        internal void RecordAction(Action undo, Action redo, ToolEnum tool)
         {
             _undoSteps.Push((undo, redo, tool));
             _redoSteps.Clear();
@@ -45,14 +45,14 @@ namespace App.CountSelection
         }
 
         /// <summary>Records a change of a rectangle's place, size or style, from the snapshot taken before it to its state now.</summary>
-        internal void awp(Rectangle rectangle, ToolEnum tool, RectangleSnapshot before)
+        internal void RecordModification(Rectangle rectangle, ToolEnum tool, RectangleSnapshot before)
         {
-            RectangleSnapshot after = RectangleSnapshot.cds(rectangle);
-            awo(() => before.Restore(rectangle), () => after.Restore(rectangle), tool);
+            RectangleSnapshot after = RectangleSnapshot.Capture(rectangle);
+            RecordAction(() => before.Restore(rectangle), () => after.Restore(rectangle), tool);
         }
 
         /// <summary>Registers an element (a lock strip) that undo and redo must never leave off the canvas.</summary>
-        internal void awl(UIElement element)
+        internal void RegisterElement(UIElement element)
         {
             if (!_registeredElements.Contains(element))
             {
@@ -61,7 +61,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Undoes the last recorded step and makes it redoable.</summary>
-        internal void awq()
+        internal void Undo()
         {
             if (_undoSteps.Count == 0)
             {
@@ -74,7 +74,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Redoes the last undone step and makes it undoable again.</summary>
-        internal void awr()
+        internal void Redo()
         {
             if (_redoSteps.Count == 0)
             {
@@ -87,7 +87,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Forgets every undo and redo step.</summary>
-        internal void aws()
+        internal void ClearHistory()
         {
             _undoSteps.Clear();
             _redoSteps.Clear();
@@ -95,7 +95,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Drops every PropertyChanged subscriber, so the closed window is no longer told of changes.</summary>
-        internal void awt()
+        internal void Unsubscribe()
         {
             PropertyChanged = null;
         }

@@ -31,7 +31,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Right button down: removes the guide whose handle was hit, or adds a guide when the click is on a lock strip.</summary>
-        internal void cbb(object sender, MouseButtonEventArgs e)
+        internal void HandleMouseRightButtonDown(object sender, MouseButtonEventArgs e)
         {
             Canvas canvas = (Canvas)sender;
             // Drawn rectangles are never turned into guides; only a guide handle reacts.
@@ -102,7 +102,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Mouse move: moves the grabbed guide with the mouse, its handle kept inside the canvas.</summary>
-        internal void cbf(object sender, MouseEventArgs e)
+        internal void HandleMouseMove(object sender, MouseEventArgs e)
         {
             if (_dragged == null)
             {
@@ -123,7 +123,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Left button up: lets go of the grabbed guide.</summary>
-        internal void cbg(object sender, MouseButtonEventArgs e)
+        internal void HandleMouseUp(object sender, MouseButtonEventArgs e)
         {
             if (_dragged != null)
             {
@@ -133,7 +133,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Forgets every guide and unhooks its handle; the canvas itself is emptied by its owner.</summary>
-        internal void cbh()
+        internal void Clear()
         {
             foreach (Guide guide in _guides)
             {

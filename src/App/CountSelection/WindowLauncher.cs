@@ -7,7 +7,7 @@ namespace App.CountSelection
     internal static class WindowLauncher
     {
         /// <summary>Places the window, before it is shown, as a normal window filling the work area, like the main window.</summary>
-        internal static void nv(Window window)
+        internal static void PlaceWindow(Window window)
         {
             Rect area = SystemParameters.WorkArea;
             window.WindowState = WindowState.Normal;

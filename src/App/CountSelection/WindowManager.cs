@@ -11,7 +11,7 @@ namespace App.CountSelection
     internal static class WindowManager
     {
         /// <summary>Fills the scale combo with 0 to 1 in steps of 0.1 and selects 0, which applies the first scale.</summary>
-        internal static void cfj(ComboBox comboBox)
+        internal static void InitializeScaleComboBox(ComboBox comboBox)
         {
             comboBox.ItemsSource = new List<double> { 0, 0.1, 0.2, 0.3, 0.4, 0.5, 0.6, 0.7, 0.8, 0.9, 1 };
             comboBox.SelectedIndex = 0;
@@ -22,7 +22,7 @@ namespace App.CountSelection
         /// Sets the canvas background opacity from the selected scale step (index 3 gives alpha
         /// 0.3 x 255 = 76); alpha never drops below 1, so a "0" canvas still takes mouse clicks.
         /// </summary>
-        internal static void cfk(ComboBox comboBox, Canvas canvas)
+        internal static void ApplyScale(ComboBox comboBox, Canvas canvas)
         {
             if (comboBox.SelectedIndex < 0)
             {
@@ -39,13 +39,13 @@ namespace App.CountSelection
         }
 
         /// <summary>Makes the window fill the work area (a maximize that leaves the taskbar visible).</summary>
-        internal static void cfh(Window window)
+        internal static void ApplyFakeMaximize(Window window)
         {
             SetBounds(window, SystemParameters.WorkArea);
         }
 
         /// <summary>Turns a real maximize into a normal window that fills the work area.</summary>
-        internal static void cfi(Window window)
+        internal static void HandleStateChanged(Window window)
         {
             if (window.WindowState != WindowState.Maximized)
             {
@@ -56,7 +56,7 @@ namespace App.CountSelection
         }
 
         /// <summary>Runs the close-time cleanup: first the firing-order upload, then the canvas clear.</summary>
-        internal static void cfl(Action uploadFiringOrder, Action clearCanvas)
+        internal static void Cleanup(Action uploadFiringOrder, Action clearCanvas)
         {
             uploadFiringOrder?.Invoke();
             clearCanvas?.Invoke();
