@@ -118,7 +118,7 @@ namespace App.CountSelection
         /// </summary>
         private void BuildArrow(Path path, Point tail, Point head)
         {
-            double thickness = _toolbar.GetCylinderCount();
+            double thickness = _toolbar.GetLineWidth();
             PathGeometry geometry = new PathGeometry();
             geometry.Figures.Add(new PathFigure(tail, new[] { new LineSegment(head, true) }, false));
             Vector back = tail - head;

@@ -49,7 +49,7 @@ namespace App.CountSelection
                 X2 = position.X,
                 Y2 = position.Y,
                 Stroke = RenderHelper.CreateBrush(_toolbar.GetColor()),
-                StrokeThickness = _toolbar.GetCylinderCount()
+                StrokeThickness = _toolbar.GetLineWidth()
             };
             _canvas.Children.Remove(_previewLine);
             Attach(line);
@@ -70,7 +70,7 @@ namespace App.CountSelection
             _previewLine.X2 = point.X;
             _previewLine.Y2 = point.Y;
             _previewLine.Stroke = RenderHelper.CreateBrush(_toolbar.GetColor());
-            _previewLine.StrokeThickness = _toolbar.GetCylinderCount();
+            _previewLine.StrokeThickness = _toolbar.GetLineWidth();
             // Removed and added again so the preview stays on top.
             _canvas.Children.Remove(_previewLine);
             _canvas.Children.Add(_previewLine);

@@ -102,7 +102,7 @@ namespace App.CountSelection
             if (LicenseService2.td(FeatureFlag.InCylinder))
             {
                 _guideTool = new GuideTool(DrawingCanvas, Toolbar);
-                _guideTool.SetChangedCallback(RefreshToolbarCharts);
+                _guideTool.SetChangedCallback(RefreshToolbarReset);
                 _guideTool.SetUndoManager(_undoManager);
             }
 
@@ -121,11 +121,11 @@ namespace App.CountSelection
 
             DrawingCanvas.MouseLeftButtonUp += DrawingCanvas_MouseLeftButtonUp;
 
-            Toolbar.AddCountChangedHandler(Toolbar_CountChanged);
+            Toolbar.AddFontSizeChangedHandler(Toolbar_FontSizeChanged);
             Toolbar.AddFontChangedHandler(Toolbar_FontChanged);
             Toolbar.AddColorChangedHandler(Toolbar_ColorChanged);
             Toolbar.AddThicknessChangedHandler(Toolbar_ThicknessChanged);
-            Toolbar.AddChartRequestedHandler(Toolbar_ChartRequested);
+            Toolbar.AddResetRequestedHandler(Toolbar_ResetRequested);
             // A mode change from the toolbar goes through SwitchMode, which clears the canvas when
             // the mode really changes.
             Toolbar.AddModeChangedHandler((sender, mode) => SwitchMode(mode));
@@ -178,10 +178,10 @@ namespace App.CountSelection
         }
 
         /// <summary>
-        /// Charts need InCylinder mode, a guide tool, and a count of at least 2 from the guide
-        /// tool.
+        /// The guide reset needs InCylinder mode, a guide tool, and a count of at least 2 from the
+        /// guide tool.
         /// </summary>
-        private bool CanShowCharts()
+        private bool CanResetGuides()
         {
             return GetCurrentMode() == ModeEnum.InCylinder && _guideTool != null && _guideTool.GetPointCount() >= 2;
         }
@@ -274,9 +274,9 @@ namespace App.CountSelection
 
         public List<ComboItem> LineWidthOptions => _lineWidthOptions;
 
-        private void RefreshToolbarCharts()
+        private void RefreshToolbarReset()
         {
-            Toolbar.RefreshChartVisibility();
+            Toolbar.RefreshResetVisibility();
         }
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
@@ -301,7 +301,7 @@ namespace App.CountSelection
         {
             Toolbar.SetOnToolChosen(ApplyPinned);
             Toolbar.SetOnChartChanged(OnChartChanged);
-            Toolbar.SetChartAvailability(CanShowCharts);
+            Toolbar.SetResetAvailability(CanResetGuides);
             WindowManager.InitializeScaleComboBox(ScaleComboBox);
             WindowManager.ApplyFakeMaximize(this);
             ApplyPinned(true);
@@ -1533,18 +1533,18 @@ namespace App.CountSelection
             DrawingCanvas.PreviewMouseRightButtonDown -= DrawingCanvas_PreviewMouseRightButtonDown;
             DrawingCanvas.MouseMove -= DrawingCanvas_MouseMove;
             StateChanged -= MainWindow_StateChanged;
-            Toolbar.RemoveCountChangedHandler(Toolbar_CountChanged);
+            Toolbar.RemoveFontSizeChangedHandler(Toolbar_FontSizeChanged);
             Toolbar.RemoveFontChangedHandler(Toolbar_FontChanged);
             Toolbar.RemoveColorChangedHandler(Toolbar_ColorChanged);
             Toolbar.RemoveThicknessChangedHandler(Toolbar_ThicknessChanged);
-            Toolbar.RemoveChartRequestedHandler(Toolbar_ChartRequested);
+            Toolbar.RemoveResetRequestedHandler(Toolbar_ResetRequested);
             _undoManager?.Unsubscribe();
             _undoManager?.ClearHistory();
             _editingImage = null;
             Log.Information(StringTable.bmt(-1893402885));
         }
 
-        private void Toolbar_ChartRequested(object sender, EventArgs e)
+        private void Toolbar_ResetRequested(object sender, EventArgs e)
         {
             _guideTool?.Reset();
         }
@@ -1804,7 +1804,7 @@ namespace App.CountSelection
             _viewport?.HandleMouseUp(sender, e);
         }
 
-        private void Toolbar_CountChanged(object sender, int count)
+        private void Toolbar_FontSizeChanged(object sender, int count)
         {
             _textTool?.SetFontSize(count);
             Log.Debug(StringTable.bmt(-1893403266), count);

@@ -41,7 +41,7 @@ namespace App.CountSelection
             _currentStroke = new Path
             {
                 Stroke = RenderHelper.CreateBrush(_toolbar.GetColor()),
-                StrokeThickness = _toolbar.GetCylinderCount(),
+                StrokeThickness = _toolbar.GetLineWidth(),
                 Data = new PathGeometry()
             };
             _canvas.Children.Add(_currentStroke);
@@ -72,7 +72,7 @@ namespace App.CountSelection
                 }
                 figure.Segments.Add(new LineSegment(point, true));
             }
-            _currentStroke.StrokeThickness = _toolbar.GetCylinderCount();
+            _currentStroke.StrokeThickness = _toolbar.GetLineWidth();
             _lastPoint = point;
         }
 

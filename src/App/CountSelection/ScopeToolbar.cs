@@ -11,7 +11,7 @@ using System.Windows.Media;
 
 namespace App.CountSelection {
     /// <summary>
-    /// Interaction logic for Choose.xaml
+    /// Interaction logic for ScopeToolbar.xaml
     /// </summary>
     public sealed partial class ScopeToolbar : UserControl {
         #region Fields
@@ -28,7 +28,7 @@ namespace App.CountSelection {
 
         private Action<ChartKind> onChartChanged;
 
-        private Func<bool> chartAvailability;
+        private Func<bool> resetAvailability;
 
         /// <summary>
         /// The chart last selected, typed as an object.
@@ -44,9 +44,9 @@ namespace App.CountSelection {
 
             DataContext = this;
             // The availability delegate cannot be set yet at this point, so the button starts
-            // collapsed. RefreshChartVisibility must be called after SetChartAvailability to show
+            // collapsed. RefreshResetVisibility must be called after SetResetAvailability to show
             // it.
-            ShowChartButton.Visibility = IsChartAvailable ? Visibility.Visible : Visibility.Collapsed;
+            ResetButton.Visibility = IsResetAvailable ? Visibility.Visible : Visibility.Collapsed;
 
             // The brush must be set before the picker colour below. Setting the picker raises the
             // XAML SelectedColorChanged handler, which calls UpdateToolButtons, and that handler
@@ -71,7 +71,7 @@ namespace App.CountSelection {
                 if (e.NewValue.HasValue)
                     ColorChanged?.Invoke(this, e.NewValue.Value);
             };
-            CylinderCountControl.AddItemChanged(CylinderCount_SelectionChanged);
+            LineWidthSelector.AddItemChanged(LineWidthSelector_SelectionChanged);
             // The registered default is InCylinder, so this assignment changes the value and runs
             // the callback. No handlers can be attached yet, so the only effect is the starting
             // mode of None.
@@ -94,7 +94,7 @@ namespace App.CountSelection {
 
         #region Events
 
-        private event EventHandler<int> CountChanged;
+        private event EventHandler<int> FontSizeChanged;
 
         private event EventHandler<FontFamily> FontChanged;
 
@@ -102,13 +102,13 @@ namespace App.CountSelection {
 
         private event EventHandler<double> ThicknessChanged;
 
-        private event EventHandler ChartRequested;
+        private event EventHandler ResetRequested;
 
         private event EventHandler<ModeEnum> ModeChanged;
 
-        public void AddCountChangedHandler(EventHandler<int> handler) => CountChanged += handler;
+        public void AddFontSizeChangedHandler(EventHandler<int> handler) => FontSizeChanged += handler;
 
-        public void RemoveCountChangedHandler(EventHandler<int> handler) => CountChanged -= handler;
+        public void RemoveFontSizeChangedHandler(EventHandler<int> handler) => FontSizeChanged -= handler;
 
         public void AddFontChangedHandler(EventHandler<FontFamily> handler) => FontChanged += handler;
 
@@ -122,9 +122,9 @@ namespace App.CountSelection {
 
         public void RemoveThicknessChangedHandler(EventHandler<double> handler) => ThicknessChanged -= handler;
 
-        public void AddChartRequestedHandler(EventHandler handler) => ChartRequested += handler;
+        public void AddResetRequestedHandler(EventHandler handler) => ResetRequested += handler;
 
-        public void RemoveChartRequestedHandler(EventHandler handler) => ChartRequested -= handler;
+        public void RemoveResetRequestedHandler(EventHandler handler) => ResetRequested -= handler;
 
         public void AddModeChangedHandler(EventHandler<ModeEnum> handler) => ModeChanged += handler;
 
@@ -203,7 +203,7 @@ namespace App.CountSelection {
         /// </summary>
         public FontFamily GetSelectedFont() => FontComboBox.SelectedItem as FontFamily ?? new FontFamily("Arial");
 
-        public int GetCylinderCount() => CylinderCountControl.ParseSelectedCount();
+        public int GetLineWidth() => LineWidthSelector.ParseSelectedCount();
 
         /// <summary>
         /// Gets the delegate called when a chart is selected.
@@ -339,13 +339,13 @@ namespace App.CountSelection {
             var filePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Filename);
             try {
                 if (File.Exists(filePath)) {
-                    using (var ip = File.OpenText(filePath)) {
+                    using (var reader = File.OpenText(filePath)) {
                         // Reads only the first line, with the invariant culture, to match the
                         // number SaveColor writes. An empty file gives a null line, which is
                         // parsed as "0".
-                        int z = int.Parse(ip.ReadLine() ?? "0", CultureInfo.InvariantCulture);
+                        int colorCode = int.Parse(reader.ReadLine() ?? "0", CultureInfo.InvariantCulture);
                         Log.Information("Read RulerColor from file {FilePath}", filePath);
-                        return ColorParser.ToRgb(z);
+                        return ColorParser.ToRgb(colorCode);
                     }
                 }
                 // A missing file gives (255, 0, 0), not null. Null is returned only from the catch
@@ -380,23 +380,17 @@ namespace App.CountSelection {
         }
 
         private void SizeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e) {
-            CountChanged?.Invoke(this, GetSelectedSize());
+            FontSizeChanged?.Invoke(this, GetSelectedSize());
         }
 
         private void FontComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e) {
             FontChanged?.Invoke(this, GetSelectedFont());
         }
 
-        private void CylinderCount_SelectionChanged(object sender, SelectionChangedEventArgs e) {
-            // The thickness sent to handlers equals the selected cylinder count. For example, 6
-            // cylinders gives 6.0.
-            double thickness = 1d;
-
-            int count = CylinderCountControl.GetCount();
-
-            thickness = count;
-
-            ThicknessChanged?.Invoke(this, thickness);
+        private void LineWidthSelector_SelectionChanged(object sender, SelectionChangedEventArgs e) {
+            // The thickness sent to handlers equals the selected width. For example, "6x" gives
+            // 6.0.
+            ThicknessChanged?.Invoke(this, LineWidthSelector.GetCount());
         }
 
         private void PistonChartToggle_Checked(object sender, RoutedEventArgs e) {
@@ -434,18 +428,18 @@ namespace App.CountSelection {
         /// <summary>
         /// False when no delegate is set. The delegate is called again on every read.
         /// </summary>
-        public bool IsChartAvailable => GetChartAvailability() != null && GetChartAvailability()();
+        public bool IsResetAvailable => GetResetAvailability() != null && GetResetAvailability()();
 
         /// <summary>
-        /// Gets the delegate that decides whether the chart button is shown.
+        /// Gets the delegate that decides whether the reset button is shown.
         /// </summary>
-        public Func<bool> GetChartAvailability() => chartAvailability;
+        public Func<bool> GetResetAvailability() => resetAvailability;
 
         /// <summary>
-        /// Sets the delegate that decides whether the chart button is shown.
+        /// Sets the delegate that decides whether the reset button is shown.
         /// </summary>
-        public void SetChartAvailability(Func<bool> availability) {
-            chartAvailability = availability;
+        public void SetResetAvailability(Func<bool> availability) {
+            resetAvailability = availability;
         }
 
         /// <summary>
@@ -461,12 +455,12 @@ namespace App.CountSelection {
             chartValue = v;
         }
 
-        private void ShowChartButton_Click(object sender, RoutedEventArgs e) {
-            ChartRequested?.Invoke(this, EventArgs.Empty);
+        private void ResetButton_Click(object sender, RoutedEventArgs e) {
+            ResetRequested?.Invoke(this, EventArgs.Empty);
         }
 
-        internal void RefreshChartVisibility() {
-            ShowChartButton.Visibility = IsChartAvailable ? Visibility.Visible : Visibility.Collapsed;
+        internal void RefreshResetVisibility() {
+            ResetButton.Visibility = IsResetAvailable ? Visibility.Visible : Visibility.Collapsed;
         }
 
         /// <summary>

@@ -87,7 +87,7 @@ namespace App.CountSelection
             _previewLine.X2 = point.X;
             _previewLine.Y2 = point.Y;
             _previewLine.Stroke = RenderHelper.CreateBrush(_toolbar.GetColor());
-            _previewLine.StrokeThickness = _toolbar.GetCylinderCount();
+            _previewLine.StrokeThickness = _toolbar.GetLineWidth();
             BringToFront(_previewLine);
         }
 
@@ -194,7 +194,7 @@ namespace App.CountSelection
                 X2 = endPoint.X,
                 Y2 = endPoint.Y,
                 Stroke = RenderHelper.CreateBrush(_toolbar.GetColor()),
-                StrokeThickness = _toolbar.GetCylinderCount()
+                StrokeThickness = _toolbar.GetLineWidth()
             };
             TextBlock label = new TextBlock
             {
