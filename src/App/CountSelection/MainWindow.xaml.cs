@@ -66,7 +66,7 @@ namespace App.CountSelection
         /// Every finished rectangle is added here and removed on erase or undo; ClearCanvas
         /// detaches their click handlers before emptying it.
         /// </summary>
-        private readonly List<Rectangle> _movableBoxTextBlocks = new List<Rectangle>();
+        private readonly List<Rectangle> _movableRectangles = new List<Rectangle>();
         /// <summary>
         /// Holds the rectangle in progress: a start point, an end point, a preview shape, and the
         /// rectangle and handle being resized.
@@ -168,7 +168,7 @@ namespace App.CountSelection
 
         private List<Rectangle> GetMovableRectangles()
         {
-            return _movableBoxTextBlocks;
+            return _movableRectangles;
         }
 
         public Tuple<Line, TextBlock, Ellipse, Ellipse> SelectedSlopeLine
@@ -1804,10 +1804,10 @@ namespace App.CountSelection
             _viewport?.HandleMouseUp(sender, e);
         }
 
-        private void Toolbar_FontSizeChanged(object sender, int count)
+        private void Toolbar_FontSizeChanged(object sender, int size)
         {
-            _textTool?.SetFontSize(count);
-            Log.Debug(StringTable.bmt(-1893403266), count);
+            _textTool?.SetFontSize(size);
+            Log.Debug(StringTable.bmt(-1893403266), size);
         }
 
         private void Toolbar_FontChanged(object sender, FontFamily font)
