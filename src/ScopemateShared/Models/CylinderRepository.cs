@@ -21,13 +21,13 @@ namespace ScopemateShared.Models
             _current = cylinderCount;
         }
 
-        /// <summary>The four strokes, left to right, of the cylinder at a 1-based firing place of an engine with <paramref name="current"/> cylinders.</summary>
-        public static List<CombustionEvent> GetEventsForCylinder(int current, int firingPlace)
+        /// <summary>The four strokes, left to right, of the cylinder at a 1-based firing place of an engine with <paramref name="cylinderCount"/> cylinders.</summary>
+        public static List<CombustionEvent> GetEventsForCylinder(int cylinderCount, int firingPlace)
         {
             var events = new List<CombustionEvent>();
             foreach (EngineStroke stroke in Enum.GetValues<EngineStroke>())
             {
-                foreach (var (start, end) in FiringMath.GetStrokePieces(current, firingPlace - 1, stroke))
+                foreach (var (start, end) in FiringMath.GetStrokePieces(cylinderCount, firingPlace - 1, stroke))
                 {
                     events.Add(new CombustionEvent(start, end, stroke));
                 }
