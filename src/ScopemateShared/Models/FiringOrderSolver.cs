@@ -6,9 +6,9 @@ namespace ScopemateShared.Models
     public static class FiringOrderSolver
     {
         /// <summary>The cylinder numbers by firing place: the order rotated so the starting chamber fires first.</summary>
-        public static int[] Solve(int[] firingOrder, int offset)
+        public static int[] Solve(int[] firingOrder, int startingChamber)
         {
-            int first = GetStartIndex(firingOrder, offset);
+            int first = GetStartIndex(firingOrder, startingChamber);
             int count = firingOrder.Length;
             int[] solved = new int[count];
             for (int place = 0; place < count; place++)
@@ -22,9 +22,9 @@ namespace ScopemateShared.Models
         /// Per firing place (from the starting chamber), the degrees its cylinder fires after the first cylinder
         /// of the order, e.g. 1-3-4-2 starting at 4 gives 360, 540, 0, 180.
         /// </summary>
-        public static int[] GetCylinderOffsets(int[] firingOrder, int rotationOffset)
+        public static int[] GetCylinderOffsets(int[] firingOrder, int startingChamber)
         {
-            int first = GetStartIndex(firingOrder, rotationOffset);
+            int first = GetStartIndex(firingOrder, startingChamber);
             int count = firingOrder.Length;
             int[] offsets = new int[count];
             for (int place = 0; place < count; place++)
