@@ -34,9 +34,8 @@ namespace Xceed.Wpf.Toolkit
             foreach (var color in typeof(Colors).GetProperties(BindingFlags.Public | BindingFlags.Static)
                          .Select(p => (Color)p.GetValue(null)).Where(c => c.A == 255).Distinct())
             {
-                var chosen = color;
-                var cell = new Button { Width = 18, Height = 18, Margin = new Thickness(1), Background = new SolidColorBrush(chosen), ToolTip = chosen.ToString() };
-                cell.Click += (s, e) => { SelectedColor = chosen; popup.IsOpen = false; };
+                var cell = new Button { Width = 18, Height = 18, Margin = new Thickness(1), Background = new SolidColorBrush(color), ToolTip = color.ToString() };
+                cell.Click += (s, e) => { SelectedColor = color; popup.IsOpen = false; };
                 palette.Children.Add(cell);
             }
             var root = new Grid();
