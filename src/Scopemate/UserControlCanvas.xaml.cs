@@ -589,33 +589,33 @@ namespace Scopemate
         private void UpDownOffsetX_ValueChanged(
             object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            var newWidth = Convert.ToDouble(e.NewValue);
+            var newX = Convert.ToDouble(e.NewValue);
 
             var selectedControl = GetSelectedImageControl();
-            if (selectedControl != null && !double.IsNaN(newWidth))
+            if (selectedControl != null && !double.IsNaN(newX))
             {
                 SetPositionForThisUiElementInCanvas(
-                    selectedControl, newWidth,
+                    selectedControl, newX,
                     selectedControl != null ? Canvas.GetTop(selectedControl) : 0.0);
 
-                Serilog.Log.Debug("Horizontal offset changed to {Value}", newWidth);
+                Serilog.Log.Debug("Horizontal offset changed to {Value}", newX);
             }
         }
 
         private void UpDownOffsetY_ValueChanged(
             object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            var newHeight = Convert.ToDouble(e.NewValue);
+            var newY = Convert.ToDouble(e.NewValue);
 
             var selectedControl = GetSelectedImageControl();
-            if (selectedControl != null && !double.IsNaN(newHeight))
+            if (selectedControl != null && !double.IsNaN(newY))
             {
                 SetPositionForThisUiElementInCanvas(
                     selectedControl,
                     selectedControl != null ? Canvas.GetLeft(selectedControl) : 0.0,
-                    newHeight);
+                    newY);
 
-                Serilog.Log.Debug("Vertical offset changed to {Value}", newHeight);
+                Serilog.Log.Debug("Vertical offset changed to {Value}", newY);
             }
         }
 
