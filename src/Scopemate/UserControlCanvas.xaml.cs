@@ -374,7 +374,7 @@ namespace Scopemate
                     }
                     var selectedImage = GetSelectedImageControl();
 
-                    if (selectedImage != null && (object)selectedImage == (object)image)
+                    if (selectedImage != null && selectedImage == image)
                     {
                         // Begin dragging
                         isDragging = true;
