@@ -19,7 +19,7 @@ namespace Scopemate
     {
         #region Window Chrome & Layout
 
-        private void HeaderBorder_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // Only the window itself starts a drag, and only while the toolbar is dimmed
             // ("locked") is dragging blocked, so clicks that bubble up from child controls still
