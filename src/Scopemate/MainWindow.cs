@@ -337,7 +337,7 @@ namespace Scopemate
 
             if (e.Key == Key.Return)
             {
-                TextBox_HandleLeftMouseDown(textBox, left, top);
+                CommitTextBox(textBox, left, top);
                 Keyboard.Focus(CanvasArea);
             }
             else if (e.Key == Key.Escape)
@@ -763,7 +763,7 @@ namespace Scopemate
 
         #region Text Event Handlers
 
-        private void TextBox_HandleLeftMouseDown(TextBox textBox, double left, double top)
+        private void CommitTextBox(TextBox textBox, double left, double top)
         {
             try
             {
@@ -813,7 +813,7 @@ namespace Scopemate
                     _attachedTextBlock = null;
                 var left = Canvas.GetLeft(textBlock);
                 var top = Canvas.GetTop(textBlock);
-                TextBlock_HandleLeftMouseDown(textBlock, left, top);
+                EditTextBlock(textBlock, left, top);
             }
             else if (_attachedTextBlock != (TextBlock)sender)
             {
@@ -826,7 +826,7 @@ namespace Scopemate
             evt.Handled = true;
         }
 
-        void TextBlock_HandleLeftMouseDown(TextBlock textBlock, double left, double top)
+        void EditTextBlock(TextBlock textBlock, double left, double top)
         {
             var textBox = new TextBox
             {
@@ -863,7 +863,7 @@ namespace Scopemate
 
             if (e.Key == Key.Return)
             {
-                TextBox_HandleLeftMouseDown(textBox, left, top);
+                CommitTextBox(textBox, left, top);
                 Keyboard.Focus(CanvasArea);
             }
             else if (e.Key == Key.Escape)
