@@ -950,7 +950,6 @@ namespace Scopemate
         {
             if (toolbar.SelectedTool == ToolEnum.Pen && _isPenDrawing)
             {
-                var currentPoint = currentPosition;
                 if (_drawingPenStroke?.Data is PathGeometry geometry) {
                     var figure = geometry.Figures.FirstOrDefault();
                     // The first move creates the figure starting at the mouse-down point; later
@@ -961,12 +960,12 @@ namespace Scopemate
                         geometry.Figures.Add(figure);
                     }
 
-                    figure.Segments.Add(new LineSegment(currentPoint, isStroked: true));
+                    figure.Segments.Add(new LineSegment(currentPosition, isStroked: true));
                 }
                 // The thickness follows the current width, so changing the width mid-stroke
                 // restyles the whole stroke.
                 _drawingPenStroke.StrokeThickness = LineWidth;
-                _penLastPoint = currentPoint;
+                _penLastPoint = currentPosition;
             }
         }
 
