@@ -424,10 +424,10 @@ namespace Annotator
         }
         public void Dispose()
         {
-            Dispose2(true);
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
-        protected void Dispose2(bool disposing)
+        protected void Dispose(bool disposing)
         {
             // The finalizer passes false, so UI objects are touched only on an explicit Dispose.
             // _disposedValue turns repeat calls into no-ops.
@@ -455,7 +455,7 @@ namespace Annotator
         }
         ~BulkTransparencyImageOverlap()
         {
-            Dispose2(false);
+            Dispose(false);
         }
 
         private void ScaleNumberBox_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
