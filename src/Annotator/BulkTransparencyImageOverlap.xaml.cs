@@ -245,9 +245,7 @@ namespace Annotator
         }
         private Image GetSelectedImage()
         {
-            var _selectedComboBoxItem = nameSelector.SelectedItem;
-
-            if (_selectedComboBoxItem is string selectedComboBox)
+            if (nameSelector.SelectedItem is string selectedComboBox)
             {
                 // A missing name gives a default tuple, so null is returned.
                 return _transparencyImages.FirstOrDefault(imageInfo => imageInfo.ImageName == selectedComboBox).Image;
@@ -379,22 +377,21 @@ namespace Annotator
         }
         internal void SetImageSource(TransparencyImageInfo transparencyImageInfo, BitmapImage bitmapImage)
         {
-            var transparencyImageInfoProperty = transparencyImageInfo;
             Log.Information(@"[TransparencyImageView][OnTransparencyBitmapUpdate] Updating bitmap for image {name}",
-                transparencyImageInfoProperty?.Name);
+                transparencyImageInfo?.Name);
             var imageFound = _transparencyImages
-                .FirstOrDefault(x => x.Image == transparencyImageInfoProperty.ImageControl).Image;
+                .FirstOrDefault(x => x.Image == transparencyImageInfo.ImageControl).Image;
             // The size comes from the current TransparentBitmap before Source is replaced, and
             // only while unset, so the new bitmap takes over the existing box.
-            if(imageFound is not null && transparencyImageInfoProperty?.TransparentBitmap is not null)
+            if(imageFound is not null && transparencyImageInfo?.TransparentBitmap is not null)
             {
                 if (double.IsNaN(imageFound.Width))
                 {
-                    imageFound.Width = transparencyImageInfoProperty.TransparentBitmap.Width;
+                    imageFound.Width = transparencyImageInfo.TransparentBitmap.Width;
                 }
                 if (double.IsNaN(imageFound.Height))
                 {
-                    imageFound.Height = transparencyImageInfoProperty.TransparentBitmap.Height;
+                    imageFound.Height = transparencyImageInfo.TransparentBitmap.Height;
                 }
             }
             if (imageFound is not null)
@@ -404,8 +401,8 @@ namespace Annotator
             else
             {
                 // no found image, lets make one and list it like an added image
-                transparencyImageInfoProperty.TransparentBitmap = bitmapImage;
-                AddImage(transparencyImageInfoProperty);
+                transparencyImageInfo.TransparentBitmap = bitmapImage;
+                AddImage(transparencyImageInfo);
             }
             UpdateTransparencyImagesVisibility();
         }
