@@ -245,10 +245,10 @@ namespace Annotator
         }
         private Image GetSelectedImage()
         {
-            if (nameSelector.SelectedItem is string selectedComboBox)
+            if (nameSelector.SelectedItem is string selectedName)
             {
                 // A missing name gives a default tuple, so null is returned.
-                return _transparencyImages.FirstOrDefault(imageInfo => imageInfo.ImageName == selectedComboBox).Image;
+                return _transparencyImages.FirstOrDefault(imageInfo => imageInfo.ImageName == selectedName).Image;
             }
             return null;
         }
