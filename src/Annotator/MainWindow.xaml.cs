@@ -2801,7 +2801,7 @@ namespace Annotator
         /// <summary>
         /// Cache la fenêtre pendant l'affichage de la fenêtre de licence.
         /// </summary>
-        private void OnLicenseWindowClose(object sender, RoutedEventArgs e)
+        private void LicenseButton_Click(object sender, RoutedEventArgs e)
         {
             // This window is hidden while the license window is shown, then shown again when it
             // returns.
