@@ -288,7 +288,7 @@ namespace Annotator
         /// <summary>
         /// Permet de déplacer la fenêtre lorsque le dessin est désactivé.
         /// </summary>
-        private void WorkspacePanel_PreviewMouseDown(object sender, MouseButtonEventArgs e)
+        private void RootWindow_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             // This handler is wired on the window, so the sender is the window itself. Dragging
             // only happens while drawing is disabled.
