@@ -1561,7 +1561,6 @@ namespace Annotator
             // button is held.
             if (CurrentTool == ToolEnum.Pen && _isFreeDrawing)
             {
-                Point newPoint = currentMousePoint;
                 PathGeometry geometry = _currentPath.Data as PathGeometry;
                 if (geometry != null)
                 {
@@ -1572,11 +1571,11 @@ namespace Annotator
                     {
                         geometry.Figures.Add(figure);
                     }
-                    figure.Segments.Add(new LineSegment(newPoint, true));
+                    figure.Segments.Add(new LineSegment(currentMousePoint, true));
                 }
                 // The stroke is created with thickness 2 and widened to 5 once drawing starts.
                 _currentPath.StrokeThickness = 5;
-                _lastPoint = newPoint;
+                _lastPoint = currentMousePoint;
             }
         }
 
