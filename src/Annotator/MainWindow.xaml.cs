@@ -1213,13 +1213,13 @@ namespace Annotator
         /// <summary>
         /// Remplace la zone de saisie par un texte affiché avec la couleur courante.
         /// </summary>
-        private void TextColor_TextChanged(TextBox tb_UpdatedText, double Left, double Top)
+        private void TextColor_TextChanged(TextBox tb_UpdatedText, double left, double top)
         {
             try
             {
                 TextBlock textBlock = ShapeFactory.CreateStyledTextBlock(tb_UpdatedText.Text, FontColor);
-                Canvas.SetTop(textBlock, Top);
-                Canvas.SetLeft(textBlock, Left);
+                Canvas.SetTop(textBlock, top);
+                Canvas.SetLeft(textBlock, left);
                 // A weak subscription means the handler does not keep the text block alive once it
                 // leaves the canvas.
                 WeakEventManager<TextBlock, MouseButtonEventArgs>.AddHandler(textBlock, "MouseDown", TextBlock_MouseDown);
@@ -1228,7 +1228,7 @@ namespace Annotator
 
                 drawingCanvas.Children.Add(textBlock);
 
-                Log.Information("Text color changed at position {Left}, {Top}", Left, Top);
+                Log.Information("Text color changed at position {Left}, {Top}", left, top);
 
             }
             catch (Exception ex)
