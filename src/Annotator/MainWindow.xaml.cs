@@ -1279,11 +1279,11 @@ namespace Annotator
         /// Fonction qui permet la modification du texte.
         /// Valide le texte avec Entrée, l'annule avec Échap.
         /// </summary>
-        private void TinkerTextBlock(TextBlock currentTemp, double left, double top)
+        private void TinkerTextBlock(TextBlock textBlock, double left, double top)
         {
             TextBox inputBox = new TextBox
             {
-                Text = currentTemp.Text,
+                Text = textBlock.Text,
                 Foreground = FontColorBrush(),
                 Background = BackgroundColorBrush(),
                 FontSize = 24d
@@ -1303,16 +1303,16 @@ namespace Annotator
                 else if (keyArgs.Key == Key.Escape)
                 {
                     drawingCanvas.Children.Remove(inputBox);
-                    drawingCanvas.Children.Add(currentTemp);
+                    drawingCanvas.Children.Add(textBlock);
                     Keyboard.Focus(drawingCanvas);
                 }
             };
 
             // The old text block is swapped out for an editor at the same spot. Escape drops the
             // editor and puts the original text back.
-            if (drawingCanvas.Children.Contains(currentTemp))
+            if (drawingCanvas.Children.Contains(textBlock))
             {
-                drawingCanvas.Children.Remove(currentTemp);
+                drawingCanvas.Children.Remove(textBlock);
             }
             drawingCanvas.Children.Add(inputBox);
             Keyboard.Focus(inputBox);
