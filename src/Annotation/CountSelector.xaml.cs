@@ -26,9 +26,9 @@ namespace Annotation
             // Strips one fixed substring from the display text before parsing, so an item shown
             // with a suffix still yields its number. Anything that does not parse, or no
             // selection, falls back to 1.
-            if (CountComboBox?.SelectedItem is ComboItem selectedItem && int.TryParse(selectedItem.DisplayText.ToString().Replace(StringTable.ti(1956446781), string.Empty), out int remotePort))
+            if (CountComboBox?.SelectedItem is ComboItem selectedItem && int.TryParse(selectedItem.DisplayText.ToString().Replace(StringTable.ti(1956446781), string.Empty), out int count))
             {
-                return remotePort;
+                return count;
             }
             return 1;
         }
