@@ -48,7 +48,7 @@ namespace Annotation
             viewModel.AddRow();
         }
 
-        private void SaveAndClose_Click(object sender, RoutedEventArgs e)
+        private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             if (MessageBox.Show("Save changes?", "Confirm Save", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
             {
