@@ -20,7 +20,7 @@ public sealed partial class ToolOptionsPanel : UserControl
     private EventHandler<FontFamily>? _fontFamilyChanged;
     private EventHandler<Color>? _fontColorChanged;
     private EventHandler<double>? _strokeThicknessChanged;
-    private EventHandler? _undoChanged;
+    private EventHandler? _resetRequested;
     private EventHandler<ModeEnum>? _modeChanged;
     private SolidColorBrush? _colorBrush;
     private Action<bool> _isDrawingEnabledChanged;
@@ -290,9 +290,9 @@ public sealed partial class ToolOptionsPanel : UserControl
     /// </summary>
     private void SetRuler(object rulerSelection) => _rulerSelection = rulerSelection;
 
-    private void OnUndoClick(object sender, RoutedEventArgs e)
+    private void ResetButton_Click(object sender, RoutedEventArgs e)
     {
-        _undoChanged?.Invoke(this, EventArgs.Empty);
+        _resetRequested?.Invoke(this, EventArgs.Empty);
     }
 
     internal void UpdateResetVisibility()
@@ -395,14 +395,14 @@ public sealed partial class ToolOptionsPanel : UserControl
         _strokeThicknessChanged -= strokeThicknessChanged;
     }
 
-    public void AddResetRequested(EventHandler undoChanged)
+    public void AddResetRequested(EventHandler resetRequested)
     {
-        _undoChanged += undoChanged;
+        _resetRequested += resetRequested;
     }
 
-    public void RemoveResetRequested(EventHandler undoChanged)
+    public void RemoveResetRequested(EventHandler resetRequested)
     {
-        _undoChanged -= undoChanged;
+        _resetRequested -= resetRequested;
     }
 
     public void AddModeChanged(EventHandler<ModeEnum> ModeChanged)
