@@ -25,7 +25,7 @@ public sealed partial class ToolOptionsPanel : UserControl
     private SolidColorBrush? _colorBrush;
     private Action<bool> _isDrawingEnabledChanged;
     private Action<ChartKind> _rulerTypeChanged;
-    private Func<bool> _isSlopeAngleEnabled;
+    private Func<bool> _visibilityCheck;
     private object _rulerSelection;
     private readonly string _colorFilePath = @"Scopemate\SelectedColor.txt";
 
@@ -279,9 +279,9 @@ public sealed partial class ToolOptionsPanel : UserControl
         }
     }
 
-    public Func<bool>? GetVisibilityCheck() => _isSlopeAngleEnabled;
+    public Func<bool>? GetVisibilityCheck() => _visibilityCheck;
 
-    public void SetVisibilityCheck(Func<bool> isSlopeAngleEnabled) => _isSlopeAngleEnabled = isSlopeAngleEnabled;
+    public void SetVisibilityCheck(Func<bool> visibilityCheck) => _visibilityCheck = visibilityCheck;
 
     public object GetContextTag() => _rulerSelection;
 
