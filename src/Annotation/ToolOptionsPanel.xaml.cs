@@ -261,7 +261,7 @@ public sealed partial class ToolOptionsPanel : UserControl
     /// <param name="rulerType">ChartKind</param>
     private void UpdateRuler(ChartKind rulerType)
     {
-        // The kind is stored before listeners are called, so a listener that reads GetContextTag
+        // The kind is stored before listeners are called, so a listener that reads GetRuler
         // sees the new value.
         SetRuler(rulerType);
         _rulerTypeChanged?.Invoke(rulerType);
@@ -283,7 +283,7 @@ public sealed partial class ToolOptionsPanel : UserControl
 
     public void SetVisibilityCheck(Func<bool> visibilityCheck) => _visibilityCheck = visibilityCheck;
 
-    public object GetContextTag() => _rulerSelection;
+    public object GetRuler() => _rulerSelection;
 
     /// <summary>
     /// The selection holds a boxed ChartKind. It stays null until the first ruler change.
