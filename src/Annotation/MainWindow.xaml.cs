@@ -122,7 +122,7 @@ namespace Annotation {
             this.toolbar.AddSizeChanged(new System.EventHandler<int>(this.Toolbar_FontSizeChanged));
             this.toolbar.AddFontChanged(new System.EventHandler<System.Windows.Media.FontFamily>(this.Toolbar_FontChanged));
             this.toolbar.AddColorChanged(new System.EventHandler<System.Windows.Media.Color>(this.Toolbar_ColorChanged));
-            this.toolbar.AddScaleChanged(new System.EventHandler<double>(this.Toolbar_LineWidthChanged));
+            this.toolbar.AddStrokeThicknessChanged(new System.EventHandler<double>(this.Toolbar_LineWidthChanged));
             this.toolbar.AddResetRequested(new System.EventHandler(this.Toolbar_ResetRequested));
             this.toolbar.AddModeChanged(new System.EventHandler<ScopemateShared.Models.ModeEnum>((object sender, ScopemateShared.Models.ModeEnum mode) => {
                 this.ChangeMode(mode);
@@ -1289,7 +1289,7 @@ namespace Annotation {
             this.toolbar.RemoveSizeChanged(new System.EventHandler<int>(this.Toolbar_FontSizeChanged));
             this.toolbar.RemoveFontChanged(new System.EventHandler<System.Windows.Media.FontFamily>(this.Toolbar_FontChanged));
             this.toolbar.RemoveColorChanged(new System.EventHandler<System.Windows.Media.Color>(this.Toolbar_ColorChanged));
-            this.toolbar.RemoveScaleChanged(new System.EventHandler<double>(this.Toolbar_LineWidthChanged));
+            this.toolbar.RemoveStrokeThicknessChanged(new System.EventHandler<double>(this.Toolbar_LineWidthChanged));
             this.toolbar.RemoveResetRequested(new System.EventHandler(this.Toolbar_ResetRequested));
             this.undoHistory?.Unsubscribe();
             this.undoHistory?.ClearHistory();

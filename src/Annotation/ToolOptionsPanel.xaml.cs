@@ -55,7 +55,7 @@ public sealed partial class ToolOptionsPanel : UserControl
         SizeComboBox.SelectionChanged += FontSizeSelectorChanged;
         FontComboBox.SelectionChanged += FontFamilySelectorChanged;
         ColorPicker.SelectedColorChanged += OnColorChanged;
-        ScaleSelector.AddSelectionChanged(StrokeThicknessSelectorChanged);
+        StrokeThicknessSelector.AddSelectionChanged(StrokeThicknessSelectorChanged);
         // The registered default is InCylinder, so this assignment changes the value and
         // OnModeChanged runs. No mode listener can be attached yet, so nobody is notified; the
         // panel simply starts in None.
@@ -225,7 +225,7 @@ public sealed partial class ToolOptionsPanel : UserControl
     {
         // The starting value is always replaced by the selector's current count.
         double strokeThickness = 1;
-        var sel = ScaleSelector.GetCurrentCount();
+        var sel = StrokeThicknessSelector.GetCurrentCount();
         strokeThickness = (double)sel;
 
         _strokeThicknessChanged?.Invoke(this, strokeThickness);
@@ -385,12 +385,12 @@ public sealed partial class ToolOptionsPanel : UserControl
         _fontColorChanged -= fontColorChanged;
     }
 
-    public void AddScaleChanged(EventHandler<double> strokeThicknessChanged)
+    public void AddStrokeThicknessChanged(EventHandler<double> strokeThicknessChanged)
     {
         _strokeThicknessChanged += strokeThicknessChanged;
     }
 
-    public void RemoveScaleChanged(EventHandler<double> strokeThicknessChanged)
+    public void RemoveStrokeThicknessChanged(EventHandler<double> strokeThicknessChanged)
     {
         _strokeThicknessChanged -= strokeThicknessChanged;
     }
@@ -500,9 +500,9 @@ public sealed partial class ToolOptionsPanel : UserControl
         return FontComboBox.SelectedItem as FontFamily ?? new FontFamily("Segoe UI");
     }
 
-    public int GetScale()
+    public int GetStrokeThickness()
     {
-        return ScaleSelector.GetCount();
+        return StrokeThicknessSelector.GetCount();
     }
 
     private void ArrowButton_Click(object sender, RoutedEventArgs e)
