@@ -226,7 +226,7 @@ public sealed partial class ToolOptionsPanel : UserControl
         // The starting value is always replaced by the selector's current count.
         double strokeThickness = 1;
         var sel = StrokeThicknessSelector.GetCurrentCount();
-        strokeThickness = (double)sel;
+        strokeThickness = sel;
 
         _strokeThicknessChanged?.Invoke(this, strokeThickness);
     }
