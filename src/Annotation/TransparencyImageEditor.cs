@@ -28,7 +28,7 @@ namespace Annotation
         private Point dragStartPoint;
         private Image? dragImage;
         /// <summary>
-        /// Set while code itself writes scaleUpDown.Value, so InputBase_ValueChanged ignores that
+        /// Set while code itself writes scaleUpDown.Value, so ScaleUpDown_ValueChanged ignores that
         /// write instead of running ApplyScale again.
         /// </summary>
         private bool _updatingSize = false;   // prevents recursion
@@ -78,10 +78,10 @@ namespace Annotation
             if (selectedModel.TransparentBitmap == null) return;
 
             // X => Canvas left, Y => Canvas top
-            topUpDown.Text = Canvas.GetLeft(img).ToString();
-            // leftUpDown holds Canvas top, and its ValueChanged handler (InputBase_ValueChanged_2)
+            leftUpDown.Text = Canvas.GetLeft(img).ToString();
+            // topUpDown holds Canvas top, and its ValueChanged handler (TopUpDown_ValueChanged)
             // writes Y, so the pairing stays consistent.
-            leftUpDown.Text = Canvas.GetTop(img).ToString();
+            topUpDown.Text = Canvas.GetTop(img).ToString();
         }
 
         private void UpdateScaleBox()
@@ -460,7 +460,7 @@ namespace Annotation
             ReleaseResources(false);
         }
 
-        private void InputBase_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> routedPropertyChangedEventArgs)
+        private void ScaleUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> routedPropertyChangedEventArgs)
         {
             if (_updatingSize)
                 return;
@@ -470,7 +470,7 @@ namespace Annotation
             Log.Debug("[n] SizePercentBox changed => new scale = {scale}", newScale);
         }
 
-        private void InputBase_ValueChanged_1(object sender, RoutedPropertyChangedEventArgs<object> routedPropertyChangedEventArgs)
+        private void LeftUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> routedPropertyChangedEventArgs)
         {
             object objXValue = routedPropertyChangedEventArgs.NewValue;
             // A null value converts to 0, moving the image to X 0.
@@ -485,7 +485,7 @@ namespace Annotation
             }
         }
 
-        private void InputBase_ValueChanged_2(object sender, RoutedPropertyChangedEventArgs<object> routedPropertyChangedEventArgs)
+        private void TopUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> routedPropertyChangedEventArgs)
         {
             double newY = Convert.ToDouble(routedPropertyChangedEventArgs.NewValue);
 
