@@ -472,9 +472,8 @@ namespace Annotation
 
         private void LeftUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> routedPropertyChangedEventArgs)
         {
-            object objXValue = routedPropertyChangedEventArgs.NewValue;
             // A null value converts to 0, moving the image to X 0.
-            double newX = Convert.ToDouble(objXValue);
+            double newX = Convert.ToDouble(routedPropertyChangedEventArgs.NewValue);
 
             var selectedImage = GetSelectedImage();
             if (selectedImage != null && !double.IsNaN(newX))
