@@ -186,13 +186,13 @@ namespace Annotation
             try
             {
                 var pair = canvasImages.FirstOrDefault(x => x.Name == info.Name);
-                if (pair.Item1 != null)
+                if (pair.Image != null)
                 {
-                    pair.Item1.MouseDown -= Image_MouseDown;
-                    pair.Item1.MouseMove -= Image_MouseMove;
-                    pair.Item1.MouseUp -= Image_MouseUp;
+                    pair.Image.MouseDown -= Image_MouseDown;
+                    pair.Image.MouseMove -= Image_MouseMove;
+                    pair.Image.MouseUp -= Image_MouseUp;
                 }
-                imageCanvas.Children.Remove(pair.Item1);
+                imageCanvas.Children.Remove(pair.Image);
                 canvasImages.Remove(pair);
                 imageNameCombo.Items.Remove(info.Name);
 
