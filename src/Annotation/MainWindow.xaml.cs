@@ -395,7 +395,7 @@ namespace Annotation {
 
         private void FinishRectangle(System.Windows.Input.MouseButtonEventArgs e) {
             try {
-                this.rectangleState.SetEndPoint(new System.Nullable<Point>(e.GetPosition(this.drawingCanvas)));
+                this.rectangleState.SetEndPoint(e.GetPosition(this.drawingCanvas));
                 if (!(this.rectangleState.GetStartPoint().HasValue && this.rectangleState.GetEndPoint().HasValue)) {
                     return;
                 }
@@ -453,7 +453,7 @@ namespace Annotation {
 
         private void StartRectangle(System.Windows.Input.MouseButtonEventArgs e) {
             try {
-                this.rectangleState.SetStartPoint(new System.Nullable<Point>(e.GetPosition(this.drawingCanvas)));
+                this.rectangleState.SetStartPoint(e.GetPosition(this.drawingCanvas));
                 // The eraser and text buttons are hidden while a rectangle is half drawn.
                 // FinishRectangle shows them again.
                 this.toolbar.EraserButton.Visibility = System.Windows.Visibility.Hidden;
@@ -964,19 +964,19 @@ namespace Annotation {
                     double left = placement.Item4;
                     this.pistonChart = new PistonChartView {
                         Width = width,
-                        Height = (double)standardHeight
+                        Height = standardHeight
                     };
                     System.Windows.Controls.Canvas.SetLeft(this.pistonChart, left);
                     // Vertically centred: a 900-high canvas and a 700-high chart give top 100.
-                    System.Windows.Controls.Canvas.SetTop(this.pistonChart, (this.drawingCanvas.ActualHeight - (double)standardHeight) / 2);
+                    System.Windows.Controls.Canvas.SetTop(this.pistonChart, (this.drawingCanvas.ActualHeight - standardHeight) / 2);
                 }
                 else {
                     this.pistonChart = new PistonChartView {
-                        Width = (double)standardWidth,
-                        Height = (double)standardHeight
+                        Width = standardWidth,
+                        Height = standardHeight
                     };
-                    System.Windows.Controls.Canvas.SetLeft(this.pistonChart, (this.drawingCanvas.ActualWidth - (double)standardWidth) / 2);
-                    System.Windows.Controls.Canvas.SetTop(this.pistonChart, (this.drawingCanvas.ActualHeight - (double)standardHeight) / 2);
+                    System.Windows.Controls.Canvas.SetLeft(this.pistonChart, (this.drawingCanvas.ActualWidth - standardWidth) / 2);
+                    System.Windows.Controls.Canvas.SetTop(this.pistonChart, (this.drawingCanvas.ActualHeight - standardHeight) / 2);
                 }
             }
             // The chart objects are created once and reused. Later calls only re-add and show
@@ -1000,18 +1000,18 @@ namespace Annotation {
                     double left = placement.Item4;
                     this.phaseRuler = new PhaseRulerView {
                         Width = width,
-                        Height = (double)standardHeight
+                        Height = standardHeight
                     };
                     System.Windows.Controls.Canvas.SetLeft(this.phaseRuler, left);
-                    System.Windows.Controls.Canvas.SetTop(this.phaseRuler, (this.drawingCanvas.ActualHeight - (double)standardHeight) / 2);
+                    System.Windows.Controls.Canvas.SetTop(this.phaseRuler, (this.drawingCanvas.ActualHeight - standardHeight) / 2);
                 }
                 else {
                     this.phaseRuler = new PhaseRulerView {
-                        Width = (double)standardWidth,
-                        Height = (double)standardHeight
+                        Width = standardWidth,
+                        Height = standardHeight
                     };
-                    System.Windows.Controls.Canvas.SetLeft(this.phaseRuler, (this.drawingCanvas.ActualWidth - (double)standardWidth) / 2);
-                    System.Windows.Controls.Canvas.SetTop(this.phaseRuler, (this.drawingCanvas.ActualHeight - (double)standardHeight) / 2);
+                    System.Windows.Controls.Canvas.SetLeft(this.phaseRuler, (this.drawingCanvas.ActualWidth - standardWidth) / 2);
+                    System.Windows.Controls.Canvas.SetTop(this.phaseRuler, (this.drawingCanvas.ActualHeight - standardHeight) / 2);
                 }
             }
             if (!(this.drawingCanvas.Children.Contains(this.phaseRuler))) {
@@ -1175,13 +1175,13 @@ namespace Annotation {
                 // Fit the whole bitmap inside the canvas while keeping its aspect ratio. Example:
                 // 4000x3000 on 1600x900 gives scaleX 0.4 and scaleY 0.3. The smaller value wins,
                 // so the image is 1200x900 at left 200, top 0.
-                double scaleX = actualWidth / (double)bitmapImage.PixelWidth;
-                double scaleY = actualHeight / (double)bitmapImage.PixelHeight;
+                double scaleX = actualWidth / bitmapImage.PixelWidth;
+                double scaleY = actualHeight / bitmapImage.PixelHeight;
                 double scale = System.Math.Min(scaleX, scaleY);
                 this.calibrationImage = new System.Windows.Controls.Image {
                     Source = bitmapImage,
-                    Width = (double)bitmapImage.PixelWidth * scale,
-                    Height = (double)bitmapImage.PixelHeight * scale,
+                    Width = bitmapImage.PixelWidth * scale,
+                    Height = bitmapImage.PixelHeight * scale,
                     Stretch = System.Windows.Media.Stretch.Fill,
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                     VerticalAlignment = System.Windows.VerticalAlignment.Top
@@ -1343,16 +1343,16 @@ namespace Annotation {
             // swapped. The fit scale is computed from that swapped size. Example: a 4000x3000
             // bitmap at 90° on a 1600x900 canvas uses 3000x4000, so scale = min(0.533, 0.225) =
             // 0.225.
-            double naturalWidth = (isRotated90or270 ? ((double)bitmapSource.PixelHeight) : ((double)bitmapSource.PixelWidth));
-            double naturalHeight = (isRotated90or270 ? ((double)bitmapSource.PixelWidth) : ((double)bitmapSource.PixelHeight));
+            double naturalWidth = (isRotated90or270 ? bitmapSource.PixelHeight : bitmapSource.PixelWidth);
+            double naturalHeight = (isRotated90or270 ? bitmapSource.PixelWidth : bitmapSource.PixelHeight);
             double scaleX = actualWidth / naturalWidth;
             double scaleY = actualHeight / naturalHeight;
             double scale = System.Math.Min(scaleX, scaleY);
             // Width and Height stay in unrotated orientation because the RotateTransform turns the
             // element around its centre after layout. In the example the element is 900x675, and
             // its rotated footprint of 675x900 fits the canvas.
-            this.calibrationImage.Width = (double)bitmapSource.PixelWidth * scale;
-            this.calibrationImage.Height = (double)bitmapSource.PixelHeight * scale;
+            this.calibrationImage.Width = bitmapSource.PixelWidth * scale;
+            this.calibrationImage.Height = bitmapSource.PixelHeight * scale;
             this.calibrationImage.UpdateLayout();
             this.drawingCanvas.UpdateLayout();
             // The element is centred from its unrotated size. With the centre-origin transform,
