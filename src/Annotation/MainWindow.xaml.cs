@@ -187,7 +187,6 @@ namespace Annotation {
 
         public string OtherModeName {
             get {
-                ScopemateShared.Models.ModeEnum modeEnum = this.GetMode();
                 return "power my ass";
             }
         }
