@@ -1234,10 +1234,10 @@ namespace Annotation {
                     Serilog.Log.Warning("TryToDelineateImage => Error: Cannot process image, invalide format was given.");
                     return;
                 }
-                System.Windows.Media.Imaging.CroppedBitmap obj = new System.Windows.Media.Imaging.CroppedBitmap(renderTargetBitmap, int32Rect);
+                System.Windows.Media.Imaging.CroppedBitmap croppedBitmap = new System.Windows.Media.Imaging.CroppedBitmap(renderTargetBitmap, int32Rect);
                 // The path returned by the save becomes the fallback path, separate from the image
                 // path used as the save target.
-                this.SetFallbackPath(BitmapTools.SaveCropped(obj, this.GetImagePath()));
+                this.SetFallbackPath(BitmapTools.SaveCropped(croppedBitmap, this.GetImagePath()));
                 this.EditingImage = false;
                 Serilog.Log.Information("EditingImage => Image ({Name}) delineated successfully.", this.GetImagePath());
             }
@@ -1245,8 +1245,8 @@ namespace Annotation {
                 Serilog.Log.Error(exception, "TryToDelineateImage => Image crop failed");
                 this.ShowErrorMessage("Could not delineate image.");
             }
-            catch (System.Exception exception2) {
-                Serilog.Log.Error(exception2, "TryToDelineateImage => Image crop failed");
+            catch (System.Exception exception) {
+                Serilog.Log.Error(exception, "TryToDelineateImage => Image crop failed");
                 this.ShowErrorMessage("Could not delineate image.");
             }
         }
@@ -1702,8 +1702,8 @@ namespace Annotation {
                 Serilog.Log.Error(exception, "VisaTabButton_Click => PublicFunctions.MenuText => InvalidProgramException");
                 this.ShowErrorMessage("Calibration failed to load (Lokalizator menu missing).");
             }
-            catch (System.Exception exception2) {
-                Serilog.Log.Error(exception2, "VisaTabButton_Click => PublicFunctions.MenuText => Exception");
+            catch (System.Exception exception) {
+                Serilog.Log.Error(exception, "VisaTabButton_Click => PublicFunctions.MenuText => Exception");
                 this.ShowErrorMessage("Something went wrong while loading menu page.");
             }
         }
