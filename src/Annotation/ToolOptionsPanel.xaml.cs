@@ -223,10 +223,7 @@ public sealed partial class ToolOptionsPanel : UserControl
 
     private void StrokeThicknessSelectorChanged(object sender, SelectionChangedEventArgs e)
     {
-        // The starting value is always replaced by the selector's current count.
-        double strokeThickness = 1;
-        var sel = StrokeThicknessSelector.GetCurrentCount();
-        strokeThickness = sel;
+        double strokeThickness = StrokeThicknessSelector.GetCurrentCount();
 
         _strokeThicknessChanged?.Invoke(this, strokeThickness);
     }
