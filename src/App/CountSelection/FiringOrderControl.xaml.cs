@@ -564,7 +564,7 @@ namespace App.CountSelection
                 // only when the window spans more than one firing interval (720 / count degrees).
                 if (i == visibleEvents.Count - 1 && windowSize > (720.0 / _cylinderCount))
                 {
-                    var lasrAngleLabel = new Label
+                    var lastAngleLabel = new Label
                     {
                         Content = offset.ToString(),
                         Foreground = Brushes.Black,
@@ -578,9 +578,9 @@ namespace App.CountSelection
                         Width = width,
                         Height = rowHeight / 2
                     };
-                    Canvas.SetLeft(lasrAngleLabel, left + width - lasrAngleLabel.Width - 10); // 10px margin from right
-                    Canvas.SetTop(lasrAngleLabel, top);
-                    chartCanvas.Children.Add(lasrAngleLabel);
+                    Canvas.SetLeft(lastAngleLabel, left + width - lastAngleLabel.Width - 10); // 10px margin from right
+                    Canvas.SetTop(lastAngleLabel, top);
+                    chartCanvas.Children.Add(lastAngleLabel);
                 }
             }
         }
