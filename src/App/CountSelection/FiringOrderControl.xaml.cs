@@ -468,10 +468,9 @@ namespace App.CountSelection
             }
 
             // The bottom 32 px row always holds the selector table or the range slider.
-            double overlayHeight = SELECTION_OVERLAY_HEIGHT;
             // The rows share the canvas height minus a 6 px margin and the 32 px bottom row.
             // Example: height 206 and 4 cylinders gives (206 - 6 - 32) / 4 = 42 px per row.
-            double rowHeight = (actualHeight - 6 - overlayHeight) / _cylinderCount;
+            double rowHeight = (actualHeight - 6 - SELECTION_OVERLAY_HEIGHT) / _cylinderCount;
             
             // Calculate firing intervals
             int[] offsets = FiringOrderSolver.GetCylinderOffsets(FiringOrder, _rotationOffset);
@@ -494,9 +493,7 @@ namespace App.CountSelection
         private void DrawCylinderEvents(List<CombustionEvent> cylinderEvents, int row, int offset, double rowHeight, double actualWidth)
         {
             double top = row * rowHeight;
-            var (winStart, winEnd) = FiringMath.GetWindow(_selectedIndex, _cylinderCount, WindowRange);
-            int windowStart = winStart;
-            int windowEnd = winEnd;
+            var (windowStart, windowEnd) = FiringMath.GetWindow(_selectedIndex, _cylinderCount, WindowRange);
             int windowSize = windowEnd - windowStart;
             List<CombustionEvent> visibleEvents = FiringMath.GetVisibleEvents(cylinderEvents, windowStart, windowEnd);
             for (int i = 0; i < visibleEvents.Count; i++)
@@ -609,9 +606,7 @@ namespace App.CountSelection
             // Clean up any old selection lines
             CleanupOldSelectionLines();
 
-            var (winStart, winEnd) = FiringMath.GetWindow(_selectedIndex, _cylinderCount, WindowRange);
-            int windowStart = winStart;
-            int windowEnd = winEnd;
+            var (windowStart, windowEnd) = FiringMath.GetWindow(_selectedIndex, _cylinderCount, WindowRange);
 
             // Get canvas dimensions
             double canvasWidth = chartCanvas.ActualWidth;
@@ -619,10 +614,9 @@ namespace App.CountSelection
             // overwritten per row before any line is drawn.
             ChartBand band = default;
 
-            double overlayHeight = SELECTION_OVERLAY_HEIGHT;
             // The row height must be computed as in DrawChartData, or the markers would not line
             // up with the event rows.
-            double rowHeight = (chartCanvas.ActualHeight - 6 - overlayHeight) / _cylinderCount;
+            double rowHeight = (chartCanvas.ActualHeight - 6 - SELECTION_OVERLAY_HEIGHT) / _cylinderCount;
 
             for (int i = 0; i < _cylinderCount; i++)
             {
