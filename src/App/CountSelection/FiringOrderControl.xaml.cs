@@ -19,7 +19,7 @@ namespace App.CountSelection
         private bool _isResizing = false;
         private Point _dragStart;
         private ResizeEdge _resizeDirection;
-        private bool _isHoveringBar = false;
+        private bool _isResizingFromBar = false;
         private Point _lastMousePosition;
         private const double SELECTION_OVERLAY_HEIGHT = 32.0;
 
@@ -805,7 +805,7 @@ namespace App.CountSelection
             }
             
             double columnWidth = actualWidth / _cylinderCount;
-            // The dividers span the control minus the 32 px selector row and the 8 px move-bar
+            // The dividers span the control minus the 32 px selector row and the 8 px resize-bar
             // row.
             double lineHeight = this.ActualHeight - SELECTION_OVERLAY_HEIGHT - 8;
 
@@ -960,19 +960,19 @@ namespace App.CountSelection
             }
         }
 
-        private void OnMoveBarMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        private void OnResizeBarMouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            _isHoveringBar = true;
+            _isResizingFromBar = true;
             _lastMousePosition = e.GetPosition(this.Parent as IInputElement);
-            // The move bar, not the control, takes the capture so the bar keeps receiving moves
+            // The resize bar, not the control, takes the capture so the bar keeps receiving moves
             // outside its 8 px strip.
             Mouse.Capture(sender as IInputElement);
             e.Handled = true;
         }
 
-        private void OnMoveBarMouseMove(object sender, MouseEventArgs e)
+        private void OnResizeBarMouseMove(object sender, MouseEventArgs e)
         {
-            if (_isHoveringBar)
+            if (_isResizingFromBar)
             {
                 Point parentPosition = e.GetPosition(this.Parent as IInputElement);
                 double deltaY = parentPosition.Y - _lastMousePosition.Y;
@@ -989,9 +989,9 @@ namespace App.CountSelection
             }
         }
 
-        private void OnMoveBarMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        private void OnResizeBarMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            _isHoveringBar = false;
+            _isResizingFromBar = false;
             Mouse.Capture(null);
             e.Handled = true;
         }
