@@ -34,11 +34,11 @@ namespace App.CountSelection
 
         private int _currentCylinder;
         private double _goodZoneOpacity;
-        private int _intakeDuration = 40;
+        private int _powerMarkerAngle = 40;
 
-        private int _exhaustDuration = 10;
-        private int _sparkAdvance = 10;
-        private int _sparkRetard = 60;
+        private int _intakeMarkerAngle = 10;
+        private int _exhaustMarkerAngle = 10;
+        private int _compressionMarkerAngle = 60;
 
         private EngineStroke? _currentTab = null;
         private double _currentWidth = 0;
@@ -117,45 +117,45 @@ namespace App.CountSelection
 
         public int GetShowStartMarkers()
         {
-            return _intakeDuration;
+            return _powerMarkerAngle;
         }
 
         public void SetShowStartMarkers(int value)
         {
-            _intakeDuration = value;
+            _powerMarkerAngle = value;
             UpdateBlocksTimingVisualization();
         }
 
         public int GetShowIntakeMarkers()
         {
-            return _exhaustDuration;
+            return _intakeMarkerAngle;
         }
 
         public void SetShowIntakeMarkers(int value)
         {
-            _exhaustDuration = value;
+            _intakeMarkerAngle = value;
             UpdateBlocksTimingVisualization();
         }
 
         public int GetShowExhaustMarkers()
         {
-            return _sparkAdvance;
+            return _exhaustMarkerAngle;
         }
 
         public void SetShowExhaustMarkers(int value)
         {
-            _sparkAdvance = value;
+            _exhaustMarkerAngle = value;
             UpdateBlocksTimingVisualization();
         }
 
         public int GetShowCompressionMarkers()
         {
-            return _sparkRetard;
+            return _compressionMarkerAngle;
         }
 
         public void SetShowCompressionMarkers(int value)
         {
-            _sparkRetard = value;
+            _compressionMarkerAngle = value;
             UpdateBlocksTimingVisualization();
         }
 
@@ -197,10 +197,10 @@ namespace App.CountSelection
         {
             InitializeComponent();
             // Degrees are converted to pixels by dividing by 720 and multiplying by the scaler width.
-            _intakeDuration = 40;
-            _exhaustDuration = 10;
-            _sparkAdvance = 10;
-            _sparkRetard = 60;
+            _powerMarkerAngle = 40;
+            _intakeMarkerAngle = 10;
+            _exhaustMarkerAngle = 10;
+            _compressionMarkerAngle = 60;
 
             this.MouseLeftButtonDown += OnMouseLeftButtonDown;
             this.MouseLeftButtonUp += OnMouseLeftButtonUp;
@@ -799,19 +799,19 @@ namespace App.CountSelection
                 // Intake, GetShowExhaustMarkers gates Exhaust and GetShowCompressionMarkers gates
                 // Compression. A value of zero hides that marker, and a marker is drawn only if
                 // its angle falls inside the selection window, ends included.
-                if (_intakeDuration != 0 && selectedStroke.Value == EngineStroke.Power && powerAngle >= lowerLimit && powerAngle <= upperLimit)
+                if (_powerMarkerAngle != 0 && selectedStroke.Value == EngineStroke.Power && powerAngle >= lowerLimit && powerAngle <= upperLimit)
                 {
                     AddMarker(powerPosition, Brushes.Red);
                 }
-                if (_exhaustDuration != 0 && selectedStroke.Value == EngineStroke.Intake && intakeAngle >= lowerLimit && intakeAngle <= upperLimit)
+                if (_intakeMarkerAngle != 0 && selectedStroke.Value == EngineStroke.Intake && intakeAngle >= lowerLimit && intakeAngle <= upperLimit)
                 {
                     AddMarker(intakePosition, Brushes.Red);
                 }
-                if (_sparkAdvance != 0 && selectedStroke.Value == EngineStroke.Exhaust && exhaustAngle >= lowerLimit && exhaustAngle <= upperLimit)
+                if (_exhaustMarkerAngle != 0 && selectedStroke.Value == EngineStroke.Exhaust && exhaustAngle >= lowerLimit && exhaustAngle <= upperLimit)
                 {
                     AddMarker(exhaustPosition, Brushes.Blue);
                 }
-                if (_sparkRetard != 0 && selectedStroke.Value == EngineStroke.Compression && compressionAngle >= lowerLimit && compressionAngle <= upperLimit)
+                if (_compressionMarkerAngle != 0 && selectedStroke.Value == EngineStroke.Compression && compressionAngle >= lowerLimit && compressionAngle <= upperLimit)
                 {
                     AddMarker(compressionPosition, Brushes.Blue);
                 }
