@@ -381,9 +381,9 @@ namespace App.CountSelection
                 if (pistonRuler != null)
                 {
                     if (LowerBoundUpDown.Value.HasValue)
-                        pistonRuler.SetShowStartMarkers(LowerBoundUpDown.Value.Value);
+                        pistonRuler.SetPowerMarkerAngle(LowerBoundUpDown.Value.Value);
                     if (FourthValueUpDown.Value.HasValue)
-                        pistonRuler.SetShowCompressionMarkers(FourthValueUpDown.Value.Value);
+                        pistonRuler.SetCompressionMarkerAngle(FourthValueUpDown.Value.Value);
                     pistonRuler.Configure(_chamberCount, _orientationString, _selectedChamber);
                     Serilog.Log.Information("Updated Formatting for chamber count {chamberCount}\n Orientation on the Piston {orientationString} Selected chamber {selectedChamber}",
                         _chamberCount, string.Join(",", _orientationString), _selectedChamber);
@@ -419,15 +419,15 @@ namespace App.CountSelection
                 if (pistonRuler != null)
                 {
                     if (LowerBoundUpDown?.Value.HasValue == true)
-                        pistonRuler.SetShowStartMarkers(LowerBoundUpDown.Value.Value);
+                        pistonRuler.SetPowerMarkerAngle(LowerBoundUpDown.Value.Value);
                     if (SecondValueUpDown?.Value.HasValue == true)
-                        pistonRuler.SetShowIntakeMarkers(SecondValueUpDown.Value.Value);
+                        pistonRuler.SetIntakeMarkerAngle(SecondValueUpDown.Value.Value);
                     if (ThirdValueUpDown?.Value.HasValue == true)
-                        pistonRuler.SetShowExhaustMarkers(ThirdValueUpDown.Value.Value);
+                        pistonRuler.SetExhaustMarkerAngle(ThirdValueUpDown.Value.Value);
                     if (FourthValueUpDown?.Value.HasValue == true)
-                        pistonRuler.SetShowCompressionMarkers(FourthValueUpDown.Value.Value);
+                        pistonRuler.SetCompressionMarkerAngle(FourthValueUpDown.Value.Value);
                     Serilog.Log.Information("Current Formatting: OD {OD}, ID {ID}, Zone MIN {zoneIDMIN}, Zone MAX {zoneIDMAX}",
-                        pistonRuler.GetShowStartMarkers(), pistonRuler.GetShowIntakeMarkers(), pistonRuler.GetShowExhaustMarkers(), pistonRuler.GetShowCompressionMarkers());
+                        pistonRuler.GetPowerMarkerAngle(), pistonRuler.GetIntakeMarkerAngle(), pistonRuler.GetExhaustMarkerAngle(), pistonRuler.GetCompressionMarkerAngle());
                 }
             }
         }
@@ -717,7 +717,7 @@ namespace App.CountSelection
                 PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
                 if (pistonRuler != null)
                 {
-                    pistonRuler.SetShowExhaustMarkers(intValue);
+                    pistonRuler.SetExhaustMarkerAngle(intValue);
                     PushParametersToModel();
                 }
                 Serilog.Log.Information("ODUpDown value changed to {Value}", intValue);
@@ -751,7 +751,7 @@ namespace App.CountSelection
                 PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
                 if (pistonRuler != null)
                 {
-                    pistonRuler.SetShowStartMarkers(intValue);
+                    pistonRuler.SetPowerMarkerAngle(intValue);
                     PushParametersToModel();
                 }
                 Serilog.Log.Information("IDUpDown value changed to {Value}", intValue);
@@ -785,7 +785,7 @@ namespace App.CountSelection
                 PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
                 if (pistonRuler != null)
                 {
-                    pistonRuler.SetShowIntakeMarkers(intValue);
+                    pistonRuler.SetIntakeMarkerAngle(intValue);
                     PushParametersToModel();
                 }
                 Serilog.Log.Information("ZoneIDMinUpDown value changed to {Value}", intValue);
@@ -819,7 +819,7 @@ namespace App.CountSelection
                 PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
                 if (pistonRuler != null)
                 {
-                    pistonRuler.SetShowCompressionMarkers(intValue);
+                    pistonRuler.SetCompressionMarkerAngle(intValue);
                     PushParametersToModel();
                 }
                 Serilog.Log.Information("ZoneIDMaxUpDown value changed to {Value}", intValue);

@@ -115,45 +115,45 @@ namespace App.CountSelection
             _goodZoneOpacity = value;
         }
 
-        public int GetShowStartMarkers()
+        public int GetPowerMarkerAngle()
         {
             return _powerMarkerAngle;
         }
 
-        public void SetShowStartMarkers(int value)
+        public void SetPowerMarkerAngle(int value)
         {
             _powerMarkerAngle = value;
             UpdateBlocksTimingVisualization();
         }
 
-        public int GetShowIntakeMarkers()
+        public int GetIntakeMarkerAngle()
         {
             return _intakeMarkerAngle;
         }
 
-        public void SetShowIntakeMarkers(int value)
+        public void SetIntakeMarkerAngle(int value)
         {
             _intakeMarkerAngle = value;
             UpdateBlocksTimingVisualization();
         }
 
-        public int GetShowExhaustMarkers()
+        public int GetExhaustMarkerAngle()
         {
             return _exhaustMarkerAngle;
         }
 
-        public void SetShowExhaustMarkers(int value)
+        public void SetExhaustMarkerAngle(int value)
         {
             _exhaustMarkerAngle = value;
             UpdateBlocksTimingVisualization();
         }
 
-        public int GetShowCompressionMarkers()
+        public int GetCompressionMarkerAngle()
         {
             return _compressionMarkerAngle;
         }
 
-        public void SetShowCompressionMarkers(int value)
+        public void SetCompressionMarkerAngle(int value)
         {
             _compressionMarkerAngle = value;
             UpdateBlocksTimingVisualization();
@@ -781,7 +781,7 @@ namespace App.CountSelection
             for (int i = 0; i < GetCylinderCount(); i++)
             {
                 (double powerAngle, double intakeAngle, double exhaustAngle, double compressionAngle) =
-                    FiringMath.GetMarkerAngles(GetCylinderCount(), i, GetShowStartMarkers(), GetShowIntakeMarkers(), GetShowExhaustMarkers(), GetShowCompressionMarkers());
+                    FiringMath.GetMarkerAngles(GetCylinderCount(), i, GetPowerMarkerAngle(), GetIntakeMarkerAngle(), GetExhaustMarkerAngle(), GetCompressionMarkerAngle());
 
                 // Each cylinder's markers go into the row StrokeLayout gives it, and rowHeight is
                 // split by that layout's row count, not by the cylinder count.
@@ -794,9 +794,9 @@ namespace App.CountSelection
                 double exhaustPosition = exhaustAngle / 720.0 * containerWidth;
                 double compressionPosition = compressionAngle / 720.0 * containerWidth;
 
-                // Each check pairs a value with a stroke that does not match its own name: the
-                // value read by GetShowStartMarkers gates Power, GetShowIntakeMarkers gates
-                // Intake, GetShowExhaustMarkers gates Exhaust and GetShowCompressionMarkers gates
+                // Each check pairs a value with its own stroke: the value read by
+                // GetPowerMarkerAngle gates Power, GetIntakeMarkerAngle gates Intake,
+                // GetExhaustMarkerAngle gates Exhaust and GetCompressionMarkerAngle gates
                 // Compression. A value of zero hides that marker, and a marker is drawn only if
                 // its angle falls inside the selection window, ends included.
                 if (_powerMarkerAngle != 0 && selectedStroke.Value == EngineStroke.Power && powerAngle >= lowerLimit && powerAngle <= upperLimit)
