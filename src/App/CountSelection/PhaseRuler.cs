@@ -21,26 +21,26 @@ namespace App.CountSelection
         private Point _dragStartPoint;
         private ResizeEdge _resizeHandle = ResizeEdge.None;
 
-        private bool _isCustomDragging = false;
-        private Point _customDragStartPoint;
+        private bool _isGripResizing = false;
+        private Point _gripDragStartPoint;
 
-        private double _rowHeight = 32.0;
+        private double _timelineRowHeight = 32.0;
 
         private int _cylinderCount = 4;
         private int[] _firingOrder = new int[] { 1, 3, 4, 2 };
-        private int _timingOverlap = 1;
+        private int _firingOffset = 1;
         private bool _showCylinderLabels = false;
         private bool _showTimeline = false;
 
         private int _currentCylinder;
-        private double _goodZoneOpacity;
+        private double _shadeOpacity;
         private int _powerMarkerAngle = 40;
 
         private int _intakeMarkerAngle = 10;
         private int _exhaustMarkerAngle = 10;
         private int _compressionMarkerAngle = 60;
 
-        private EngineStroke? _currentTab = null;
+        private EngineStroke? _selectedStroke = null;
         private double _currentWidth = 0;
         private double _currentHeight = 0;
 
@@ -67,12 +67,12 @@ namespace App.CountSelection
 
         public int GetFiringOffset()
         {
-            return _timingOverlap;
+            return _firingOffset;
         }
 
         public void SetFiringOffset(int value)
         {
-            _timingOverlap = value;
+            _firingOffset = value;
         }
 
         public bool GetShowCylinderLabels()
@@ -107,12 +107,12 @@ namespace App.CountSelection
 
         private double GetShadeOpacity()
         {
-            return _goodZoneOpacity;
+            return _shadeOpacity;
         }
 
         private void SetShadeOpacity(double value)
         {
-            _goodZoneOpacity = value;
+            _shadeOpacity = value;
         }
 
         public int GetPowerMarkerAngle()
@@ -161,12 +161,12 @@ namespace App.CountSelection
 
         public EngineStroke? GetSelectedStroke()
         {
-            return _currentTab;
+            return _selectedStroke;
         }
 
         private void SetSelectedStroke(EngineStroke? value)
         {
-            _currentTab = value;
+            _selectedStroke = value;
         }
 
         public double GetLastWidth()
@@ -583,11 +583,11 @@ namespace App.CountSelection
 
         #region Configuration Management
 
-        public void Configure(int cylinderCount, int[] firingOrder, int timingOverlap)
+        public void Configure(int cylinderCount, int[] firingOrder, int firingOffset)
         {
             SetCylinderCount(cylinderCount);
             FiringOrder = firingOrder;
-            SetFiringOffset(timingOverlap);
+            SetFiringOffset(firingOffset);
             // -1 means no cylinder is selected. The buttons are rebuilt next with none checked.
             SetSelectedCylinder(-1); // Reset current cylinder
             SetupControl();
@@ -617,7 +617,7 @@ namespace App.CountSelection
             if (GetSelectedStroke().HasValue)
             {
                 var allPaths = StrokeLayout.GetStrokeRows(GetCylinderCount(), GetSelectedStroke().Value);
-                double timelineHeight = GetShowTimeline() ? _rowHeight : 0;
+                double timelineHeight = GetShowTimeline() ? _timelineRowHeight : 0;
                 // The 4 px subtracted here, and the timeline row when it is shown, must stay the
                 // same as in UpdateBackgroundCells and UpdateMarkers; otherwise the bars,
                 // background cells and markers drift apart. With 200 px height, the timeline shown
@@ -652,7 +652,7 @@ namespace App.CountSelection
             if (containerWidth <= 0 || containerHeight <= 0) return;
 
             double cellWidth = containerWidth / GetCylinderCount();
-            double timelineHeight = GetShowTimeline() ? _rowHeight : 0;
+            double timelineHeight = GetShowTimeline() ? _timelineRowHeight : 0;
 
             for (int i = 0; i < GetCylinderCount(); i++)
             {
@@ -687,8 +687,8 @@ namespace App.CountSelection
             double height,
             double containerWidth)
         {
-            // This is the row's top offset, row index times row height, even though it is named x.
-            double x = rowIndex * height;
+            // This is the row's top offset, row index times row height.
+            double top = rowIndex * height;
             (int lowerLimit, int upperLimit) = FiringMath.GetSelectionWindow(GetSelectedCylinder(), GetCylinderCount(), null);
             List<StrokeSegment> visibleSegments = FiringMath.ClipSegments(path, lowerLimit, upperLimit);
 
@@ -711,7 +711,7 @@ namespace App.CountSelection
                 };
 
                 Canvas.SetLeft(segmentRect, segmentStart);
-                Canvas.SetTop(segmentRect, x);
+                Canvas.SetTop(segmentRect, top);
                 DiagramCanvas.Children.Add(segmentRect);
 
                 // Add cylinder number
@@ -731,7 +731,7 @@ namespace App.CountSelection
                 };
 
                 Canvas.SetLeft(numberLabel, segmentStart);
-                Canvas.SetTop(numberLabel, x);
+                Canvas.SetTop(numberLabel, top);
                 DiagramCanvas.Children.Add(numberLabel);
             }
         }
@@ -775,7 +775,7 @@ namespace App.CountSelection
 
             var rows = StrokeLayout.GetStrokeRows(GetCylinderCount(), selectedStroke.Value);
             double containerWidth = DiagramCanvas.ActualWidth;
-            double timelineHeight = GetShowTimeline() ? _rowHeight : 0;
+            double timelineHeight = GetShowTimeline() ? _timelineRowHeight : 0;
             double rowHeight = (DiagramCanvas.ActualHeight - 4 - timelineHeight) / rows.Count;
 
             for (int i = 0; i < GetCylinderCount(); i++)
@@ -1095,8 +1095,8 @@ namespace App.CountSelection
 
         private void OnResizeGripMouseDown(object sender, MouseButtonEventArgs e)
         {
-            _isCustomDragging = true;
-            _customDragStartPoint = e.GetPosition((UIElement)Parent);
+            _isGripResizing = true;
+            _gripDragStartPoint = e.GetPosition((UIElement)Parent);
             // The grip captures the mouse itself, so the control's own drag handlers do not also
             // run. e.Handled stops the event from bubbling to OnMouseLeftButtonDown.
             Mouse.Capture((UIElement)sender);
@@ -1105,10 +1105,10 @@ namespace App.CountSelection
 
         private void OnResizeGripMouseMove(object sender, MouseEventArgs e)
         {
-            if (_isCustomDragging)
+            if (_isGripResizing)
             {
                 Point currentPoint = e.GetPosition((UIElement)Parent);
-                double deltaY = currentPoint.Y - _customDragStartPoint.Y;
+                double deltaY = currentPoint.Y - _gripDragStartPoint.Y;
                 // This top grip has its own 100 px floor, unlike the 30 px floor for edge
                 // resizing, and it keeps the bottom edge fixed by moving Top by the height change.
                 double newHeight = Math.Max(100, Height - deltaY);
@@ -1117,13 +1117,13 @@ namespace App.CountSelection
                     Canvas.SetTop(this, Canvas.GetTop(this) + Height - newHeight);
                     Height = newHeight;
                 }
-                _customDragStartPoint = currentPoint;
+                _gripDragStartPoint = currentPoint;
             }
         }
 
         private void OnResizeGripMouseUp(object sender, MouseButtonEventArgs e)
         {
-            _isCustomDragging = false;
+            _isGripResizing = false;
             Mouse.Capture(null);
             e.Handled = true;
         }
