@@ -75,31 +75,31 @@ namespace App.CountSelection
         }
 
         /// <summary>
-        /// An empty box falls back to 40 here but to 10 in GetLowerBoundFloor, so the two getters
+        /// An empty box falls back to 40 here but to 10 in GetIntakeValueOrMinimum, so the two getters
         /// differ only when no value is set.
         /// </summary>
-        public int GetLowerBound()
+        public int GetIntakeValue()
         {
-            return LowerBoundUpDown.Value.GetValueOrDefault(40);
+            return IntakeUpDown.Value.GetValueOrDefault(40);
         }
 
-        public int GetLowerBoundFloor()
+        public int GetIntakeValueOrMinimum()
         {
-            return LowerBoundUpDown.Value.GetValueOrDefault(10);
+            return IntakeUpDown.Value.GetValueOrDefault(10);
         }
 
-        public int GetFourthValueFloor()
+        public int GetExhaustValueOrMinimum()
         {
-            return FourthValueUpDown.Value.GetValueOrDefault(10);
+            return ExhaustUpDown.Value.GetValueOrDefault(10);
         }
 
         /// <summary>
-        /// An empty box gives 60 here and 10 in GetFourthValueFloor. 60 matches the XAML
+        /// An empty box gives 60 here and 10 in GetExhaustValueOrMinimum. 60 matches the XAML
         /// DefaultValue.
         /// </summary>
-        public int GetFourthValueCeiling()
+        public int GetExhaustValue()
         {
-            return FourthValueUpDown.Value.GetValueOrDefault(60);
+            return ExhaustUpDown.Value.GetValueOrDefault(60);
         }
 
         internal Func<FiringOrderControl> GetPistonChartProvider()
@@ -143,16 +143,16 @@ namespace App.CountSelection
             AnimateCheckBox.Visibility = Visibility.Collapsed;
             OpacitySlider.Visibility = Visibility.Collapsed;
             PreviewPanel.Visibility = Visibility.Collapsed;
-            LowerBoundUpDown.Visibility = Visibility.Collapsed;
-            LowerBoundLabel.Visibility = Visibility.Collapsed;
-            FourthValueUpDown.Visibility = Visibility.Collapsed;
-            FourthValueLabel.Visibility = Visibility.Collapsed;
+            IntakeUpDown.Visibility = Visibility.Collapsed;
+            IntakeLabel.Visibility = Visibility.Collapsed;
+            ExhaustUpDown.Visibility = Visibility.Collapsed;
+            ExhaustLabel.Visibility = Visibility.Collapsed;
             PhaseRulerModeBox.Visibility = Visibility.Collapsed;
             OpenPopupButton.Visibility = Visibility.Collapsed;
-            SecondValueUpDown.Visibility = Visibility.Collapsed;
-            SecondValueLabel.Visibility = Visibility.Collapsed;
-            ThirdValueUpDown.Visibility = Visibility.Collapsed;
-            ThirdValueLabel.Visibility = Visibility.Collapsed;
+            CompressionUpDown.Visibility = Visibility.Collapsed;
+            CompressionLabel.Visibility = Visibility.Collapsed;
+            PowerUpDown.Visibility = Visibility.Collapsed;
+            PowerLabel.Visibility = Visibility.Collapsed;
 
             // Hiding the panel also hides the piston chart overlay, whatever the current chart
             // kind.
@@ -174,17 +174,17 @@ namespace App.CountSelection
             AnimateCheckBox.Visibility = Visibility.Visible;
             OpacitySlider.Visibility = Visibility.Visible;
             PreviewPanel.Visibility = Visibility.Visible;
-            LowerBoundUpDown.Visibility = Visibility.Visible;
-            LowerBoundLabel.Visibility = Visibility.Visible;
-            FourthValueUpDown.Visibility = Visibility.Visible;
-            FourthValueLabel.Visibility = Visibility.Visible;
+            IntakeUpDown.Visibility = Visibility.Visible;
+            IntakeLabel.Visibility = Visibility.Visible;
+            ExhaustUpDown.Visibility = Visibility.Visible;
+            ExhaustLabel.Visibility = Visibility.Visible;
             // The mode selector is shown only for the Phase Ruler
             PhaseRulerModeBox.Visibility = GetChartKind() == ChartKind.PhaseRuler ? Visibility.Visible : Visibility.Collapsed;
             OpenPopupButton.Visibility = Visibility.Visible;
-            SecondValueUpDown.Visibility = Visibility.Visible;
-            SecondValueLabel.Visibility = Visibility.Visible;
-            ThirdValueUpDown.Visibility = Visibility.Visible;
-            ThirdValueLabel.Visibility = Visibility.Visible;
+            CompressionUpDown.Visibility = Visibility.Visible;
+            CompressionLabel.Visibility = Visibility.Visible;
+            PowerUpDown.Visibility = Visibility.Visible;
+            PowerLabel.Visibility = Visibility.Visible;
 
             // The overlay comes back only for the piston chart, although HideAllControls hides it
             // for every kind.
@@ -366,10 +366,10 @@ namespace App.CountSelection
                 FiringOrderControl pistonChart = GetPistonChartProvider()?.Invoke();
                 if (pistonChart != null)
                 {
-                    if (LowerBoundUpDown.Value.HasValue)
-                        pistonChart.SetIntakeAngle(LowerBoundUpDown.Value.Value);
-                    if (FourthValueUpDown.Value.HasValue)
-                        pistonChart.SetExhaustAngle(FourthValueUpDown.Value.Value);
+                    if (IntakeUpDown.Value.HasValue)
+                        pistonChart.SetIntakeAngle(IntakeUpDown.Value.Value);
+                    if (ExhaustUpDown.Value.HasValue)
+                        pistonChart.SetExhaustAngle(ExhaustUpDown.Value.Value);
                     pistonChart.Configure(_chamberCount, _orientationString, _selectedChamber);
                     Serilog.Log.Information("Updated Formatting for chamber count {chamberCount}\n Orientation on the Piston {orientationString} Selected chamber {selectedChamber}",
                         _chamberCount, string.Join(",", _orientationString), _selectedChamber);
@@ -380,10 +380,10 @@ namespace App.CountSelection
                 PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
                 if (pistonRuler != null)
                 {
-                    if (LowerBoundUpDown.Value.HasValue)
-                        pistonRuler.SetPowerMarkerAngle(LowerBoundUpDown.Value.Value);
-                    if (FourthValueUpDown.Value.HasValue)
-                        pistonRuler.SetCompressionMarkerAngle(FourthValueUpDown.Value.Value);
+                    if (IntakeUpDown.Value.HasValue)
+                        pistonRuler.SetPowerMarkerAngle(IntakeUpDown.Value.Value);
+                    if (ExhaustUpDown.Value.HasValue)
+                        pistonRuler.SetCompressionMarkerAngle(ExhaustUpDown.Value.Value);
                     pistonRuler.Configure(_chamberCount, _orientationString, _selectedChamber);
                     Serilog.Log.Information("Updated Formatting for chamber count {chamberCount}\n Orientation on the Piston {orientationString} Selected chamber {selectedChamber}",
                         _chamberCount, string.Join(",", _orientationString), _selectedChamber);
@@ -401,14 +401,14 @@ namespace App.CountSelection
                 FiringOrderControl pistonChart = GetPistonChartProvider()?.Invoke();
                 if (pistonChart != null)
                 {
-                    if (LowerBoundUpDown?.Value.HasValue == true)
-                        pistonChart.SetIntakeAngle(LowerBoundUpDown.Value.Value);
-                    if (SecondValueUpDown?.Value.HasValue == true)
-                        pistonChart.SetCompressionAngle(SecondValueUpDown.Value.Value);
-                    if (ThirdValueUpDown?.Value.HasValue == true)
-                        pistonChart.SetPowerAngle(ThirdValueUpDown.Value.Value);
-                    if (FourthValueUpDown?.Value.HasValue == true)
-                        pistonChart.SetExhaustAngle(FourthValueUpDown.Value.Value);
+                    if (IntakeUpDown?.Value.HasValue == true)
+                        pistonChart.SetIntakeAngle(IntakeUpDown.Value.Value);
+                    if (CompressionUpDown?.Value.HasValue == true)
+                        pistonChart.SetCompressionAngle(CompressionUpDown.Value.Value);
+                    if (PowerUpDown?.Value.HasValue == true)
+                        pistonChart.SetPowerAngle(PowerUpDown.Value.Value);
+                    if (ExhaustUpDown?.Value.HasValue == true)
+                        pistonChart.SetExhaustAngle(ExhaustUpDown.Value.Value);
                     Serilog.Log.Information("Current Formatting: OD {OD}, ID {ID}, Zone MIN {zoneIDMIN}, Zone MAX {zoneIDMAX}",
                         pistonChart.GetIntakeAngle(), pistonChart.GetCompressionAngle(), pistonChart.GetPowerAngle(), pistonChart.GetExhaustAngle());
                 }
@@ -418,14 +418,14 @@ namespace App.CountSelection
                 PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
                 if (pistonRuler != null)
                 {
-                    if (LowerBoundUpDown?.Value.HasValue == true)
-                        pistonRuler.SetPowerMarkerAngle(LowerBoundUpDown.Value.Value);
-                    if (SecondValueUpDown?.Value.HasValue == true)
-                        pistonRuler.SetIntakeMarkerAngle(SecondValueUpDown.Value.Value);
-                    if (ThirdValueUpDown?.Value.HasValue == true)
-                        pistonRuler.SetExhaustMarkerAngle(ThirdValueUpDown.Value.Value);
-                    if (FourthValueUpDown?.Value.HasValue == true)
-                        pistonRuler.SetCompressionMarkerAngle(FourthValueUpDown.Value.Value);
+                    if (IntakeUpDown?.Value.HasValue == true)
+                        pistonRuler.SetPowerMarkerAngle(IntakeUpDown.Value.Value);
+                    if (CompressionUpDown?.Value.HasValue == true)
+                        pistonRuler.SetIntakeMarkerAngle(CompressionUpDown.Value.Value);
+                    if (PowerUpDown?.Value.HasValue == true)
+                        pistonRuler.SetExhaustMarkerAngle(PowerUpDown.Value.Value);
+                    if (ExhaustUpDown?.Value.HasValue == true)
+                        pistonRuler.SetCompressionMarkerAngle(ExhaustUpDown.Value.Value);
                     Serilog.Log.Information("Current Formatting: OD {OD}, ID {ID}, Zone MIN {zoneIDMIN}, Zone MAX {zoneIDMAX}",
                         pistonRuler.GetPowerMarkerAngle(), pistonRuler.GetIntakeMarkerAngle(), pistonRuler.GetExhaustMarkerAngle(), pistonRuler.GetCompressionMarkerAngle());
                 }
@@ -688,7 +688,7 @@ namespace App.CountSelection
         /// <summary>
         /// Handles IntegerUpDown ValueChanged events to update the chart in real-time.
         /// </summary>
-        private void ThirdValueUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        private void PowerUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             // Check if the new value is null
             object value = e.NewValue;
@@ -704,7 +704,7 @@ namespace App.CountSelection
                 if (pistonChart != null)
                 {
                     pistonChart.SetPowerAngle(intValue);
-                    // This runs after the single setter, so the first and fourth values are sent
+                    // This runs after the single setter, so the intake and exhaust values are sent
                     // again from the boxes and Configure runs with the current order.
                     PushParametersToModel();
                 }
@@ -724,7 +724,7 @@ namespace App.CountSelection
             }
         }
 
-        private void LowerBoundUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        private void IntakeUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             // Check if the new value is null
             object value = e.NewValue;
@@ -758,7 +758,7 @@ namespace App.CountSelection
             }
         }
 
-        private void SecondValueUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        private void CompressionUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             // Check if the new value is null
             object value = e.NewValue;
@@ -792,7 +792,7 @@ namespace App.CountSelection
             }
         }
 
-        private void FourthValueUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+        private void ExhaustUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             // Check if the new value is null
             object value = e.NewValue;
