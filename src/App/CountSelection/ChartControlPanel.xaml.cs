@@ -17,7 +17,7 @@ namespace App.CountSelection
 
         // Default values
         private int _chamberCount = 4;
-        private int[] _orientationString = { 1, 3, 4, 2 };
+        private int[] _firingOrder = { 1, 3, 4, 2 };
         private int _selectedChamber = 1;
         private double _pistonChartOpacity = 0.5; // Default opacity (50%)
 
@@ -240,18 +240,18 @@ namespace App.CountSelection
             }
         }
 
-        internal void PushFiringOrderToEditor(int[] selectedorientation)
+        internal void PushFiringOrderToEditor(int[] order)
         {
-            SequenceEditor.UpdateInput(selectedorientation);
+            SequenceEditor.UpdateInput(order);
         }
 
         /// <summary>
         /// The count is 1-based and the combo index is 0-based, so a count of 8 selects index 7,
         /// which is the item "8".
         /// </summary>
-        internal void SelectCylinderCount(int selectedindex)
+        internal void SelectCylinderCount(int count)
         {
-            CylinderCountBox.SelectedIndex = selectedindex - 1;
+            CylinderCountBox.SelectedIndex = count - 1;
         }
 
         /// <summary>
@@ -313,9 +313,9 @@ namespace App.CountSelection
                         }
                         // The default order is set before the editor and the charts see the new
                         // count, so Configure always gets an order whose length matches the count.
-                        UpdateOrientationInput(count);
+                        SetDefaultFiringOrder(count);
                         SequenceEditor.SetCylinderCount(count);
-                        SequenceEditor.UpdateInput(_orientationString);
+                        SequenceEditor.UpdateInput(_firingOrder);
                         // The rebuild sets the starting cylinder back to 1, whatever the clamp
                         // above chose.
                         UpdateOrientationSelector(count);
@@ -370,9 +370,9 @@ namespace App.CountSelection
                         pistonChart.SetIntakeAngle(IntakeUpDown.Value.Value);
                     if (ExhaustUpDown.Value.HasValue)
                         pistonChart.SetExhaustAngle(ExhaustUpDown.Value.Value);
-                    pistonChart.Configure(_chamberCount, _orientationString, _selectedChamber);
-                    Serilog.Log.Information("Updated Formatting for chamber count {chamberCount}\n Orientation on the Piston {orientationString} Selected chamber {selectedChamber}",
-                        _chamberCount, string.Join(",", _orientationString), _selectedChamber);
+                    pistonChart.Configure(_chamberCount, _firingOrder, _selectedChamber);
+                    Serilog.Log.Information("Updated Formatting for chamber count {chamberCount}\n Orientation on the Piston {firingOrder} Selected chamber {selectedChamber}",
+                        _chamberCount, string.Join(",", _firingOrder), _selectedChamber);
                 }
             }
             else if (_currentPlotType == ChartKind.PhaseRuler)
@@ -384,9 +384,9 @@ namespace App.CountSelection
                         pistonRuler.SetPowerMarkerAngle(IntakeUpDown.Value.Value);
                     if (ExhaustUpDown.Value.HasValue)
                         pistonRuler.SetCompressionMarkerAngle(ExhaustUpDown.Value.Value);
-                    pistonRuler.Configure(_chamberCount, _orientationString, _selectedChamber);
-                    Serilog.Log.Information("Updated Formatting for chamber count {chamberCount}\n Orientation on the Piston {orientationString} Selected chamber {selectedChamber}",
-                        _chamberCount, string.Join(",", _orientationString), _selectedChamber);
+                    pistonRuler.Configure(_chamberCount, _firingOrder, _selectedChamber);
+                    Serilog.Log.Information("Updated Formatting for chamber count {chamberCount}\n Orientation on the Piston {firingOrder} Selected chamber {selectedChamber}",
+                        _chamberCount, string.Join(",", _firingOrder), _selectedChamber);
                 }
             }
         }
@@ -435,38 +435,38 @@ namespace App.CountSelection
         /// <summary>
         /// Sets the default firing order for the given cylinder count.
         /// </summary>
-        private void UpdateOrientationInput(int count)
+        private void SetDefaultFiringOrder(int count)
         {
             // Counts without a listed order fall back to the ascending order. For example 7 gives
             // 1,2,3,4,5,6,7.
             switch (count)
             {
                 case 1:
-                    _orientationString = new[] { 1 };
+                    _firingOrder = new[] { 1 };
                     return;
                 case 2:
-                    _orientationString = new[] { 1, 2 };
+                    _firingOrder = new[] { 1, 2 };
                     return;
                 case 3:
-                    _orientationString = new[] { 1, 2, 3 };
+                    _firingOrder = new[] { 1, 2, 3 };
                     return;
                 case 4:
-                    _orientationString = new[] { 1, 3, 4, 2 };
+                    _firingOrder = new[] { 1, 3, 4, 2 };
                     return;
                 case 5:
-                    _orientationString = new[] { 1, 2, 4, 5, 3 };
+                    _firingOrder = new[] { 1, 2, 4, 5, 3 };
                     return;
                 case 6:
-                    _orientationString = new[] { 1, 5, 3, 6, 2, 4 };
+                    _firingOrder = new[] { 1, 5, 3, 6, 2, 4 };
                     return;
                 case 8:
-                    _orientationString = new[] { 1, 8, 4, 3, 6, 5, 7, 2 };
+                    _firingOrder = new[] { 1, 8, 4, 3, 6, 5, 7, 2 };
                     return;
                 case 12:
-                    _orientationString = new[] { 1, 12, 5, 8, 3, 10, 6, 7, 2, 11, 4, 9 };
+                    _firingOrder = new[] { 1, 12, 5, 8, 3, 10, 6, 7, 2, 11, 4, 9 };
                     return;
                 default:
-                    _orientationString = Enumerable.Range(1, count).ToArray();
+                    _firingOrder = Enumerable.Range(1, count).ToArray();
                     return;
             }
         }
@@ -659,13 +659,13 @@ namespace App.CountSelection
         {
             try
             {
-                _orientationString = order;
+                _firingOrder = order;
                 if (_currentPlotType == ChartKind.PistonChart)
                 {
                     FiringOrderControl pistonChart = GetPistonChartProvider()?.Invoke();
                     if (pistonChart != null)
                     {
-                        pistonChart.Configure(_chamberCount, _orientationString, _selectedChamber);
+                        pistonChart.Configure(_chamberCount, _firingOrder, _selectedChamber);
                     }
                 }
                 else if (_currentPlotType == ChartKind.PhaseRuler)
@@ -673,7 +673,7 @@ namespace App.CountSelection
                     PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
                     if (pistonRuler != null)
                     {
-                        pistonRuler.Configure(_chamberCount, _orientationString, _selectedChamber);
+                        pistonRuler.Configure(_chamberCount, _firingOrder, _selectedChamber);
                     }
                 }
                 Serilog.Log.Information("Firing order changed to {FiringOrder}", string.Join(",", order));
@@ -847,7 +847,7 @@ namespace App.CountSelection
         private async Task UploadFiringOrderAsync()
         {
             // The order is sent comma-joined, for example "1,3,4,2".
-            await FiringOrderService.SendFiringOrderAsync(string.Join(",", _orientationString)).ConfigureAwait(false);
+            await FiringOrderService.SendFiringOrderAsync(string.Join(",", _firingOrder)).ConfigureAwait(false);
         }
     }
 }
