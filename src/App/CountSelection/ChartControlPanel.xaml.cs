@@ -377,14 +377,14 @@ namespace App.CountSelection
             }
             else if (_currentPlotType == ChartKind.PhaseRuler)
             {
-                PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
-                if (pistonRuler != null)
+                PhaseRuler phaseRuler = GetPhaseRulerProvider()?.Invoke();
+                if (phaseRuler != null)
                 {
                     if (IntakeUpDown.Value.HasValue)
-                        pistonRuler.SetPowerMarkerAngle(IntakeUpDown.Value.Value);
+                        phaseRuler.SetPowerMarkerAngle(IntakeUpDown.Value.Value);
                     if (ExhaustUpDown.Value.HasValue)
-                        pistonRuler.SetCompressionMarkerAngle(ExhaustUpDown.Value.Value);
-                    pistonRuler.Configure(_chamberCount, _firingOrder, _selectedChamber);
+                        phaseRuler.SetCompressionMarkerAngle(ExhaustUpDown.Value.Value);
+                    phaseRuler.Configure(_chamberCount, _firingOrder, _selectedChamber);
                     Serilog.Log.Information("Updated Formatting for chamber count {chamberCount}\n Orientation on the Piston {firingOrder} Selected chamber {selectedChamber}",
                         _chamberCount, string.Join(",", _firingOrder), _selectedChamber);
                 }
@@ -415,19 +415,19 @@ namespace App.CountSelection
             }
             else if (_currentPlotType == ChartKind.PhaseRuler)
             {
-                PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
-                if (pistonRuler != null)
+                PhaseRuler phaseRuler = GetPhaseRulerProvider()?.Invoke();
+                if (phaseRuler != null)
                 {
                     if (IntakeUpDown?.Value.HasValue == true)
-                        pistonRuler.SetPowerMarkerAngle(IntakeUpDown.Value.Value);
+                        phaseRuler.SetPowerMarkerAngle(IntakeUpDown.Value.Value);
                     if (CompressionUpDown?.Value.HasValue == true)
-                        pistonRuler.SetIntakeMarkerAngle(CompressionUpDown.Value.Value);
+                        phaseRuler.SetIntakeMarkerAngle(CompressionUpDown.Value.Value);
                     if (PowerUpDown?.Value.HasValue == true)
-                        pistonRuler.SetExhaustMarkerAngle(PowerUpDown.Value.Value);
+                        phaseRuler.SetExhaustMarkerAngle(PowerUpDown.Value.Value);
                     if (ExhaustUpDown?.Value.HasValue == true)
-                        pistonRuler.SetCompressionMarkerAngle(ExhaustUpDown.Value.Value);
+                        phaseRuler.SetCompressionMarkerAngle(ExhaustUpDown.Value.Value);
                     Serilog.Log.Information("Current Formatting: OD {OD}, ID {ID}, Zone MIN {zoneIDMIN}, Zone MAX {zoneIDMAX}",
-                        pistonRuler.GetPowerMarkerAngle(), pistonRuler.GetIntakeMarkerAngle(), pistonRuler.GetExhaustMarkerAngle(), pistonRuler.GetCompressionMarkerAngle());
+                        phaseRuler.GetPowerMarkerAngle(), phaseRuler.GetIntakeMarkerAngle(), phaseRuler.GetExhaustMarkerAngle(), phaseRuler.GetCompressionMarkerAngle());
                 }
             }
         }
@@ -506,11 +506,11 @@ namespace App.CountSelection
 
                 if (_currentPlotType == ChartKind.PhaseRuler)
                 {
-                    PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
-                    if (pistonRuler != null)
+                    PhaseRuler phaseRuler = GetPhaseRulerProvider()?.Invoke();
+                    if (phaseRuler != null)
                     {
-                        pistonRuler.SetShowTimeline(true);
-                        pistonRuler.UpdateVisibility();
+                        phaseRuler.SetShowTimeline(true);
+                        phaseRuler.UpdateVisibility();
                     }
                     Serilog.Log.Information("Piston Ruler image real-time show");
                 }
@@ -542,11 +542,11 @@ namespace App.CountSelection
 
                 if (_currentPlotType == ChartKind.PhaseRuler)
                 {
-                    PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
-                    if (pistonRuler != null)
+                    PhaseRuler phaseRuler = GetPhaseRulerProvider()?.Invoke();
+                    if (phaseRuler != null)
                     {
-                        pistonRuler.SetShowTimeline(false);
-                        pistonRuler.UpdateVisibility();
+                        phaseRuler.SetShowTimeline(false);
+                        phaseRuler.UpdateVisibility();
                     }
                     Serilog.Log.Information("Piston Ruler image real-time hide");
                 }
@@ -670,10 +670,10 @@ namespace App.CountSelection
                 }
                 else if (_currentPlotType == ChartKind.PhaseRuler)
                 {
-                    PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
-                    if (pistonRuler != null)
+                    PhaseRuler phaseRuler = GetPhaseRulerProvider()?.Invoke();
+                    if (phaseRuler != null)
                     {
-                        pistonRuler.Configure(_chamberCount, _firingOrder, _selectedChamber);
+                        phaseRuler.Configure(_chamberCount, _firingOrder, _selectedChamber);
                     }
                 }
                 Serilog.Log.Information("Firing order changed to {FiringOrder}", string.Join(",", order));
@@ -714,10 +714,10 @@ namespace App.CountSelection
 
             if (_currentPlotType == ChartKind.PhaseRuler)
             {
-                PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
-                if (pistonRuler != null)
+                PhaseRuler phaseRuler = GetPhaseRulerProvider()?.Invoke();
+                if (phaseRuler != null)
                 {
-                    pistonRuler.SetExhaustMarkerAngle(intValue);
+                    phaseRuler.SetExhaustMarkerAngle(intValue);
                     PushParametersToModel();
                 }
                 Serilog.Log.Information("ODUpDown value changed to {Value}", intValue);
@@ -748,10 +748,10 @@ namespace App.CountSelection
 
             if (_currentPlotType == ChartKind.PhaseRuler)
             {
-                PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
-                if (pistonRuler != null)
+                PhaseRuler phaseRuler = GetPhaseRulerProvider()?.Invoke();
+                if (phaseRuler != null)
                 {
-                    pistonRuler.SetPowerMarkerAngle(intValue);
+                    phaseRuler.SetPowerMarkerAngle(intValue);
                     PushParametersToModel();
                 }
                 Serilog.Log.Information("IDUpDown value changed to {Value}", intValue);
@@ -782,10 +782,10 @@ namespace App.CountSelection
 
             if (_currentPlotType == ChartKind.PhaseRuler)
             {
-                PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
-                if (pistonRuler != null)
+                PhaseRuler phaseRuler = GetPhaseRulerProvider()?.Invoke();
+                if (phaseRuler != null)
                 {
-                    pistonRuler.SetIntakeMarkerAngle(intValue);
+                    phaseRuler.SetIntakeMarkerAngle(intValue);
                     PushParametersToModel();
                 }
                 Serilog.Log.Information("ZoneIDMinUpDown value changed to {Value}", intValue);
@@ -816,10 +816,10 @@ namespace App.CountSelection
 
             if (_currentPlotType == ChartKind.PhaseRuler)
             {
-                PhaseRuler pistonRuler = GetPhaseRulerProvider()?.Invoke();
-                if (pistonRuler != null)
+                PhaseRuler phaseRuler = GetPhaseRulerProvider()?.Invoke();
+                if (phaseRuler != null)
                 {
-                    pistonRuler.SetCompressionMarkerAngle(intValue);
+                    phaseRuler.SetCompressionMarkerAngle(intValue);
                     PushParametersToModel();
                 }
                 Serilog.Log.Information("ZoneIDMaxUpDown value changed to {Value}", intValue);
@@ -836,11 +836,11 @@ namespace App.CountSelection
         {
             if (GetPhaseRulerProvider() != null)
             {
-                PhaseRuler pistonRuler = GetPhaseRulerProvider().Invoke();
+                PhaseRuler phaseRuler = GetPhaseRulerProvider().Invoke();
                 // This passes the item text, such as "SparkAdvance", as the stroke name. It is null when
                 // nothing is selected.
                 string selected = ((sender as ComboBox)?.SelectedItem as ComboBoxItem)?.Content?.ToString();
-                pistonRuler?.SelectStrokeByName(selected);
+                phaseRuler?.SelectStrokeByName(selected);
             }
         }
 
