@@ -71,7 +71,7 @@ namespace App.CountSelection
             // Set the DataContext to this instance to enable data binding.
             DataContext = this;
             // A firing order chosen in the picker is applied like a typed one.
-            PreviewPanel.VehicleChosen += ApplyFiringOrderText;
+            FiringOrderPicker.VehicleChosen += ApplyFiringOrderText;
         }
 
         /// <summary>
@@ -140,9 +140,9 @@ namespace App.CountSelection
             CylinderCountBox.Visibility = Visibility.Collapsed;
             SequenceEditor.Visibility = Visibility.Collapsed;
             StartCylinderBox.Visibility = Visibility.Collapsed;
-            AnimateCheckBox.Visibility = Visibility.Collapsed;
+            ShowImageCheckBox.Visibility = Visibility.Collapsed;
             OpacitySlider.Visibility = Visibility.Collapsed;
-            PreviewPanel.Visibility = Visibility.Collapsed;
+            FiringOrderPicker.Visibility = Visibility.Collapsed;
             IntakeUpDown.Visibility = Visibility.Collapsed;
             IntakeLabel.Visibility = Visibility.Collapsed;
             ExhaustUpDown.Visibility = Visibility.Collapsed;
@@ -171,9 +171,9 @@ namespace App.CountSelection
             CylinderCountBox.Visibility = Visibility.Visible;
             SequenceEditor.Visibility = Visibility.Visible;
             StartCylinderBox.Visibility = Visibility.Visible;
-            AnimateCheckBox.Visibility = Visibility.Visible;
+            ShowImageCheckBox.Visibility = Visibility.Visible;
             OpacitySlider.Visibility = Visibility.Visible;
-            PreviewPanel.Visibility = Visibility.Visible;
+            FiringOrderPicker.Visibility = Visibility.Visible;
             IntakeUpDown.Visibility = Visibility.Visible;
             IntakeLabel.Visibility = Visibility.Visible;
             ExhaustUpDown.Visibility = Visibility.Visible;
@@ -486,7 +486,7 @@ namespace App.CountSelection
             _ = Task.Run(() => UploadFiringOrderAsync()).ContinueWith(t => Serilog.Log.Error(t.Exception, "Error uploading the firing order"), TaskContinuationOptions.OnlyOnFaulted);
         }
 
-        private void AnimateCheckBox_Checked(object sender, RoutedEventArgs e)
+        private void ShowImageCheckBox_Checked(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -522,7 +522,7 @@ namespace App.CountSelection
             }
         }
 
-        private void AnimateCheckBox_Unchecked(object sender, RoutedEventArgs e)
+        private void ShowImageCheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
             try
             {
