@@ -691,9 +691,8 @@ namespace App.CountSelection
         private void PowerUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             // Check if the new value is null
-            object value = e.NewValue;
             // A cleared box gives a null NewValue, which changes nothing.
-            if (!(value is int intValue))
+            if (!(e.NewValue is int intValue))
             {
                 return;
             }
@@ -727,9 +726,8 @@ namespace App.CountSelection
         private void IntakeUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             // Check if the new value is null
-            object value = e.NewValue;
             // A cleared box gives a null NewValue, which changes nothing.
-            if (!(value is int intValue))
+            if (!(e.NewValue is int intValue))
             {
                 return;
             }
@@ -761,9 +759,8 @@ namespace App.CountSelection
         private void CompressionUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             // Check if the new value is null
-            object value = e.NewValue;
             // A cleared box gives a null NewValue, which changes nothing.
-            if (!(value is int intValue))
+            if (!(e.NewValue is int intValue))
             {
                 return;
             }
@@ -795,9 +792,8 @@ namespace App.CountSelection
         private void ExhaustUpDown_ValueChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
             // Check if the new value is null
-            object value = e.NewValue;
             // A cleared box gives a null NewValue, which changes nothing.
-            if (!(value is int intValue))
+            if (!(e.NewValue is int intValue))
             {
                 return;
             }
