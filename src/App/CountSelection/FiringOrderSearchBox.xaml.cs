@@ -159,7 +159,7 @@ namespace App.CountSelection
 		}
 		#endregion
 		#region UI EventHandling
-		private async void StandybyButton_Click(object sender, RoutedEventArgs e)
+		private async void ReloadButton_Click(object sender, RoutedEventArgs e)
 		{
 			// The last pick is cleared, so it can be picked again and does not filter the new list.
 			searchCombo.SelectedIndex = -1;
@@ -243,7 +243,7 @@ namespace App.CountSelection
 			set => _selectedVehicle = value;
 		}
 
-		private void txtBannerSearch_TextChanged(object sender, TextChangedEventArgs e)
+		private void SearchBox_TextChanged(object sender, TextChangedEventArgs e)
 		{
 			
 			// TextChanged can fire during InitializeComponent, before the later named elements
@@ -324,7 +324,7 @@ namespace App.CountSelection
 				
 			}
 		}
-		private void ComboBoxSource_PreviewTextInput(object sender, TextCompositionEventArgs e)
+		private void SearchCombo_PreviewTextInput(object sender, TextCompositionEventArgs e)
 		{
 			// The view re-filters once the typed character has reached the combo text.
 			Dispatcher.BeginInvoke(new Action(() => CollectionViewSource.GetDefaultView(searchCombo.ItemsSource)?.Refresh()));
