@@ -46,7 +46,7 @@ namespace App.CountSelection
 			InitializeComponent();
 			this.DataContext = this;
 			
-			ScopemateClient.InitializeController();
+			_bannerController.InitializeController();
 			
 		}
 		
@@ -131,7 +131,7 @@ namespace App.CountSelection
 		/// Loads the firing order history, most used and most recent first
 		/// </summary>
 		/// <returns></returns>
-		private async Task<List<string>> SetFilteredList()
+		private async Task<List<string>> LoadRankedHistoryAsync()
 		{
 			try
 			{
@@ -168,7 +168,7 @@ namespace App.CountSelection
 			IsPopupOpen = true;
 			try
 			{
-				var items = await SetFilteredList();
+				var items = await LoadRankedHistoryAsync();
 				
 				if (searchCombo != null)
 				{
@@ -208,7 +208,7 @@ namespace App.CountSelection
 		{
 			// Moving through the results only selects; Enter picks (a click picks on mouse up).
 			if (e.Key == Key.Enter)
-				SelectByKeyboard();
+				PickSelectedResult();
 		}
 		protected override void OnLostFocus(RoutedEventArgs e)
 		{
@@ -223,7 +223,7 @@ namespace App.CountSelection
 			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 		}
 
-		private readonly BannerController ScopemateClient = new BannerController();
+		private readonly BannerController _bannerController = new BannerController();
 		private VehicleSearchClient _searchClient;
 		private FiringOrderEntry _selectedVehicle;
 
@@ -263,14 +263,14 @@ namespace App.CountSelection
 			{
 				
 				var items = GetSearchClient().Search(searchText);
-				var toolItems = ScopemateClient.SearchCustomItems(searchText);
+				var customItems = _bannerController.SearchCustomItems(searchText);
 				// Catalogue matches come before custom entries in the results.
-				var comboItems = items.Concat(toolItems).ToList();
+				var results = items.Concat(customItems).ToList();
 				// set items
-				resultsList.ItemsSource = comboItems;
+				resultsList.ItemsSource = results;
                 
 				// The results popup stays closed when neither source matches.
-				resultsPopup.IsOpen = comboItems.Any();
+				resultsPopup.IsOpen = results.Any();
 			}
 			catch (Exception ex)
 			{
@@ -290,7 +290,7 @@ namespace App.CountSelection
 			}
 			if (e.Key == Key.Enter && resultsList != null && resultsList.SelectedItem != null)
 			{
-				SelectByKeyboard();
+				PickSelectedResult();
 			}
 			if (e.Key == Key.Escape)
 			{
@@ -304,11 +304,11 @@ namespace App.CountSelection
 
 		private void PopupListBox_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
 		{
-			SelectByKeyboard();
+			PickSelectedResult();
 		}
 
 
-		private void SelectByKeyboard()
+		private void PickSelectedResult()
 		{
 			// This runs for Enter and mouse up, so one pick reports the order once.
 			if (resultsList?.SelectedItem is FiringOrderEntry selected)
