@@ -137,7 +137,7 @@ namespace App.CountSelection
 			{
 				// Orders are ranked by use count first and last use second. Example: an order used
 				// three times outranks one used twice, even if the second was used more recently.
-				var items = (await FiringOrderService.LoadHistoryAsync())
+				return (await FiringOrderService.LoadHistoryAsync())
 						.GroupBy(i => i.FiringOrder)
 						.Select(group => new
 						{
@@ -146,8 +146,6 @@ namespace App.CountSelection
 							LastUpdated = group.Max(i => i.TimestampUtc)
 						}).OrderByDescending(g => g.Count).ThenByDescending(g => g.LastUpdated)
 						.ToList().Select(g => g.Grouping).ToList();
-
-				return items;
 			}
 			catch (Exception ex)
 			{
