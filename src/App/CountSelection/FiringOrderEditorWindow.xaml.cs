@@ -61,7 +61,7 @@ namespace App.CountSelection
 			this.Close();
 		}
 
-		private void ScopeGrid_RowEditEnding(object sender, DataGridRowEditEndingEventArgs e)
+		private void EntryGrid_RowEditEnding(object sender, DataGridRowEditEndingEventArgs e)
 		{
 			// Defer execution until the edit has been committed
 			this.Dispatcher.BeginInvoke(new Action(() =>
