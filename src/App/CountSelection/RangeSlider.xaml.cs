@@ -163,42 +163,42 @@ namespace App.CountSelection
             if (rangeCanvas == null) return;
 
             double totalWidth = parentWidth ?? ActualWidth;
-            double thumb = startThumb.Width;
+            double thumbWidth = startThumb.Width;
             double thumbHeight = startThumb.Height;
             double trackHeight = 6.0;
-            // Centres the 6-high track vertically. y2 then centres the thumbs on the track's
+            // Centres the 6-high track vertically. thumbTop then centres the thumbs on the track's
             // midline.
-            double y = (ActualHeight - trackHeight) / 2.0;
-            double y2 = y + trackHeight / 2.0 - thumbHeight / 2.0;
+            double trackTop = (ActualHeight - trackHeight) / 2.0;
+            double thumbTop = trackTop + trackHeight / 2.0 - thumbHeight / 2.0;
 
             // Largeur de la barre = largeur totale du parent
             trackRectangle.Width = totalWidth;
             Canvas.SetLeft(trackRectangle, 0);
-            Canvas.SetTop(trackRectangle, y);
+            Canvas.SetTop(trackRectangle, trackTop);
 
             // Calcul des positions des Thumbs
-            double left = (Range.StartDegree / 720.0) * (totalWidth - thumb) + (thumb / 2.0);
-            double right = (Range.EndDegree / 720.0) * (totalWidth - thumb) + (thumb / 2.0);
+            double left = (Range.StartDegree / 720.0) * (totalWidth - thumbWidth) + (thumbWidth / 2.0);
+            double right = (Range.EndDegree / 720.0) * (totalWidth - thumbWidth) + (thumbWidth / 2.0);
 
             // Barre bleue
             double highlightWidth = Math.Max(0, right - left);
             Canvas.SetLeft(selectedRangeBar, left);
-            Canvas.SetTop(selectedRangeBar, y);
+            Canvas.SetTop(selectedRangeBar, trackTop);
             selectedRangeBar.Width = highlightWidth;
 
-            Canvas.SetLeft(startThumb, left - thumb / 2.0);
-            Canvas.SetTop(startThumb, y2);
-            Canvas.SetLeft(endThumb, right - thumb / 2.0);
-            Canvas.SetTop(endThumb, y2);
+            Canvas.SetLeft(startThumb, left - thumbWidth / 2.0);
+            Canvas.SetTop(startThumb, thumbTop);
+            Canvas.SetLeft(endThumb, right - thumbWidth / 2.0);
+            Canvas.SetTop(endThumb, thumbTop);
 
             startLabel.Text = $"{Range.StartDegree}°";
             endLabel.Text = $"{Range.EndDegree}°";
             // Labels are centred on the thumb using their last measured width, and placed 18 units
             // above the thumb's top.
             Canvas.SetLeft(startLabel, left - startLabel.ActualWidth / 2.0);
-            Canvas.SetTop(startLabel, y2 - 18);
+            Canvas.SetTop(startLabel, thumbTop - 18);
             Canvas.SetLeft(endLabel, right - endLabel.ActualWidth / 2.0);
-            Canvas.SetTop(endLabel, y2 - 18);
+            Canvas.SetTop(endLabel, thumbTop - 18);
         }
 
 
