@@ -79,8 +79,7 @@ namespace App.CountSelection
             double thumbRadius = thumbWidth / 2.0;
             double trimmedWidth = totalWidth - thumbWidth;
 
-            double xTemp = pos.X;
-            double xClamped = Math.Max(thumbRadius, Math.Min(xTemp, totalWidth - thumbRadius));
+            double xClamped = Math.Max(thumbRadius, Math.Min(pos.X, totalWidth - thumbRadius));
 
             if (_isDraggingStart)
             {
