@@ -20,7 +20,7 @@ namespace App.CountSelection
             InitializeComponent();
             Loaded += CountSelector_Loaded;
 
-            // ComboBox'taki se√ßim deƒüi≈ütiƒüinde eventi tetikleyin
+            // ComboBox'taki seçim değiştiğinde eventi tetikleyin
             if (CountBox != null)
             {
                 // Both listener lists receive the same SelectionChanged arguments, with this
